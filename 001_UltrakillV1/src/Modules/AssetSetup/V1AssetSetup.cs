@@ -271,7 +271,7 @@ namespace UltrakillV1.Modules.AssetSetup
 
                 if (_view == View.Running && _coordinator.Phase != SetupPhase.Running)
                 {
-                    if (_coordinator.Phase == SetupPhase.Done)
+                    if (_coordinator.Phase == SetupPhase.Succeeded)
                     {
                         _view = View.Done;
                         _status = AssetStatus.Ready;

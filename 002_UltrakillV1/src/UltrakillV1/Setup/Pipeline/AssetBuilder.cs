@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using AssetsTools.NET;
 using AssetsTools.NET.Extra;
+using UltrakillV1.Setup.Recipe;
 using UltrakillV1.Setup.Unity;
 
 namespace UltrakillV1.Setup.Pipeline
@@ -19,14 +20,14 @@ namespace UltrakillV1.Setup.Pipeline
         private readonly Dictionary<RecipeStep, Resolved> _resolved = new Dictionary<RecipeStep, Resolved>();
         private readonly Dictionary<RecipeStep, Resolved> _resolvedGlow = new Dictionary<RecipeStep, Resolved>();
 
-        private Recipe _recipe;
+        private Recipe.Recipe _recipe;
         private SourceBundles _sources;
         private AssetsManager _manager;
         private AssetsFileInstance _template;
         private BuildProgress _progress;
         private BuildResult _result;
 
-        public BuildResult Build(Recipe recipe, string gameFolder, string outputPath, BuildProgress progress)
+        public BuildResult Build(Recipe.Recipe recipe, string gameFolder, string outputPath, BuildProgress progress)
         {
             _recipe = recipe;
             _progress = progress ?? new BuildProgress();
