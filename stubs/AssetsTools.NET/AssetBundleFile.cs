@@ -55,6 +55,12 @@ namespace AssetsTools.NET
             int packedInfo = reader.ReadInt32(), infoSize = reader.ReadInt32();
             uint flags = reader.ReadUInt32();
             if (_version >= 7) reader.Align(16);
+            else if (_engineRevision.StartsWith("2019.4") && (flags & 0x3F) != 0)
+            {
+                // Some 2019.4 builds pad a format 6 header as format 7 does; only zeros count as padding.
+                long at = reader.Position;
+                if (Array.Exists(reader.ReadBytes((int)((16 - at % 16) % 16)), b => b != 0)) reader.Position = at;
+            }
             long dataStart = reader.Position;
             bool infoAtEnd = (flags & 0x80) != 0;
             if (infoAtEnd) reader.Position = reader.BaseStream.Length - packedInfo;

@@ -12,7 +12,7 @@ namespace UltrakillV1.Tests
     /// Writes Unity files byte by byte: a serialized file (version 21 or 22) with embedded type
     /// trees, and a UnityFS bundle of named entries. Values follow their type tree: a dictionary by
     /// field name (missing fields write zero), a list by position or for an array, a byte[] for a
-    /// byte array, a long for a PPtr's path id.
+    /// byte array (or a string), a long for a PPtr's path id.
     /// </summary>
     public static class BundleMaker
     {
@@ -44,6 +44,7 @@ namespace UltrakillV1.Tests
         public static Node PPtr(string type, string name) => N("PPtr<" + type + ">", name, N("int", "m_FileID"), N("SInt64", "m_PathID"));
         public static Node Floats(string type, string name, string names) =>
             N(type, name, names.Split(',').Select(n => N("float", n)).ToArray());
+        /// <summary>UInt32 fields, or UInt8 for names marked with ^.</summary>
         public static Node Ints(string type, string name, string names) =>
             N(type, name, names.Split(',').Select(n => N(n.StartsWith("^") ? "UInt8" : "UInt32", n.TrimStart('^'))).ToArray());
         public static Dictionary<string, object> V(params (string Name, object Value)[] fields) => fields.ToDictionary(f => f.Name, f => f.Value);
@@ -171,7 +172,7 @@ namespace UltrakillV1.Tests
             }
             else if (n.Type == "string")
             {
-                var bytes = Encoding.UTF8.GetBytes((string)v ?? "");
+                var bytes = v as byte[] ?? Encoding.UTF8.GetBytes((string)v ?? "");
                 w.Write(bytes.Length);
                 w.Write(bytes);
                 if (n.Kids[0].Align) Align(w);
