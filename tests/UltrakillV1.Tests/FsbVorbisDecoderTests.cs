@@ -21,7 +21,7 @@ namespace UltrakillV1.Tests
         /// setup header is left out (only its CRC is in the Vorbis chunk), the frequency comes
         /// through an override chunk.
         /// </summary>
-        private static (byte[] Bank, byte[] Setup, long Samples) Bank(int codec)
+        internal static (byte[] Bank, byte[] Setup, long Samples) Bank(int codec)
         {
             var packets = new List<byte[]>();
             var current = new MemoryStream();

@@ -10,7 +10,7 @@ namespace UltrakillV1.Tests
     public class ImagingTests
     {
         // A 2x2 RGBA PNG: row 0 stored with the Sub filter, row 1 with Paeth.
-        private static byte[] Png()
+        internal static byte[] Png()
         {
             byte[] rows =
             {
