@@ -71,6 +71,10 @@ namespace UltrakillV1.Tests
         {
             var coordinator = Coordinator();
             string game = _setup.GameFolder;
+            // Left by an interrupted run: cleared once the run holds the lock.
+            string leftover = Path.Combine(_setup.AssetFolder, Output + ".building");
+            Directory.CreateDirectory(_setup.AssetFolder);
+            File.WriteAllText(leftover, "");
             FileStream running = null;
             switch (fault)
             {
@@ -78,7 +82,6 @@ namespace UltrakillV1.Tests
                 case "no game bundle": File.Delete(_setup.GameBundle); break;
                 case "template changed": _setup.Recipe["templateSha256"] = new string('0', 64); _setup.WriteRecipe(); break;
                 case "second run":
-                    Directory.CreateDirectory(_setup.AssetFolder);
                     running = new FileStream(Path.Combine(_setup.AssetFolder, "setup.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                     break;
                 case "cancelled": coordinator.ExternalLog = line => { if (line.StartsWith("ULTRAKILL found")) coordinator.Cancel(); }; break;
@@ -88,6 +91,7 @@ namespace UltrakillV1.Tests
             Assert.Equal(SetupPhase.Failed, coordinator.Phase);
             Assert.Equal(key, coordinator.ErrorKey);
             Assert.False(File.Exists(Path.Combine(_setup.AssetFolder, Output)));
+            Assert.Equal(fault == "second run", File.Exists(leftover));
         }
     }
 }
