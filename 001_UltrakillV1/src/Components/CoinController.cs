@@ -71,7 +71,7 @@ namespace UltrakillV1.Components
         /// Every destruction path reports itself through the mirror, including breaking, timing out
         /// and being punched.
         /// </summary>
-        private void OnDestroy() { V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Destroy, transform.position); }
+        private void OnDestroy() { V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Remove, transform.position); }
         private void Mirror() { MirrorId = V1Network.NextId(); V1Network.SpawnMirror(Owner, MirrorId, V1Network.MirrorKind.Coin, transform.position, _rigidbody ? _rigidbody.velocity : Vector3.zero); }
         private void Update()
         {

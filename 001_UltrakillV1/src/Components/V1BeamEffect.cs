@@ -65,8 +65,8 @@ namespace UltrakillV1.Components
                 return;
             }
 
-            _glow = V1Vfx.CreateLine(gameObject, Color, Width, worldSpace: true);
-            _core = V1Vfx.CreateLine(gameObject, Color.white, Width * 0.35f, worldSpace: true);
+            _glow = V1Vfx.CreateLine(gameObject, Color, Width);
+            _core = V1Vfx.CreateLine(gameObject, Color.white, Width * 0.35f);
             BuildPoints();
 
             if (ImpactFlashSize > 0f)

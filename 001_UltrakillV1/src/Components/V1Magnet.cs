@@ -77,7 +77,7 @@ namespace UltrakillV1.Components
             magnet._team = TeamComponent.GetObjectTeam(owner);
             // 100 * 0.52 gives a throw speed of 52 m/s.
             magnet._velocity = direction.normalized * (UkThrowSpeed * 0.52f);
-            // The id is taken before the mirror spawns so that later Attach and Gone events refer
+            // The id is taken before the mirror spawns so that later Stick and Break events refer
             // to the same mirror.
             magnet.MirrorId = V1Network.NextId();
             V1Network.SpawnMirror(owner, magnet.MirrorId, V1Network.MirrorKind.Magnet, position, magnet._velocity);
@@ -207,9 +207,9 @@ namespace UltrakillV1.Components
 
         private void OnDestroy()
         {
-            // The Gone event goes out whenever the object is destroyed, whether by Break or any
+            // The Break event goes out whenever the object is destroyed, whether by Break or any
             // other way.
-            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Gone, transform.position, Vector3.zero);
+            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Break, transform.position, Vector3.zero);
         }
 
         public class MagnetPull : INetMessage
@@ -347,14 +347,14 @@ namespace UltrakillV1.Components
             // Moving back by NoseReach along the flight direction leaves the nose at the point of
             // impact.
             transform.position = point - _velocity.normalized * NoseReach;
-            // The Attach event is sent before parenting, so the mirror receives the world
+            // The Stick event is sent before parenting, so the mirror receives the world
             // position.
-            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Attach, transform.position, Vector3.zero);
+            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Stick, transform.position, Vector3.zero);
             // Parenting to the struck transform makes the magnet follow a moving enemy or
             // platform.
             transform.SetParent(surface, true);
             _velocity = Vector3.zero;
-            ModSounds.Play(ModSounds.PunchHit, gameObject, 1.5f, radius: HitRadius);
+            ModSounds.Play(ModSounds.PunchHit, gameObject, 1.5f);
             V1Vfx.SpawnFlash(transform.position, ModAssets.NailColor, 0.5f, 0.15f);
         }
 

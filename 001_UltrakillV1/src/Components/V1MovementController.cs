@@ -442,7 +442,7 @@ namespace UltrakillV1.Components
             if (!_weapons) _weapons = GetComponent<V1WeaponManager>();
             // Bit 1 = sliding, 2 = slamming, 4 = dashing.
             byte flags = (byte)((IsSliding ? 1 : 0) | (IsSlamming ? 2 : 0) | (IsDashing ? 4 : 0));
-            var weapon = _weapons ? _weapons.CurrentWeapon : V1WeaponManager.WeaponType.Arm;
+            var weapon = _weapons ? _weapons.CurrentWeapon : V1WeaponManager.WeaponType.RevolverMarksman;
             // Sends only on a change of state or weapon, or when the resend interval has passed.
             if (flags == _sentFlags && weapon == _sentWeapon && Time.time < _nextStateResend) return;
             _sentFlags = flags;

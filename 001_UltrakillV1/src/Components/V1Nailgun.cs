@@ -198,7 +198,7 @@ namespace UltrakillV1.Components
 
         private void UpdateHeat(float dt)
         {
-            switch (_weapons ? _weapons.CurrentWeapon : V1WeaponManager.WeaponType.Revolver)
+            switch (_weapons ? _weapons.CurrentWeapon : V1WeaponManager.WeaponType.RevolverMarksman)
             {
                 case V1WeaponManager.WeaponType.Nailgun:
                     // Heat stays pinned at 1 while firing and cools from 1 to 0 in about 3.3

@@ -162,7 +162,7 @@ namespace UltrakillV1.Components
             {
                 // Once frozen, a rocket stays rideable after it thaws.
                 _rideable = true;
-                V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Frozen, _position, default);
+                V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Stop, _position, default);
             }
             else
             {
@@ -181,7 +181,7 @@ namespace UltrakillV1.Components
             // told that it exploded.
             if (_age > Lifetime)
             {
-                V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Exploded, _position, default);
+                V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Remove, _position, default);
                 Destroy(gameObject);
                 return;
             }
@@ -396,7 +396,7 @@ namespace UltrakillV1.Components
                 harmless ? 0f : UkRadius, DamageSource.Primary,
                 harmless ? V1Explosions.Flags.Harmless : V1Explosions.Flags.None);
 
-            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Exploded, _position, default);
+            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Remove, _position, default);
             Destroy(gameObject);
         }
 

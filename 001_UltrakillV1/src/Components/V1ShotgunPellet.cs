@@ -83,7 +83,7 @@ namespace UltrakillV1.Components
             }
             visual.transform.position = position + pellet._visualOffset;
 
-            // A fresh id per shell lets the later Persist event find this exact mirror.
+            // A fresh id per shell lets the later Stop or Remove event find this exact mirror.
             pellet.MirrorId = V1Network.NextId();
             V1Network.SpawnMirror(owner, pellet.MirrorId, V1Network.MirrorKind.Pellet, position, velocity);
             return pellet;
@@ -233,7 +233,7 @@ namespace UltrakillV1.Components
             Tint(gameObject);
 
             // Other clients' mirror of the normal shell is ended and a boosted one spawned on the new path.
-            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Persist, _position, Vector3.zero);
+            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Remove, _position, Vector3.zero);
             // A new id separates the boosted mirror from the one just ended.
             MirrorId = V1Network.NextId();
             V1Network.SpawnMirror(Owner, MirrorId, V1Network.MirrorKind.PelletBoosted, _position, _velocity);
@@ -251,7 +251,7 @@ namespace UltrakillV1.Components
             // expired.
             if (MirrorId != 0)
             {
-                V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Persist, _position, Vector3.zero);
+                V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Remove, _position, Vector3.zero);
             }
         }
 
@@ -425,8 +425,8 @@ namespace UltrakillV1.Components
             transform.position = point;
 
             // The shell goes wherever it hit; the mirror is told to stop there rather than keep flying.
-            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Persist, point, Vector3.zero);
-            // Zeroing the id keeps OnDestroy from sending a second Persist.
+            V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Stop, point, Vector3.zero);
+            // Zeroing the id keeps OnDestroy from sending a Remove after the Stop.
             MirrorId = 0;
 
             // Hide the shell, let its trail finish at the end of the path, and tidy up.

@@ -91,7 +91,7 @@ namespace UltrakillV1.Components
                 new Vector2(28.75f, -7.5f), new Vector2(-277.5f, 27.5f), new Vector2(0.5f, 1f));
             V1TerminalUI.AddImage(moneyDisplay, "smileOS 2 top inset", true, Color.white, 1f);
             _money = V1TerminalUI.AddText(V1TerminalUI.Fill(moneyDisplay, "Text", Vector2.zero, Vector2.zero),
-                "", 20f, 2, 512, FontStyles.Normal, new Vector4(5f, 2.5f, 5f, 5f));
+                "", 20f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal, new Vector4(5f, 2.5f, 5f, 5f));
 
             var mainPanel = V1TerminalUI.Fill(_background, "Main Panel", new Vector2(0f, -17.5f), new Vector2(-20f, -55f));
             BuildMainMenu(mainPanel);
@@ -114,7 +114,7 @@ namespace UltrakillV1.Components
                 Vector2.zero, new Vector2(0f, 50f), new Vector2(0.5f, 1f));
             AddButton(V1TerminalUI.AddImage(weaponsButton, "smileOS 2 wide button", true, Color.white, 1f),
                 () => ShowWeaponsMenu(true));
-            V1TerminalUI.AddLabel(weaponsButton, "Weapons", 18f, 2, 512, FontStyles.Normal);
+            V1TerminalUI.AddLabel(weaponsButton, "Weapons", 18f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
             V1TerminalUI.OpenEffect(weaponsButton);
         }
 
@@ -131,7 +131,7 @@ namespace UltrakillV1.Components
             // The tip is picked once at build time. The int overload of Random.Range excludes its
             // upper bound, so any tip can be chosen.
             V1TerminalUI.AddText(V1TerminalUI.Fill(inset, "TipText", Vector2.zero, new Vector2(-5f, -5f)),
-                Tips[UnityEngine.Random.Range(0, Tips.Length)], 20f, 2, 512, FontStyles.Normal, new Vector4(10f, 5f, 10f, 5f));
+                Tips[UnityEngine.Random.Range(0, Tips.Length)], 20f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal, new Vector4(10f, 5f, 10f, 5f));
         }
 
         void BuildWeapons(RectTransform mainPanel)
@@ -151,7 +151,7 @@ namespace UltrakillV1.Components
 
             var menuTitle = V1TerminalUI.Rect(weaponsPanel, "Menu Title", new Vector2(0f, 1f), Vector2.one,
                 new Vector2(0f, -45f), new Vector2(-20f, 55f), new Vector2(0.5f, 1f));
-            V1TerminalUI.AddText(menuTitle, "Weapons", 32f, 32, 512, FontStyles.Bold, Vector4.zero);
+            V1TerminalUI.AddText(menuTitle, "Weapons", 32f, HorizontalAlignmentOptions.Geometry, VerticalAlignmentOptions.Middle, FontStyles.Bold, Vector4.zero);
 
             var buttons = V1TerminalUI.Fill(weaponsPanel, "Buttons", new Vector2(0f, -47.5f), new Vector2(-20f, -115f));
             foreach (var category in V1TerminalCatalog.Categories)
@@ -163,7 +163,7 @@ namespace UltrakillV1.Components
                 AddButton(V1TerminalUI.AddImage(categoryButton, "smileOS 2 wide button", true, Color.white, 1f),
                     () => ShowWindow(window));
                 // The "Arms" label is drawn at 18 and every other category at 16.
-                V1TerminalUI.AddLabel(categoryButton, category.Name, category.Name == "Arms" ? 18f : 16f, 2, 512, FontStyles.Normal);
+                V1TerminalUI.AddLabel(categoryButton, category.Name, category.Name == "Arms" ? 18f : 16f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
                 V1TerminalUI.OpenEffect(categoryButton);
                 _categoryButtons.Add(categoryButton);
             }
@@ -175,7 +175,7 @@ namespace UltrakillV1.Components
                 new Vector2(38.75f, 0f), new Vector2(-77.5f, ListRowHeight), new Vector2(0.5f, 0f));
             AddButton(V1TerminalUI.AddImage(backButton, "smileOS 2 wide button", true, Color.white, 1f),
                 () => ShowWeaponsMenu(false));
-            V1TerminalUI.AddLabel(backButton, "Back", 18f, 2, 512, FontStyles.Normal);
+            V1TerminalUI.AddLabel(backButton, "Back", 18f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
 
             LayoutList();
             // The Weapons menu starts hidden, and LayoutList has already positioned the rows for
@@ -202,13 +202,13 @@ namespace UltrakillV1.Components
                 new Vector2(0f, -40.63f), new Vector2(162.5f, 81.25f), new Vector2(0f, 0.5f));
             AddButton(V1TerminalUI.AddImage(infoButton, "smileOS 2 wide button", true, Color.white, 1f),
                 () => ShowInfo(window, true));
-            V1TerminalUI.AddLabel(infoButton, "Info", 18f, 2, 512, FontStyles.Normal);
+            V1TerminalUI.AddLabel(infoButton, "Info", 18f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
             V1TerminalUI.OpenEffect(infoButton);
 
             var colorButton = V1TerminalUI.Rect(infoAndColor, "ColorButton", new Vector2(0f, 1f), new Vector2(0f, 1f),
                 new Vector2(327.5f, -40.63f), new Vector2(162.5f, 81.25f), new Vector2(1f, 0.5f));
             AddButton(V1TerminalUI.AddImage(colorButton, "smileOS 2 wide button", true, Color.white, 1f), null).Failure = true;
-            V1TerminalUI.AddLabel(colorButton, "Color", 18f, 2, 512, FontStyles.Normal);
+            V1TerminalUI.AddLabel(colorButton, "Color", 18f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
             V1TerminalUI.OpenEffect(colorButton);
 
             BuildInfoScreen(window);
@@ -239,11 +239,11 @@ namespace UltrakillV1.Components
 
             var name = V1TerminalUI.Rect(root, "Variation Name", new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
                 new Vector2(105f, 12.5f), new Vector2(150f, 25f), new Vector2(0f, 0.5f));
-            V1TerminalUI.AddText(name, variant.Name, 14f, 1, 1024, FontStyles.Bold, Vector4.zero);
+            V1TerminalUI.AddText(name, variant.Name, 14f, HorizontalAlignmentOptions.Left, VerticalAlignmentOptions.Bottom, FontStyles.Bold, Vector4.zero);
 
             var status = V1TerminalUI.Rect(root, "Purchase Status", new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
                 new Vector2(105f, -12.5f), new Vector2(150f, 25f), new Vector2(0f, 0.5f));
-            panel.Status = V1TerminalUI.AddText(status, "", 12f, 1, 256, FontStyles.Normal, Vector4.zero);
+            panel.Status = V1TerminalUI.AddText(status, "", 12f, HorizontalAlignmentOptions.Left, VerticalAlignmentOptions.Top, FontStyles.Normal, Vector4.zero);
 
             panel.Equipment = V1TerminalUI.Rect(root, "Equipment", new Vector2(1f, 0f), Vector2.one,
                 new Vector2(-5f, 0f), new Vector2(75f, -10f), new Vector2(1f, 0.5f));
@@ -251,7 +251,7 @@ namespace UltrakillV1.Components
             // The status label itself also cycles forward, the same as the Next arrow.
             AddButton(V1TerminalUI.AddImage(equipmentStatus, "smileOS 2 small button", true, Color.white, 1.5f),
                 () => ChangeEquipment(panel, 1)).Silent = true;
-            panel.EquipText = V1TerminalUI.AddLabel(equipmentStatus, "Unequipped", 12f, 32, 4096, FontStyles.Normal);
+            panel.EquipText = V1TerminalUI.AddLabel(equipmentStatus, "Unequipped", 12f, HorizontalAlignmentOptions.Geometry, VerticalAlignmentOptions.Geometry, FontStyles.Normal);
 
             var buttons = V1TerminalUI.Rect(panel.Equipment, "Buttons", Vector2.zero, new Vector2(1f, 0f),
                 Vector2.zero, new Vector2(0f, 22.5f), new Vector2(0.5f, 0f));
@@ -294,15 +294,15 @@ namespace UltrakillV1.Components
 
             var name = V1TerminalUI.Rect(content, "Name", new Vector2(0f, 1f), Vector2.one,
                 new Vector2(130f, -10f), new Vector2(-280f, 30f), new Vector2(0.5f, 1f));
-            V1TerminalUI.AddText(name, variant.Name, 30f, 1, 4096, FontStyles.Bold, Vector4.zero);
+            V1TerminalUI.AddText(name, variant.Name, 30f, HorizontalAlignmentOptions.Left, VerticalAlignmentOptions.Geometry, FontStyles.Bold, Vector4.zero);
             V1TerminalUI.AddText(V1TerminalUI.Fill(content, "Description", new Vector2(130f, 7.5f), new Vector2(-280f, -115f)),
-                variant.Description, 20f, 1, 256, FontStyles.Normal, Vector4.zero);
+                variant.Description, 20f, HorizontalAlignmentOptions.Left, VerticalAlignmentOptions.Top, FontStyles.Normal, Vector4.zero);
 
             var backButton = V1TerminalUI.Rect(content, "Back Button", Vector2.zero, Vector2.zero,
                 new Vector2(10f, 10f), new Vector2(250f, 45f), Vector2.zero);
             AddButton(V1TerminalUI.AddImage(backButton, "smileOS 2 wide button", true, Color.white, 1f),
                 () => ShowVariantPage(window, panel, false));
-            V1TerminalUI.AddLabel(backButton, "Back", 18f, 2, 512, FontStyles.Normal);
+            V1TerminalUI.AddLabel(backButton, "Back", 18f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
 
             var purchaseButton = V1TerminalUI.Rect(content, "Purchase Button", Vector2.zero, new Vector2(1f, 0f),
                 new Vector2(130f, 10f), new Vector2(-280f, 45f), new Vector2(0.5f, 0f));
@@ -311,7 +311,7 @@ namespace UltrakillV1.Components
             // Purchase plays no click on success, and plays its own error sound when the buy is
             // refused.
             panel.PurchaseButton.Silent = true;
-            panel.PurchaseText = V1TerminalUI.AddLabel(purchaseButton, "", 18f, 2, 512, FontStyles.Normal);
+            panel.PurchaseText = V1TerminalUI.AddLabel(purchaseButton, "", 18f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
 
             panel.Page.gameObject.SetActive(false);
         }
@@ -337,17 +337,17 @@ namespace UltrakillV1.Components
                 Vector2.zero, new Vector2(175f, 45f), Vector2.zero);
             AddButton(V1TerminalUI.AddImage(backButton, "smileOS 2 wide button", true, Color.white, 1f),
                 () => ShowInfo(window, false), false);
-            V1TerminalUI.AddLabel(backButton, "Back", 18f, 2, 512, FontStyles.Normal);
+            V1TerminalUI.AddLabel(backButton, "Back", 18f, HorizontalAlignmentOptions.Center, VerticalAlignmentOptions.Middle, FontStyles.Normal);
 
             var name = V1TerminalUI.Rect(mainWindow, "Name", new Vector2(0f, 1f), Vector2.one,
                 new Vector2(88.75f, 0f), new Vector2(-177.5f, 30f), new Vector2(0.5f, 1f));
-            V1TerminalUI.AddText(name, window.Category.Name.ToUpperInvariant(), 24f, 1, 1024,
+            V1TerminalUI.AddText(name, window.Category.Name.ToUpperInvariant(), 24f, HorizontalAlignmentOptions.Left, VerticalAlignmentOptions.Bottom,
                 FontStyles.Bold | FontStyles.UpperCase, new Vector4(5f, 0f, 0f, 0f));
 
             var scrollView = V1TerminalUI.Fill(mainWindow, "Scroll View", new Vector2(88.75f, -16.25f), new Vector2(-177.5f, -32.5f));
             V1TerminalUI.AddImage(scrollView, "smileOS 2 inset panel", true, Color.white, 1f);
             V1TerminalUI.AddText(V1TerminalUI.Fill(scrollView, "Text", Vector2.zero, new Vector2(-10f, -10f)),
-                window.Category.Info, 18f, 1, 256, FontStyles.Normal, new Vector4(5f, 5f, 5f, 5f));
+                window.Category.Info, 18f, HorizontalAlignmentOptions.Left, VerticalAlignmentOptions.Top, FontStyles.Normal, new Vector4(5f, 5f, 5f, 5f));
 
             window.InfoScreen.gameObject.SetActive(false);
         }

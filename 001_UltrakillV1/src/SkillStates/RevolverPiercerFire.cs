@@ -162,7 +162,7 @@ public class RevolverPiercerFire : BaseSkillState
                 coin.HitByShot(new CoinController.CoinShot
                 {
                     Attacker   = gameObject,
-                    Kind       = IsCharged ? CoinController.ShotKind.Pierced : CoinController.ShotKind.Normal,
+                    Kind       = IsCharged ? CoinController.ShotKind.Piercing : CoinController.ShotKind.Revolver,
                     Source     = Source,
                     BeamDamage = damage
                 });
