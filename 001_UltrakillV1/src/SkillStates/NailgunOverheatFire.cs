@@ -1,4 +1,5 @@
 using EntityStates;
+using RoR2;
 using UltrakillV1.Components;
 using UltrakillV1.Modules;
 using UnityEngine;

@@ -12,8 +12,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.CompareTag(t);
 
         // Awake once, then OnEnable, when the component becomes active in the hierarchy.
         internal void Enter()

@@ -29,7 +29,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public Scene scene => SceneManager.GetActiveScene();
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -72,7 +71,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
-            if (componentType == typeof(Transform)) return transform;
+            if (typeof(Transform).IsAssignableFrom(componentType) && componentType.IsInstanceOfType(transform)) return transform;
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (t != null && GetComponent(t) == null) AddComponent(t);
@@ -145,7 +144,7 @@ namespace UnityEngine
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader { name = "Standard" }) { name = "Default-Material" };
             if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
             else if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>();
             else if (type == PrimitiveType.Plane || type == PrimitiveType.Quad) go.AddComponent<MeshCollider>();
@@ -174,15 +173,9 @@ namespace UnityEngine
             }
             if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-            foreach (var child in transform.children.ToArray()) child.gameObject.BroadcastMessage(methodName, parameter, options);
-        }
-
         internal GameObject CloneHierarchy(Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(true) { name = name, layer = layer, tag = tag, active = active, hideFlags = hideFlags };
+            var copy = new GameObject(true) { name = name, layer = layer, tag = tag, active = active };
             map[this] = copy;
             foreach (var c in components)
             {

@@ -7,8 +7,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         internal bool destroyed;
@@ -16,7 +14,6 @@ namespace UnityEngine
         static readonly List<(Object target, float at)> delayed = new List<(Object, float)>();
 
         public virtual string name { get => objectName ?? ""; set => objectName = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
@@ -59,12 +56,6 @@ namespace UnityEngine
             else { obj.destroyed = true; if (obj is ScriptableObject) Lifecycle.Call(obj, "OnDisable"); Lifecycle.Call(obj, "OnDestroy"); }
         }
 
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static Object FindObjectOfType(Type type)
-        {
-            foreach (var o in FindObjectsOfType(type)) return o;
-            return null;
-        }
         public static T[] FindObjectsOfType<T>() where T : Object => Array.ConvertAll(FindObjectsOfType(typeof(T)), o => (T)o);
         public static Object[] FindObjectsOfType(Type type)
         {
@@ -74,7 +65,7 @@ namespace UnityEngine
                 if (!go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) found.Add(go);
                 foreach (var c in go.components)
-                    if (type.IsInstanceOfType(c) && (!(c is Behaviour b) || b.enabled)) found.Add(c);
+                    if (type.IsInstanceOfType(c)) found.Add(c);
             }
             return found.ToArray();
         }
@@ -105,23 +96,28 @@ namespace UnityEngine
                 GameObject.Activate(copy, false);
                 return map[original];
             }
-            var clone = (Object)original.MemberwiseClone();
+            var clone = original is Material mat ? new Material(mat) : (Object)original.MemberwiseClone();
             clone.name = original.name + "(Clone)";
             return clone;
         }
 
         static readonly ConditionalWeakTable<Type, List<FieldInfo>> fieldCache = new ConditionalWeakTable<Type, List<FieldInfo>>();
 
-        // As Unity does, the clone is a fresh instance into which the serialized fields (public or [SerializeField]) are copied.
+        // As Unity does, the clone is a fresh instance into which the serialized fields are copied: for the plug-in's
+        // own classes those that are public or [SerializeField]; for the engine's and game's classes here (which the
+        // engine copies whole) all their own fields. Never delegates, readonly fields or generic types but List<>.
         internal static void CopySerialized(Component from, Component to, Dictionary<Object, Object> map)
         {
             var fields = fieldCache.GetValue(from.GetType(), type =>
             {
                 var list = new List<FieldInfo>();
-                for (var t = type; t != null && t != typeof(Component); t = t.BaseType)
+                for (var t = type; t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
-                            && (!f.FieldType.IsGenericType || f.FieldType.GetGenericTypeDefinition() == typeof(List<>))) list.Add(f);
+                    {
+                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                        if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() != typeof(List<>)) continue;
+                        if (t.Assembly == typeof(Object).Assembly || f.IsPublic || f.IsDefined(typeof(SerializeField))) list.Add(f);
+                    }
                 return list;
             });
             foreach (var f in fields)
@@ -134,10 +130,11 @@ namespace UnityEngine
         static object CopyValue(object v, Dictionary<Object, Object> map)
         {
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : o;
-            if (v is Array a && !a.GetType().GetElementType().IsPrimitive)
+            if (v is Array a)
             {
                 var na = (Array)a.Clone();
-                for (int i = 0; i < na.Length; i++) { var e = na.GetValue(i); if (e != null) na.SetValue(CopyValue(e, map), i); }
+                if (!a.GetType().GetElementType().IsPrimitive)
+                    for (int i = 0; i < na.Length; i++) { var e = na.GetValue(i); if (e != null) na.SetValue(CopyValue(e, map), i); }
                 return na;
             }
             if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))

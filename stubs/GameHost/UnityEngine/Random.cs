@@ -5,7 +5,6 @@ namespace UnityEngine
     {
         static System.Random rng = new System.Random();
 
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)rng.NextDouble() * (maxInclusive - minInclusive);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
@@ -19,7 +18,5 @@ namespace UnityEngine
             }
         }
         public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine
         public float xMax { get => x + width; set => width = value - x; }
         public float yMax { get => y + height; set => height = value - y; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
@@ -31,15 +29,6 @@ namespace UnityEngine
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
 
         public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-        public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
-        public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
-        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
-        public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
-        public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.y >= a.y && p.z >= a.z && p.x <= b.x && p.y <= b.y && p.z <= b.z; }
-        public bool Intersects(Bounds o) { var a = min; var b = max; var c = o.min; var d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
-        public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, center - extents), center + extents);
     }
 }

@@ -10,9 +10,5 @@ namespace UnityEngine
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; } = 1f / 60f;
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup { get; set; }
-        public static float timeSinceLevelLoad { get; set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static int frameCount { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Vector2, Vector2Int and Vector4 with real maths.
+// Stand-in for Unity's engine (UnityEngine): Vector2 and Vector4 with real maths.
 using System;
 
 namespace UnityEngine
@@ -46,14 +46,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
-    }
-
-    [Serializable]
-    public struct Vector2Int
-    {
-        public int x, y;
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-        public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
     }
 
     [Serializable]

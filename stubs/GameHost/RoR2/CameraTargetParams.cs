@@ -1,0 +1,118 @@
+// Stand-in for the game (RoR2): the camera parameters a body asks for, their overrides and aim requests (RequestAimType runs its On.* hook chain).
+using System;
+using System.Collections.Generic;
+using HG.BlendableTypes;
+using UnityEngine;
+
+namespace RoR2
+{
+    public struct CharacterCameraParamsData
+    {
+        public BlendableFloat minPitch;
+        public BlendableFloat maxPitch;
+        public BlendableFloat wallCushion;
+        public BlendableFloat pivotVerticalOffset;
+        public BlendableVector3 idealLocalCameraPos;
+        public BlendableFloat fov;
+        public BlendableBool isFirstPerson;
+        public BlendableFloat overrideFirstPersonFadeDuration;
+    }
+
+    public class CharacterCameraParams : ScriptableObject
+    {
+        public CharacterCameraParamsData data;
+    }
+
+    public class CameraTargetParams : MonoBehaviour
+    {
+        public enum AimType { Standard, FirstPerson, Aura, Sprinting, OverTheShoulder }
+
+        public class AimRequest : IDisposable
+        {
+            public readonly AimType aimType;
+            private readonly Action<AimRequest> _disposeCallback;
+
+            public AimRequest(AimType type, Action<AimRequest> onDispose)
+            {
+                aimType = type;
+                _disposeCallback = onDispose;
+            }
+
+            public void Dispose() => _disposeCallback?.Invoke(this);
+        }
+
+        public struct CameraParamsOverrideRequest
+        {
+            public CharacterCameraParamsData cameraParamsData;
+            public float priority;
+        }
+
+        public class CameraParamsOverride
+        {
+            public CharacterCameraParamsData cameraParamsData;
+            public float priority;
+        }
+
+        public struct CameraParamsOverrideHandle
+        {
+            public CameraParamsOverride target;
+            public bool isValid => target != null;
+        }
+
+        public CharacterCameraParams cameraParams;
+        public Transform cameraPivotTransform;
+        public bool dontRaycastToPivot;
+        public float fovOverride = -1f;
+
+        private readonly List<CameraParamsOverride> _overrides = new List<CameraParamsOverride>();
+        private readonly List<AimRequest> _aimRequests = new List<AimRequest>();
+
+        public CameraParamsOverrideHandle AddParamsOverride(CameraParamsOverrideRequest request, float transitionDuration = 0.2f)
+        {
+            var target = new CameraParamsOverride { cameraParamsData = request.cameraParamsData, priority = request.priority };
+            _overrides.Add(target);
+            return new CameraParamsOverrideHandle { target = target };
+        }
+
+        public CameraParamsOverrideHandle RemoveParamsOverride(CameraParamsOverrideHandle handle, float transitionDuration = 0.2f)
+        {
+            _overrides.Remove(handle.target);
+            return default;
+        }
+
+        public AimRequest RequestAimType(AimType aimType) => On.RoR2.CameraTargetParams.ChainRequestAimType((s, a) => s.OrigRequestAimType(a))(this, aimType);
+
+        private AimRequest OrigRequestAimType(AimType aimType)
+        {
+            var request = new AimRequest(aimType, r => _aimRequests.Remove(r));
+            _aimRequests.Add(request);
+            return request;
+        }
+    }
+
+    public class CameraRigController : MonoBehaviour
+    {
+        private static readonly List<CameraRigController> Instances = new List<CameraRigController>();
+        public static readonly System.Collections.ObjectModel.ReadOnlyCollection<CameraRigController> readOnlyInstancesList =
+            new System.Collections.ObjectModel.ReadOnlyCollection<CameraRigController>(Instances);
+
+        public Camera sceneCam;
+        public Camera uiCam;
+        public GameObject target;
+        public bool enableFading = true;
+        public LocalUser localUserViewer;
+
+        private void OnEnable() => Instances.Add(this);
+        private void OnDisable() => Instances.Remove(this);
+    }
+
+    public class SceneCamera : MonoBehaviour
+    {
+        public static event Action<SceneCamera> onSceneCameraPreCull;
+        public static event Action<SceneCamera> onSceneCameraPreRender;
+        public static event Action<SceneCamera> onSceneCameraPostRender;
+
+        public Camera camera => GetComponent<Camera>();
+        public CameraRigController cameraRigController => GetComponentInParent<CameraRigController>();
+    }
+}

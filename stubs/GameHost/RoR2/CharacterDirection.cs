@@ -1,0 +1,18 @@
+// Stand-in for the game (RoR2): CharacterDirection and RigidbodyMotor, the facing and rigidbody movers of a body; they only keep their values.
+using UnityEngine;
+
+namespace RoR2
+{
+    public class CharacterDirection : MonoBehaviour
+    {
+        public Vector3 moveVector;
+        public Vector3 forward = Vector3.forward;
+        public float turnSpeed = 360f;
+    }
+
+    public class RigidbodyMotor : MonoBehaviour
+    {
+        public Vector3 moveVector;
+        public Rigidbody rigid => GetComponent<Rigidbody>();
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for Unity's engine (UnityEngine.Networking): NetworkServer, NetworkClient and ClientScene for one process that is host.
+namespace UnityEngine.Networking
+{
+    public static class NetworkServer
+    {
+        public static bool active { get; set; } = true;
+        public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkIdentity.Find(netId);
+        public static void Spawn(GameObject obj) { }
+        public static void Destroy(GameObject obj) => Object.Destroy(obj);
+    }
+
+    public class NetworkClient
+    {
+        public static bool active { get; set; } = true;
+    }
+
+    public static class ClientScene
+    {
+        public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkIdentity.Find(netId);
+    }
+}
