@@ -72,7 +72,7 @@ namespace RoR2
         }
     }
 
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
+    public enum AttackerFiltering { Default, AlwaysHit }
 
     public static class FriendlyFireManager
     {

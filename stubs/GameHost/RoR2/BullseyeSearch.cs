@@ -17,7 +17,6 @@ namespace RoR2
         public float maxAngleFilter = 360f;
         public TeamMask teamMaskFilter = TeamMask.all;
         public bool filterByLoS = true;
-        public bool filterByDistinctEntity;
         public SortMode sortMode = SortMode.Distance;
         public QueryTriggerInteraction queryTriggerInteraction;
         public GameObject viewer;

@@ -12,11 +12,7 @@ namespace RoR2
     public class CharacterBody : NetworkBehaviour
     {
         [Flags]
-        public enum BodyFlags : uint
-        {
-            None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, IsGoo = 16,
-            ResistantToAOE = 32, SprintAnyDirection = 64, ImmuneToExecutes = 128, Devotion = 256, Void = 1024
-        }
+        public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1 }
 
         private static readonly List<CharacterBody> Instances = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = new ReadOnlyCollection<CharacterBody>(Instances);
@@ -114,7 +110,6 @@ namespace RoR2
 
         public int GetBuffCount(BuffIndex buffType) => _buffs.TryGetValue(buffType, out int count) ? count : 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
-        public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void SetBuffCount(BuffIndex buffType, int newCount)
         {
@@ -123,7 +118,6 @@ namespace RoR2
             RecalculateStats();
         }
         public void AddBuff(BuffDef buffDef) { if (buffDef) SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) + 1); }
-        public void RemoveBuff(BuffDef buffDef) { if (buffDef) SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) - 1); }
         public void AddTimedBuff(BuffDef buffDef, float duration) => AddBuff(buffDef);
 
         internal void OnInventoryChanged()

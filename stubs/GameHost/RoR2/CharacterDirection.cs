@@ -7,12 +7,10 @@ namespace RoR2
     {
         public Vector3 moveVector;
         public Vector3 forward = Vector3.forward;
-        public float turnSpeed = 360f;
     }
 
     public class RigidbodyMotor : MonoBehaviour
     {
         public Vector3 moveVector;
-        public Rigidbody rigid => GetComponent<Rigidbody>();
     }
 }

@@ -41,7 +41,6 @@ namespace RoR2
             get => _isFlying;
             set => _isFlying = value;
         }
-        public Vector3 estimatedGroundPosition => transform.position;
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {

@@ -7,7 +7,7 @@ namespace RoR2
 {
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Contextual, Replacement, Network }
+        public enum SkillOverridePriority { Default, Contextual }
 
         private struct SkillOverride
         {
@@ -18,7 +18,6 @@ namespace RoR2
 
         public SkillFamily _skillFamily;
         public string skillName;
-        public bool hideInCharacterSelect;
 
         public float cooldownScale = 1f;
         public float flatCooldownReduction;
@@ -26,11 +25,9 @@ namespace RoR2
         public int stock;
         public float rechargeStopwatch;
 
-        private SkillDef _baseSkill;
         private readonly List<SkillOverride> _overrides = new List<SkillOverride>();
 
-        public SkillFamily skillFamily => _skillFamily;
-        public SkillDef baseSkill => _baseSkill ? _baseSkill : _skillFamily ? _skillFamily.defaultSkillDef : null;
+        public SkillDef baseSkill => _skillFamily ? _skillFamily.defaultSkillDef : null;
         public SkillDef skillDef
         {
             get
@@ -47,10 +44,6 @@ namespace RoR2
         public int maxStock => (skillDef ? skillDef.baseMaxStock : 1) + bonusStockFromBody;
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float finalRechargeInterval => Mathf.Min(baseRechargeInterval, Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction));
-        public float cooldownRemaining => stock >= maxStock ? 0f : finalRechargeInterval - rechargeStopwatch;
-        public string skillNameToken => skillDef ? skillDef.skillNameToken : "";
-        public string skillDescriptionToken => skillDef ? skillDef.skillDescriptionToken : "";
-        public Sprite icon => skillDef ? skillDef.icon : null;
 
         private void Awake() => OnSkillChanged();
 
@@ -60,12 +53,6 @@ namespace RoR2
             if (!skillDef) return;
             if (skillDef.fullRestockOnAssign) stock = maxStock;
             else if (stock > maxStock) stock = maxStock;
-        }
-
-        public void SetBaseSkill(SkillDef newSkillDef)
-        {
-            _baseSkill = newSkillDef;
-            OnSkillChanged();
         }
 
         public void SetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
@@ -89,17 +76,6 @@ namespace RoR2
             if (!IsReady()) return false;
             skillDef.OnExecute(this);
             return true;
-        }
-
-        public void AddOneStock()
-        {
-            if (stock < maxStock) stock++;
-        }
-
-        public void Reset()
-        {
-            stock = maxStock;
-            rechargeStopwatch = 0f;
         }
 
         private void FixedUpdate()

@@ -8,17 +8,11 @@ namespace RoR2
     {
         public struct HealthBarValues
         {
-            public bool hasInfusion;
-            public bool isVoid;
-            public bool isElite;
             public bool isBoss;
-            public float cullFraction;
             public float healthFraction;
             public float shieldFraction;
             public float barrierFraction;
-            public float magneticFraction;
             public float curseFraction;
-            public float ospFraction;
             public int healthDisplayValue;
             public int maxHealthDisplayValue;
         }
@@ -27,14 +21,12 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
-        public float globalDeathEventChanceCoefficient = 1f;
 
         public CharacterBody body => GetComponent<CharacterBody>();
         public float fullHealth => body ? body.maxHealth : Mathf.Max(health, 1f);
         public float fullShield => body ? body.maxShield : 0f;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
-        public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
         public bool alive => health > 0f;
 
         private void Awake()
@@ -99,7 +91,5 @@ namespace RoR2
             if (motor) motor.ApplyForce(force, alwaysApply, disableAirControlUntilCollision);
             else if (GetComponent<Rigidbody>() is Rigidbody rb && rb) rb.AddForce(force, ForceMode.Impulse);
         }
-
-        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default) => health = 0f;
     }
 }

@@ -10,13 +10,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
-
-            public void PushState(bool newState)
-            {
-                wasDown = down;
-                down = newState;
-            }
         }
 
         public ButtonState skill1, skill2, skill3, skill4;

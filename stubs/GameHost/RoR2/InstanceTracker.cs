@@ -28,8 +28,5 @@ namespace RoR2
         public static float GetMoreMissileDamageMultiplier(int itemCount) => itemCount > 0 ? 0.5f + 0.5f * itemCount : 1f;
     }
 
-    public class ObjectTransformCurve : MonoBehaviour
-    {
-        public float timeMax = 1f;
-    }
+    public class ObjectTransformCurve : MonoBehaviour { }
 }

@@ -8,7 +8,6 @@ namespace KinematicCharacterController
         public bool FoundAnyGround;
         public bool IsStableOnGround;
         public Collider GroundCollider;
-        public Vector3 GroundNormal;
     }
 
     public class KinematicCharacterMotor : MonoBehaviour

@@ -6,7 +6,6 @@ namespace RoR2
     public class RagdollController : MonoBehaviour
     {
         public Transform[] bones = new Transform[0];
-        public MonoBehaviour[] componentsToDisableOnRagdoll = new MonoBehaviour[0];
 
         public void BeginRagdoll(Vector3 force) => On.RoR2.RagdollController.ChainBeginRagdoll((s, f) => { })(this, force);
     }
