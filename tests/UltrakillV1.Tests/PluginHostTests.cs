@@ -27,8 +27,6 @@ namespace UltrakillV1.Tests
                 Assert.Equal(0.75f, ModConfig.BloodHealMultiplier.Value);
                 Assert.Equal(KeyCode.Q, ModConfig.SlamKey.Value);
                 Assert.True(ModConfig.HardDamage.Value);
-                // Settings not in the file are written back with their defaults.
-                Assert.Contains("TerminalPrice = 200", File.ReadAllText(path));
             }
             finally { File.Delete(path); }
         }

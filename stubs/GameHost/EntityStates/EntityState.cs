@@ -5,7 +5,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Frozen, Death }
 
     public class EntityState
     {
@@ -18,7 +18,6 @@ namespace EntityStates
         public bool isAuthority => Util.HasEffectiveAuthority(gameObject);
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
-        public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public RigidbodyMotor rigidbodyMotor => GetComponent<RigidbodyMotor>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
@@ -45,7 +44,6 @@ namespace EntityStates
         }
         public void PlayAnimation(string layerName, string animationStateName) { }
         public void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f) { }
-        public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) { }
     }
 
     public class BaseState : EntityState

@@ -5,17 +5,15 @@ namespace RoR2
 {
     public class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet, Buckshot }
+        public enum FalloffModel { None, DefaultBullet }
 
         public struct BulletHit
         {
             public Vector3 direction;
             public Vector3 point;
-            public Vector3 surfaceNormal;
             public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;
-            public GameObject entityObject;
             public bool isSniperHit;
         }
 
@@ -23,7 +21,6 @@ namespace RoR2
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
         public delegate void ModifyOutgoingDamageCallback(BulletAttack bulletAttack, ref BulletHit hitInfo, DamageInfo damageInfo);
 
-        public static readonly LayerMask defaultHitMask = LayerIndex.CommonMasks.bullet;
         public static readonly LayerMask defaultStopperMask = LayerIndex.CommonMasks.bullet;
 
         public GameObject owner;
@@ -43,14 +40,11 @@ namespace RoR2
         public float radius;
         public float maxDistance = 200f;
         public bool smartCollision;
-        public LayerMask hitMask = defaultHitMask;
         public LayerMask stopperMask = defaultStopperMask;
         public GameObject tracerEffectPrefab;
         public GameObject hitEffectPrefab;
         public string muzzleName = "";
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
-        public float spreadPitchScale = 1f;
-        public float spreadYawScale = 1f;
         public bool sniper;
         public FilterCallback filterCallback;
         public HitCallback hitCallback = defaultHitCallback;

@@ -15,7 +15,6 @@ namespace RoR2
         public BlendableVector3 idealLocalCameraPos;
         public BlendableFloat fov;
         public BlendableBool isFirstPerson;
-        public BlendableFloat overrideFirstPersonFadeDuration;
     }
 
     public class CharacterCameraParams : ScriptableObject
@@ -25,7 +24,7 @@ namespace RoR2
 
     public class CameraTargetParams : MonoBehaviour
     {
-        public enum AimType { Standard, FirstPerson, Aura, Sprinting, OverTheShoulder }
+        public enum AimType { Standard, FirstPerson }
 
         public class AimRequest : IDisposable
         {
@@ -62,7 +61,6 @@ namespace RoR2
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
         public bool dontRaycastToPivot;
-        public float fovOverride = -1f;
 
         private readonly List<CameraParamsOverride> _overrides = new List<CameraParamsOverride>();
         private readonly List<AimRequest> _aimRequests = new List<AimRequest>();
@@ -97,7 +95,6 @@ namespace RoR2
             new System.Collections.ObjectModel.ReadOnlyCollection<CameraRigController>(Instances);
 
         public Camera sceneCam;
-        public Camera uiCam;
         public GameObject target;
         public bool enableFading = true;
         public LocalUser localUserViewer;
@@ -109,7 +106,6 @@ namespace RoR2
     public class SceneCamera : MonoBehaviour
     {
         public static event Action<SceneCamera> onSceneCameraPreCull;
-        public static event Action<SceneCamera> onSceneCameraPreRender;
         public static event Action<SceneCamera> onSceneCameraPostRender;
 
         public Camera camera => GetComponent<Camera>();

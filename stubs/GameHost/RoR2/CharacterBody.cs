@@ -128,6 +128,5 @@ namespace RoR2
 
         public void TriggerJumpEventGlobally() { }
         public string GetUserName() => Language.GetString(baseNameToken);
-        public string GetDisplayName() => Language.GetString(baseNameToken);
     }
 }

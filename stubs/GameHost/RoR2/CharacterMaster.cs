@@ -14,9 +14,7 @@ namespace RoR2
         public TeamIndex teamIndex;
 
         public Inventory inventory => GetComponent<Inventory>();
-        public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject;
     }
 
     public class PlayerCharacterMasterController : NetworkBehaviour
@@ -24,7 +22,6 @@ namespace RoR2
         private static readonly List<PlayerCharacterMasterController> Instances = new List<PlayerCharacterMasterController>();
         public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = new ReadOnlyCollection<PlayerCharacterMasterController>(Instances);
 
-        public NetworkUser networkUser;
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
 

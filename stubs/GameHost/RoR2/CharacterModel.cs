@@ -9,10 +9,6 @@ namespace RoR2
     {
         public Transform modelTransform;
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
-        public bool noCorpse;
-        public bool dontReleaseModelOnDeath;
     }
 
     public class CharacterModel : MonoBehaviour
@@ -24,13 +20,11 @@ namespace RoR2
             public AssetReferenceT<Material> defaultMaterialAddress;
             public ShadowCastingMode defaultShadowCastingMode;
             public bool ignoreOverlays;
-            public bool hideOnDeath;
         }
 
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public SkinnedMeshRenderer mainSkinnedMeshRenderer;
-        public int invisibilityCount;
     }
 
     public class SkinDefParams : ScriptableObject
@@ -58,7 +52,6 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex = -1;
     }
 
     public class SurvivorDef : ScriptableObject

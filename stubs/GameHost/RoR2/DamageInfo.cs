@@ -7,17 +7,16 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1, BypassArmor = 2, ResetCooldownsOnKill = 4, SlowOnHit = 8, BypassOneShotProtection = 16,
-        IgniteOnHit = 128, Stun1s = 32, Freeze2s = 256, Silent = 2048, BypassBlock = 65536, FallDamage = 131072
+        Generic = 0, NonLethal = 1, Stun1s = 32, IgniteOnHit = 128, FallDamage = 131072
     }
 
     [Flags]
     public enum DamageTypeExtended : ulong { Generic = 0 }
 
     [Flags]
-    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, DOT = 32, Hazard = 64 }
+    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
 
-    public enum DamageColorIndex : byte { Default, Poison, Bleed, Heal, CritHeal, Item, WeakPoint, Fragile, Void }
+    public enum DamageColorIndex : byte { Default }
 
     public struct DamageTypeCombo
     {
@@ -79,9 +78,5 @@ namespace RoR2
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
             isFallDamage = (damageInfo.damageType.damageType & DamageType.FallDamage) != 0;
         }
-
-        public bool victimIsElite => false;
-        public bool victimIsBoss => victimBody && victimBody.isBoss;
-        public bool victimIsChampion => victimBody && victimBody.isChampion;
     }
 }

@@ -23,7 +23,6 @@ namespace RoR2
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
-        public int bullseyeCount;
         public int hurtBoxesDeactivatorCounter;
     }
 }

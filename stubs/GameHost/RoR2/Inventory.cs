@@ -15,7 +15,6 @@ namespace RoR2
         public int GetItemCountPermanent(ItemDef itemDef) => itemDef ? GetItemCountPermanent(itemDef.itemIndex) : 0;
         public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex);
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountPermanent(itemDef);
-        public int GetItemCount(ItemDef itemDef) => GetItemCountPermanent(itemDef);
 
         public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) GiveItem(itemDef.itemIndex, count); }
         public void GiveItem(ItemIndex itemIndex, int count = 1) => On.RoR2.Inventory.ChainGiveItem((s, i, c) => s.OrigGiveItem(i, c))(this, itemIndex, count);
@@ -27,14 +26,6 @@ namespace RoR2
             onInventoryChanged?.Invoke();
             CharacterBody body = GetComponent<CharacterMaster>() is CharacterMaster master && master ? master.GetBody() : null;
             if (body) body.OnInventoryChanged();
-        }
-
-        public void RemoveItem(ItemIndex itemIndex, int count = 1)
-        {
-            int left = GetItemCountPermanent(itemIndex) - count;
-            if (left > 0) _items[itemIndex] = left;
-            else _items.Remove(itemIndex);
-            onInventoryChanged?.Invoke();
         }
     }
 }

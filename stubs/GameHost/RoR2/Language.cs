@@ -11,9 +11,5 @@ namespace RoR2
 
         public static string GetString(string token) =>
             token != null && Registered.TryGetValue(token, out string value) ? value : token;
-
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
-
-        public static bool IsTokenInvalid(string token) => token == null || !Registered.ContainsKey(token);
     }
 }

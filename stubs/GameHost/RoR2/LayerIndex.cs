@@ -7,19 +7,15 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public LayerMask collisionMask => ~0;
 
         private LayerIndex(int layer) { intVal = layer; }
 
         public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-        public static readonly LayerIndex ui = new LayerIndex(5);
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex entityPrecise = new LayerIndex(10);
         public static readonly LayerIndex debris = new LayerIndex(13);
         public static readonly LayerIndex projectile = new LayerIndex(14);
         public static readonly LayerIndex ragdoll = new LayerIndex(20);
-        public static readonly LayerIndex fakeActor = new LayerIndex(8);
-        public static readonly LayerIndex noCollision = new LayerIndex(21);
 
         public static class CommonMasks
         {

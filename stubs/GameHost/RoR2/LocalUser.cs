@@ -9,18 +9,13 @@ namespace RoR2
     public class LocalUser
     {
         public CameraRigController cameraRigController;
-        public NetworkUser currentNetworkUser;
-        public CharacterMaster cachedMaster;
         public CharacterBody cachedBody;
-        public bool isUIFocused;
     }
 
     public static class LocalUserManager
     {
         internal static readonly List<LocalUser> LocalUsers = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(LocalUsers);
-
-        public static LocalUser GetFirstLocalUser() => LocalUsers.Count > 0 ? LocalUsers[0] : null;
     }
 
     public class NetworkUser : NetworkBehaviour
@@ -29,10 +24,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = new ReadOnlyCollection<NetworkUser>(Instances);
         public static event Action<NetworkUser> onNetworkUserLoadedSceneServer;
 
-        public LocalUser localUser;
-        public CharacterMaster master;
-
-        public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
 
         private void OnEnable() => Instances.Add(this);
         private void OnDisable() => Instances.Remove(this);

@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard, Count }
+    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
 
     public class DifficultyDef
     {
@@ -41,7 +41,6 @@ namespace RoR2
 
             public FixedTimeStamp(float t) { this.t = t; }
             public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : 0f);
-            public float timeSince => now.t - t;
         }
 
         public static Run instance { get; private set; }
@@ -50,7 +49,6 @@ namespace RoR2
 
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
         public float fixedTime;
-        public int stageClearCount;
 
         public float difficultyCoefficient => 1f + 0.0506f * DifficultyCatalog.GetDifficultyDef(selectedDifficulty).scalingValue * fixedTime / 60f;
 
@@ -75,7 +73,6 @@ namespace RoR2
     {
         public static Stage instance { get; private set; }
         public static event Action<Stage> onStageStartGlobal;
-        public static event Action<Stage> onServerStageBegin;
 
         private void OnEnable() => instance = this;
         private void OnDisable() { if (instance == this) instance = null; }
@@ -86,7 +83,6 @@ namespace RoR2
     {
         public static SceneInfo instance { get; private set; }
         public NodeGraph groundNodes;
-        public NodeGraph airNodes;
 
         private void OnEnable() => instance = this;
         private void OnDisable() { if (instance == this) instance = null; }
@@ -96,17 +92,9 @@ namespace RoR2
     {
         public static TeleporterInteraction instance { get; private set; }
         public static event Action<TeleporterInteraction> onTeleporterChargedGlobal;
-        public static event Action<TeleporterInteraction> onTeleporterBeginChargingGlobal;
 
-        public bool isCharged { get; private set; }
 
         private void OnEnable() => instance = this;
         private void OnDisable() { if (instance == this) instance = null; }
-
-        internal void SetCharged()
-        {
-            isCharged = true;
-            onTeleporterChargedGlobal?.Invoke(this);
-        }
     }
 }

@@ -8,18 +8,9 @@ namespace RoR2
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
         public bool canBeStunned = true;
-        public bool canBeHitStunned = true;
-        public bool canBeFrozen = true;
     }
 
-    public class AntiGravityForce : MonoBehaviour
-    {
-        public float antiGravityCoefficient;
-    }
+    public class AntiGravityForce : MonoBehaviour { }
 
-    public class ApplyTorqueOnStart : MonoBehaviour
-    {
-        public Vector3 localTorque;
-        public bool randomize;
-    }
+    public class ApplyTorqueOnStart : MonoBehaviour { }
 }

@@ -11,7 +11,6 @@ namespace RoR2
     public class TemporaryVisualEffect : MonoBehaviour
     {
         public float radius = 1f;
-        public Transform parentTransform;
 
         private void Start() => On.RoR2.TemporaryVisualEffect.ChainStart(s => { })(this);
     }

@@ -35,7 +35,6 @@ namespace RoR2
         public static readonly TeamMask allButNeutral = new TeamMask { a = (byte)(byte.MaxValue & ~1) };
 
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && (a & (1 << (int)teamIndex)) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0) a |= (byte)(1 << (int)teamIndex); }
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0) a &= (byte)~(1 << (int)teamIndex); }
 
         public static TeamMask GetEnemyTeams(TeamIndex teamIndex)

@@ -8,7 +8,6 @@ namespace RoR2
     {
         public static uint PlaySound(string soundString, GameObject gameObject) => 0;
         public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => 0;
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => 0;
 
         public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null) =>
             percentChance > 0f && Random.Range(0f, 100f) <= percentChance;
@@ -27,11 +26,5 @@ namespace RoR2
 
         public static GameObject FindNetworkObject(NetworkInstanceId networkInstanceId) =>
             NetworkServer.active ? NetworkServer.FindLocalObject(networkInstanceId) : ClientScene.FindLocalObject(networkInstanceId);
-
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.GetDisplayName() : "???";
-        }
     }
 }

@@ -3,11 +3,7 @@ using UnityEngine;
 
 namespace RoR2.Audio
 {
-    public class LoopSoundDef : ScriptableObject
-    {
-        public string startSoundName;
-        public string stopSoundName;
-    }
+    public class LoopSoundDef : ScriptableObject { }
 
     public static class LoopSoundManager
     {

@@ -13,7 +13,6 @@ namespace RoR2.CameraModes
 
         public struct CameraModeContext
         {
-            public CameraRigController cameraInfo;
             public TargetInfo targetInfo;
         }
 
@@ -25,7 +24,6 @@ namespace RoR2.CameraModes
 
     public class CameraModePlayerBasic : CameraModeBase
     {
-        public bool isSpectatorMode;
 
         protected void CollectLookInputInternal(object rawInstanceData, in CameraModeContext context, out CollectLookInputResult output) => output = default;
     }

@@ -3,8 +3,5 @@ using UnityEngine;
 
 namespace RoR2.CharacterAI
 {
-    public class BaseAI : MonoBehaviour
-    {
-        public CharacterMaster master => GetComponent<CharacterMaster>();
-    }
+    public class BaseAI : MonoBehaviour { }
 }

@@ -4,7 +4,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace RoR2.ContentManagement
 {
-    public enum AsyncReferenceHandleUnloadType { Manual, AtWill, OnSceneUnload, Preload }
+    public enum AsyncReferenceHandleUnloadType { AtWill }
 
     public static class AssetAsyncReferenceManager<T> where T : UnityEngine.Object
     {

@@ -3,8 +3,5 @@ using UnityEngine;
 
 namespace RoR2.ExpansionManagement
 {
-    public class ExpansionDef : ScriptableObject
-    {
-        public string nameToken;
-    }
+    public class ExpansionDef : ScriptableObject { }
 }

@@ -3,10 +3,10 @@ using UnityEngine;
 
 namespace RoR2.Navigation
 {
-    public enum HullMask { None = 0, Human = 1, Golem = 2, BeetleQueen = 4 }
+    public enum HullMask { None = 0, Golem = 2 }
 
     [System.Flags]
-    public enum NodeFlags : byte { None = 0, NoCeiling = 1, TeleporterOK = 2, NoCharacterSpawn = 4, NoChestSpawn = 8, NoShrineSpawn = 16 }
+    public enum NodeFlags : byte { None = 0, NoChestSpawn = 8 }
 
     public class NodeGraph : ScriptableObject
     {

@@ -3,8 +3,5 @@ using UnityEngine;
 
 namespace RoR2.Networking
 {
-    public class NetworkManagerSystem : MonoBehaviour
-    {
-        public static NetworkManagerSystem singleton { get; internal set; }
-    }
+    public class NetworkManagerSystem : MonoBehaviour { }
 }

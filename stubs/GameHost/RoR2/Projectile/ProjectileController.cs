@@ -10,7 +10,6 @@ namespace RoR2.Projectile
         public GameObject ghostPrefab;
         public AssetReferenceT<GameObject> ghostPrefabAddress = new AssetReferenceT<GameObject>(string.Empty);
         public float procCoefficient = 1f;
-        public bool allowPrediction = true;
         public Collider[] myColliders = new Collider[0];
         public GameObject owner { get; private set; }
         public TeamFilter teamFilter => GetComponent<TeamFilter>();
@@ -47,7 +46,6 @@ namespace RoR2.Projectile
     public class ProjectileExplosion : MonoBehaviour
     {
         public float blastRadius;
-        public float blastDamageCoefficient = 1f;
     }
 
     public class ProjectileImpactExplosion : ProjectileExplosion
@@ -79,6 +77,5 @@ namespace RoR2.Projectile
 
     public class ProjectileSteerTowardTarget : MonoBehaviour
     {
-        public float rotationSpeed = 90f;
     }
 }

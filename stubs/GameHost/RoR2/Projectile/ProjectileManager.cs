@@ -16,7 +16,6 @@ namespace RoR2.Projectile
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo? damageTypeOverride;
         public float? speedOverride;
-        public float? fuseOverride;
     }
 
     public class ProjectileManager : MonoBehaviour

@@ -9,7 +9,6 @@ namespace RoR2.Skills
         public string skillName;
         public string skillNameToken;
         public string skillDescriptionToken;
-        public string[] keywordTokens = new string[0];
         public Sprite icon;
         public SerializableEntityStateType activationState;
         public string activationStateMachineName;
@@ -21,17 +20,11 @@ namespace RoR2.Skills
         public int stockToConsume = 1;
         public bool resetCooldownTimerOnUse;
         public bool fullRestockOnAssign = true;
-        public bool dontAllowPastMaxStocks;
         public bool beginSkillCooldownOnSkillEnd;
-        public bool isCooldownBlockedUntilManuallyReset;
         public bool cancelSprintingOnActivation = true;
-        public bool forceSprintDuringState;
         public bool canceledFromSprinting;
         public bool isCombatSkill = true;
         public bool mustKeyPress;
-        public bool autoHandleLuminousShot = true;
-        public bool attackSpeedBuffsRestockSpeed;
-        public float attackSpeedBuffsRestockSpeed_Multiplier = 1f;
 
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
 

@@ -14,8 +14,6 @@ namespace RoR2.UI
 
         public CharacterMaster targetMaster;
         public HealthBar healthBar;
-        public GameObject mainContainer;
-        public RectTransform mainUIPanel;
 
         private void OnEnable() => Instances.Add(this);
         private void OnDisable() => Instances.Remove(this);
@@ -25,8 +23,6 @@ namespace RoR2.UI
     {
         public struct BarStyle
         {
-            public bool enabled;
-            public Color baseColor;
             public Sprite sprite;
             public Image.Type imageType;
             public float sizeDelta;
@@ -34,10 +30,6 @@ namespace RoR2.UI
 
         public GameObject barPrefab;
         public BarStyle instantHealthBarStyle;
-        public BarStyle trailingUnderHealthBarStyle;
-        public BarStyle trailingOverHealthBarStyle;
-        public BarStyle shieldBarStyle;
-        public BarStyle curseBarStyle;
     }
 
     public class HealthBar : MonoBehaviour
