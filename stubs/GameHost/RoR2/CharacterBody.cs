@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum HullClassification { Human, Golem, BeetleQueen, Count }
+    public enum HullClassification { Human, Golem }
 
     public class CharacterBody : NetworkBehaviour
     {

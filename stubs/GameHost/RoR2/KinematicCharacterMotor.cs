@@ -16,7 +16,6 @@ namespace KinematicCharacterController
         public float CurrentCapsuleRadius = 0.5f;
         public float CurrentCapsuleHeight = 1.82f;
         public float CurrentCapsuleYOffset;
-        private float _mustUngroundTime;
 
         public Vector3 TransientPosition => transform.position;
 
@@ -31,7 +30,6 @@ namespace KinematicCharacterController
         {
             GroundingStatus.IsStableOnGround = false;
             GroundingStatus.FoundAnyGround = false;
-            _mustUngroundTime = time;
         }
     }
 }
