@@ -50,6 +50,37 @@ namespace UltrakillV1.Modules
         private static readonly HashSet<V1WeaponManager.WeaponType> CheatOnly = new HashSet<V1WeaponManager.WeaponType>();
 
         /// <summary>
+        /// Registers one item per Infos entry, with its name and description tokens and a pickup
+        /// model ("pickup_" + Asset in the bundle; the Railgun's is built by RailgunAssets), and
+        /// fills the tables. The items have no tier: they only come from boss drops and the terminal.
+        /// </summary>
+        public static void Init()
+        {
+            foreach (WeaponItemInfo info in Infos)
+            {
+                string token = "ULTRAKILL_V1_ITEM_" + info.Token;
+                LanguageAPI.Add(token + "_NAME", info.Name);
+                LanguageAPI.Add(token + "_DESC", info.Description);
+
+                ItemDef item = ScriptableObject.CreateInstance<ItemDef>();
+                item.name = "V1Item" + info.Asset;
+                item.nameToken = token + "_NAME";
+                item.pickupToken = token + "_DESC";
+                item.descriptionToken = token + "_DESC";
+                item.deprecatedTier = ItemTier.NoTier;
+                GameObject model = info.Weapon == V1WeaponManager.WeaponType.Railgun
+                    ? RailgunAssets.PickupModel
+                    : ModAssets.LoadBundlePrefab("pickup_" + info.Asset);
+                if (model) item.pickupModelPrefab = WithPickupVolume(model, info.Asset);
+                ItemAPI.Add(new CustomItem(item, new ItemDisplayRuleDict(null)));
+
+                ByWeapon[info.Weapon] = item;
+                ByItem[item] = info.Weapon;
+                if (info.CheatOnly) CheatOnly.Add(info.Weapon);
+            }
+        }
+
+        /// <summary>
         /// Only weapons that were registered as items appear here; a weapon with no entry in Infos
         /// can't be unlocked this way.
         /// </summary>

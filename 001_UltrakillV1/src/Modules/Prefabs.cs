@@ -85,6 +85,17 @@ namespace UltrakillV1.Modules
             V1CharacterBodyPrefab.AddComponent<V1RocketLauncher>();
             V1CharacterBodyPrefab.AddComponent<V1Railgun>();
 
+            // The machines that the dash, railcannon zoom, railgun scope and rocket launcher skills
+            // run on; they idle between activations and are networked with the body's own.
+            NetworkStateMachine networkStateMachine = V1CharacterBodyPrefab.GetComponent<NetworkStateMachine>();
+            foreach (string machineName in new[] { "Slide", "RailcannonZoom", "RailgunScope", "RocketLauncher" })
+            {
+                EntityStateMachine machine = V1CharacterBodyPrefab.AddComponent<EntityStateMachine>();
+                machine.customName = machineName;
+                machine.initialStateType = machine.mainStateType = new EntityStates.SerializableEntityStateType(typeof(EntityStates.Idle));
+                networkStateMachine.stateMachines = networkStateMachine.stateMachines.Append(machine).ToArray();
+            }
+
             // The body is registered only after every component is added, so the registered prefab
             // is complete.
             ContentAddition.AddBody(V1CharacterBodyPrefab);
