@@ -10,7 +10,7 @@ namespace UltrakillV1.Modules
     /// <summary>
     /// ULTRAKILL's weapons as RoR2 items, looked up by weapon or by item.
     /// </summary>
-    public static partial class ModItems
+    public static class ModItems
     {
         private class WeaponItemInfo
         {

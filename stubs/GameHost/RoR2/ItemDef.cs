@@ -6,10 +6,16 @@ namespace RoR2
 {
     public enum ItemIndex { None = -1 }
     public enum BuffIndex { None = -1 }
+    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
         public string nameToken;
+        public string pickupToken;
+        public string descriptionToken;
+        public ItemTier deprecatedTier;
+        public GameObject pickupModelPrefab;
 
         private void Awake() => itemIndex = ItemCatalog.Add(this);
     }

@@ -91,6 +91,7 @@ namespace RoR2
             bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
             EntityStateMachine weaponMachine = prefab.AddComponent<EntityStateMachine>();
             weaponMachine.customName = "Weapon";
+            prefab.AddComponent<NetworkStateMachine>().stateMachines = new[] { bodyMachine, weaponMachine };
 
             SkillLocator skillLocator = prefab.AddComponent<SkillLocator>();
             skillLocator.primary = Skill(prefab, "Primary");
