@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine.SceneManagement): one active scene; scene loading does nothing.
+// Stand-in for Unity's engine (UnityEngine.SceneManagement): one active scene, which LoadScene replaces at once.
 
 namespace UnityEngine.SceneManagement
 {
@@ -11,5 +11,6 @@ namespace UnityEngine.SceneManagement
     {
         static Scene active = new Scene { name = "SampleScene" };
         public static Scene GetActiveScene() => active;
+        public static void LoadScene(string sceneName) => active = new Scene { name = sceneName };
     }
 }

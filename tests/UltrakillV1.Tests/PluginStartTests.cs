@@ -1,0 +1,119 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BepInEx;
+using Xunit;
+
+namespace UltrakillV1.Tests
+{
+    // The plug-in started as its loader starts it (each test a new launch, see Launch), and the
+    // asset setup it runs from its config and the recipe folder beside its dll.
+    public class PluginStartTests
+    {
+        const string SuccessLine = "ULTRAKILL V1 Survivor successfully initialized! MANKIND IS DEAD. BLOOD IS FUEL. HELL IS FULL.";
+        const string Setup = "UltrakillV1.Modules.AssetSetup.V1AssetSetup";
+        static readonly string ConfigPath = Path.Combine(Paths.ConfigPath, UltrakillV1Plugin.PluginGUID + ".cfg");
+
+        // The recipe folder beside the plug-in and the .cfg's setup entries, for one test.
+        static void WithSetup(SetupMaker setup, string ultrakillFolder, bool autoSetup, Action run)
+        {
+            string recipe = Path.Combine(AppContext.BaseDirectory, "UltrakillV1.Setup");
+            foreach (string file in Directory.GetFiles(setup.RecipeFolder, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(recipe, Path.GetRelativePath(setup.RecipeFolder, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            File.WriteAllText(ConfigPath, "[Asset Setup]\nUltrakillFolder = " + ultrakillFolder + "\nAssetFolder = " + setup.AssetFolder +
+                "\nAutoSetup = " + autoSetup + "\n");
+            try { run(); }
+            finally
+            {
+                Directory.Delete(recipe, true);
+                File.Delete(ConfigPath);
+            }
+        }
+
+        [Fact]
+        public void StartRegistersV1AndLogsSuccess()
+        {
+            TextWriter errors = Console.Error;
+            var errorLog = new StringWriter();
+            Console.SetError(errorLog);
+            using var game = new Launch();
+            Console.SetError(errors);
+
+            Assert.EndsWith(SuccessLine, game.Log.ToString().TrimEnd());
+            Assert.Contains("The mod's setup files are missing", game.Log.ToString());
+            Assert.Equal("", errorLog.ToString());
+            var added = ((IEnumerable)game.Static("R2API.ContentAddition", "Added")).Cast<object>().ToList();
+            dynamic survivor = game.Static("UltrakillV1.Modules.Prefabs", "V1SurvivorDef");
+            dynamic body = game.Static("UltrakillV1.Modules.Prefabs", "V1CharacterBodyPrefab");
+            Assert.Contains((object)survivor, added);
+            Assert.Contains((object)body, added);
+            Assert.Same((object)body, (object)survivor.bodyPrefab);
+            dynamic family = body.GetComponent(game.Type("RoR2.SkillLocator")).primary._skillFamily;
+            Assert.Contains((object)family, added);
+            Assert.Same((object)game.Static("UltrakillV1.Modules.Skills", "PrimaryPiercerSkillDef"), (object)family.variants[0].skillDef);
+            Assert.Contains((object)game.Static("UltrakillV1.Modules.Skills", "SpecialFeedbackerSkillDef"), added);
+            var items = ((IEnumerable)game.Static("R2API.ItemAPI", "Added")).Cast<dynamic>().Select(i => (object)i.ItemDef).ToList();
+            Assert.Equal(10, items.Count);
+            Assert.Equal(items, ((IDictionary)game.Static("UltrakillV1.Modules.ModItems", "ByItem")).Keys.Cast<object>());
+            Func<string, string> text = token => (string)game.Type("RoR2.Language").GetMethod("GetString").Invoke(null, new object[] { token });
+            Assert.Equal("V1", text((string)survivor.displayNameToken));
+            Assert.Equal("Railgun", text(((dynamic)items[7]).nameToken));
+        }
+
+        [Fact]
+        public void AutoSetupBuildsTheBundleThatTheNextLaunchLoads()
+        {
+            using var setup = new SetupMaker();
+            // The folder is given one level too deep; the setup saves the game's own folder once it succeeds.
+            WithSetup(setup, Path.Combine(setup.GameFolder, "ULTRAKILL_Data"), true, () =>
+            {
+                using (var game = new Launch())
+                {
+                    Assert.Contains("V1 assets Missing", game.Log.ToString());
+                    var clock = Stopwatch.StartNew();
+                    while ((string)game.Static(Setup, "UltrakillFolder").Value != setup.GameFolder && clock.Elapsed < TimeSpan.FromMinutes(1))
+                    {
+                        game.Frame();
+                        Thread.Sleep(20);
+                    }
+                    Assert.Contains("[setup] Setup finished", game.Log.ToString());
+                    Assert.Null((object)game.Static(Setup, "BundlePath"));
+                }
+
+                // The window asks for a restart; the next launch finds the assets ready and loads them.
+                using (var game = new Launch())
+                {
+                    string bundle = Path.Combine(setup.AssetFolder, "ultrakillv1.bundle");
+                    Assert.Equal(bundle, (string)game.Static(Setup, "BundlePath"));
+                    Assert.NotNull((object)game.Static("UltrakillV1.Modules.ModAssets", "MainAssetBundle"));
+                    Assert.Contains("V1 assets ready (1, generated", game.Log.ToString());
+                    Assert.Contains("[UltrakillV1] Loaded AssetBundle from " + bundle, game.Log.ToString());
+                    Assert.EndsWith(SuccessLine, game.Log.ToString().TrimEnd());
+                }
+            });
+        }
+
+        [Fact]
+        public void AWrongUltrakillFolderAsksThePlayerForIt()
+        {
+            using var setup = new SetupMaker();
+            WithSetup(setup, setup.Root, false, () =>
+            {
+                using var game = new Launch();
+                for (int i = 0; i < 3; i++) game.Frame();
+
+                Assert.Contains("Setup window shown (Missing, asking the player for ULTRAKILL's folder)", game.Log.ToString());
+                Assert.DoesNotContain("[setup]", game.Log.ToString());
+                Assert.Null((object)game.Static(Setup, "BundlePath"));
+                Assert.Equal(setup.Root, (string)game.Static(Setup, "UltrakillFolder").Value);
+            });
+        }
+    }
+}
