@@ -21,15 +21,19 @@ namespace UltrakillV1.Tests
         static void WithSetup(SetupMaker setup, string ultrakillFolder, bool autoSetup, Action run)
         {
             string recipe = Path.Combine(AppContext.BaseDirectory, "UltrakillV1.Setup");
-            foreach (string file in Directory.GetFiles(setup.RecipeFolder, "*", SearchOption.AllDirectories))
+            try
             {
-                string copy = Path.Combine(recipe, Path.GetRelativePath(setup.RecipeFolder, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
+                foreach (string file in Directory.GetFiles(setup.RecipeFolder, "*", SearchOption.AllDirectories))
+                {
+                    string copy = Path.Combine(recipe, Path.GetRelativePath(setup.RecipeFolder, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file, copy);
+                }
+                Directory.CreateDirectory(Paths.ConfigPath);
+                File.WriteAllText(ConfigPath, "[Asset Setup]\nUltrakillFolder = " + ultrakillFolder + "\nAssetFolder = " + setup.AssetFolder +
+                    "\nAutoSetup = " + autoSetup + "\n");
+                run();
             }
-            File.WriteAllText(ConfigPath, "[Asset Setup]\nUltrakillFolder = " + ultrakillFolder + "\nAssetFolder = " + setup.AssetFolder +
-                "\nAutoSetup = " + autoSetup + "\n");
-            try { run(); }
             finally
             {
                 Directory.Delete(recipe, true);
