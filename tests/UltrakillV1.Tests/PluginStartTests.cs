@@ -3,8 +3,10 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using BepInEx;
+using UltrakillV1.Setup.Audio;
 using Xunit;
 
 namespace UltrakillV1.Tests
@@ -118,6 +120,58 @@ namespace UltrakillV1.Tests
                 Assert.Null((object)game.Static(Setup, "BundlePath"));
                 Assert.Equal(setup.Root, (string)game.Static(Setup, "UltrakillFolder").Value);
             });
+        }
+
+        // The device stand-in (stubs/winmm) reads its output file from the process's environment.
+        [DllImport("libc")]
+        static extern int setenv(string name, string value, int overwrite);
+
+        [Fact]
+        public void ASoundFromTheSoundsFolderReachesTheDeviceThroughTheMixer()
+        {
+            string sounds = Path.Combine(AppContext.BaseDirectory, "Sounds"), output = Path.GetTempFileName();
+            float[] clip = Enumerable.Range(0, 4410).Select(i => 0.25f + 0.125f * (float)Math.Sin(i / 10.0)).ToArray();
+            Directory.CreateDirectory(sounds);
+            File.WriteAllBytes(Path.Combine(sounds, "dash.wav"), Wav.Write16(clip, 1, 44100));
+            setenv("WINMM_STANDIN_OUT", output, 1);
+            try
+            {
+                short[] played;
+                using (var game = new Launch())
+                {
+                    Assert.Contains("Audio mixer started with 1 clips (1 from " + sounds + ", 0 from the bundle)", game.Log.ToString());
+                    object source = Activator.CreateInstance(game.Type("UnityEngine.GameObject"), "source");
+                    game.Type("UltrakillV1.Modules.ModSounds").GetMethod("Play").Invoke(null,
+                        new object[] { game.Static("UltrakillV1.Modules.ModSounds", "Dash"), source, 1f, 1f });
+                    var clock = Stopwatch.StartNew();
+                    do
+                    {
+                        Thread.Sleep(50);
+                        using var stream = new FileStream(output, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        var bytes = new byte[stream.Length];
+                        stream.ReadExactly(bytes);
+                        played = MemoryMarshal.Cast<byte, short>(bytes).ToArray();
+                    } while (played.Count(s => s != 0) < clip.Length * 2 && clock.Elapsed < TimeSpan.FromSeconds(5));
+                    game.Type("UnityEngine.Application").GetMethod("Quit").Invoke(null, null);
+                }
+
+                // Stereo frames: the mono clip in both channels, at the Dash cue's volume of 0.8.
+                int start = Array.FindIndex(played, s => s != 0);
+                Assert.True(start >= 0 && start + clip.Length * 2 <= played.Length, "the clip did not reach the device");
+                for (int i = 0; i < clip.Length; i++)
+                {
+                    float expected = (float)Math.Round(clip[i] * 32767f) * 0.8f;
+                    Assert.InRange(played[start + i * 2], expected - 2, expected + 2);
+                    Assert.InRange(played[start + i * 2 + 1], expected - 2, expected + 2);
+                }
+                Assert.Equal(0, played[start + clip.Length * 2]);
+            }
+            finally
+            {
+                setenv("WINMM_STANDIN_OUT", "", 1);
+                Directory.Delete(sounds, true);
+                File.Delete(output);
+            }
         }
     }
 }
