@@ -48,7 +48,7 @@ namespace UltrakillV1.Tests
             {
                 var log = new List<string>();
                 Assert.Equal(game, GameLocator.Find(Path.Combine(_root, "nowhere"), log.Add));
-                Assert.Contains(log, l => l.Contains(library));
+                Assert.Contains("Steam libraries: " + Path.Combine(_root, "pf86", "Steam") + ", " + library, log);
                 Assert.Equal("14021987", GameLocator.BuildId(game));
                 Assert.Equal("", GameLocator.BuildId(Game(Path.Combine(_root, "Copy"))));
             }

@@ -149,10 +149,23 @@ namespace UltrakillV1.Components
             Vector3 direction = _velocity.normalized;
             new BulletAttack
             {
-                owner = Owner, weapon = gameObject, origin = _position - direction * Radius, aimVector = direction, minSpread = 0f, maxSpread = 0f, bulletCount = 1,
+                owner = Owner,
+                weapon = gameObject,
+                origin = _position - direction * Radius,
+                aimVector = direction,
+                minSpread = 0f,
+                maxSpread = 0f,
+                bulletCount = 1,
                 damage = (body ? body.damage : 12f) * DamageCoefficient * Mathf.Clamp01(_velocity.magnitude / FullSpeed) * (_punched ? PunchMultiplier : 1f),
-                damageType = (DamageTypeCombo)DamageSource.Secondary, isCrit = _crit, force = 1000f, procCoefficient = 1f, radius = Radius, maxDistance = Radius * 3f,
-                smartCollision = false, stopperMask = 0, filterCallback = (BulletAttack bullet, ref BulletAttack.BulletHit info) => info.hitHurtBox && info.hitHurtBox.healthComponent == victim,
+                damageType = (DamageTypeCombo)DamageSource.Secondary,
+                isCrit = _crit,
+                force = 1000f,
+                procCoefficient = 1f,
+                radius = Radius,
+                maxDistance = Radius * 3f,
+                smartCollision = false,
+                stopperMask = 0,
+                filterCallback = (BulletAttack bullet, ref BulletAttack.BulletHit info) => info.hitHurtBox && info.hitHurtBox.healthComponent == victim
             }.Fire();
             ModSounds.Play(ModSounds.CannonballHit, gameObject);
 

@@ -69,7 +69,11 @@ namespace UltrakillV1.Setup.Pipeline
                 {
                     string vdf = File.ReadAllText(Path.Combine(root, "Steam", "steamapps", "libraryfolders.vdf"));
                     foreach (Match path in Regex.Matches(vdf, "\"path\"\\s+\"([^\"]*)\""))
-                        libraries.Add(path.Groups[1].Value.Replace("\\\\", "\\"));
+                    {
+                        // Steam lists its own folder too; each library is searched once.
+                        string library = path.Groups[1].Value.Replace("\\\\", "\\");
+                        if (!libraries.Exists(l => string.Equals(l, library, StringComparison.OrdinalIgnoreCase))) libraries.Add(library);
+                    }
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { log("No Steam library list in " + root + ": " + ex.Message); }
             }
