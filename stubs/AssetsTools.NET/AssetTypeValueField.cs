@@ -75,7 +75,7 @@ namespace AssetsTools.NET
             set => Set(Encoding.UTF8.GetBytes(value));
         }
         public byte[] AsByteArray { get => Raw as byte[] ?? Array.Empty<byte>(); set => Set(value); }
-        public AssetTypeArrayInfo AsArray { get => Raw as AssetTypeArrayInfo; set => Set(value); }
+        public AssetTypeArrayInfo AsArray { set => Set(value); }
 
         static long Long(object v) => v switch
         {

@@ -7,7 +7,6 @@ namespace BepInEx
     public static class Paths
     {
         public static string BepInExRootPath => Path.Combine(AppContext.BaseDirectory, "BepInEx");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
     }

@@ -21,7 +21,6 @@ namespace EntityStates
         public RigidbodyMotor rigidbodyMotor => GetComponent<RigidbodyMotor>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
@@ -42,7 +41,6 @@ namespace EntityStates
             Transform model = GetModelTransform();
             return model ? model.GetComponent<Animator>() : null;
         }
-        public void PlayAnimation(string layerName, string animationStateName) { }
         public void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f) { }
     }
 

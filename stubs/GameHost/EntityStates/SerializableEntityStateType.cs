@@ -8,14 +8,11 @@ namespace EntityStates
         private Type _stateType;
 
         public SerializableEntityStateType(Type stateType) { _stateType = stateType; }
-        public SerializableEntityStateType(string typeName) { _stateType = Type.GetType(typeName); }
 
         public Type stateType
         {
             get => _stateType;
-            set => _stateType = value;
         }
-        public string typeName => _stateType?.AssemblyQualifiedName ?? "";
 
         internal EntityState Instantiate() => _stateType != null ? (EntityState)Activator.CreateInstance(_stateType) : null;
     }

@@ -1,4 +1,4 @@
-// Stand-in for the hook events (MonoMod HookGen On.RoR2.BossGroup): DropRewards runs its chain.
+// Stand-in for the hook events (MonoMod HookGen On.RoR2.BossGroup): the DropRewards event for its subscribers; nothing here calls DropRewards.
 namespace On.RoR2
 {
     public static class BossGroup
@@ -6,6 +6,5 @@ namespace On.RoR2
         public delegate void orig_DropRewards(global::RoR2.BossGroup self);
         public delegate void hook_DropRewards(orig_DropRewards orig, global::RoR2.BossGroup self);
         public static event hook_DropRewards DropRewards;
-        internal static orig_DropRewards ChainDropRewards(orig_DropRewards body) => HookChain.Fold(DropRewards, body, (h, o) => s => h(o, s));
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the hook events (MonoMod HookGen On.RoR2.CameraTargetParams): RequestAimType runs its chain.
+// Stand-in for the hook events (MonoMod HookGen On.RoR2.CameraTargetParams): the RequestAimType event for its subscribers; nothing here calls RequestAimType.
 namespace On.RoR2
 {
     public static class CameraTargetParams
@@ -6,6 +6,5 @@ namespace On.RoR2
         public delegate global::RoR2.CameraTargetParams.AimRequest orig_RequestAimType(global::RoR2.CameraTargetParams self, global::RoR2.CameraTargetParams.AimType aimType);
         public delegate global::RoR2.CameraTargetParams.AimRequest hook_RequestAimType(orig_RequestAimType orig, global::RoR2.CameraTargetParams self, global::RoR2.CameraTargetParams.AimType aimType);
         public static event hook_RequestAimType RequestAimType;
-        internal static orig_RequestAimType ChainRequestAimType(orig_RequestAimType body) => HookChain.Fold(RequestAimType, body, (h, o) => (s, a) => h(o, s, a));
     }
 }

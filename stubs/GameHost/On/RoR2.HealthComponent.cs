@@ -1,4 +1,4 @@
-// Stand-in for the hook events (MonoMod HookGen On.RoR2.HealthComponent): TakeDamage, Heal and GetHealthBarValues run their chains.
+// Stand-in for the hook events (MonoMod HookGen On.RoR2.HealthComponent): TakeDamage and Heal run their chains; nothing here calls GetHealthBarValues.
 namespace On.RoR2
 {
     public static class HealthComponent
@@ -16,6 +16,5 @@ namespace On.RoR2
         public delegate global::RoR2.HealthComponent.HealthBarValues orig_GetHealthBarValues(global::RoR2.HealthComponent self);
         public delegate global::RoR2.HealthComponent.HealthBarValues hook_GetHealthBarValues(orig_GetHealthBarValues orig, global::RoR2.HealthComponent self);
         public static event hook_GetHealthBarValues GetHealthBarValues;
-        internal static orig_GetHealthBarValues ChainGetHealthBarValues(orig_GetHealthBarValues body) => HookChain.Fold(GetHealthBarValues, body, (h, o) => s => h(o, s));
     }
 }

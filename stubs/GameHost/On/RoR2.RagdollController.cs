@@ -1,4 +1,4 @@
-// Stand-in for the hook events (MonoMod HookGen On.RoR2.RagdollController): BeginRagdoll runs its chain.
+// Stand-in for the hook events (MonoMod HookGen On.RoR2.RagdollController): the BeginRagdoll event for its subscribers; nothing here calls BeginRagdoll.
 namespace On.RoR2
 {
     public static class RagdollController
@@ -6,6 +6,5 @@ namespace On.RoR2
         public delegate void orig_BeginRagdoll(global::RoR2.RagdollController self, global::UnityEngine.Vector3 force);
         public delegate void hook_BeginRagdoll(orig_BeginRagdoll orig, global::RoR2.RagdollController self, global::UnityEngine.Vector3 force);
         public static event hook_BeginRagdoll BeginRagdoll;
-        internal static orig_BeginRagdoll ChainBeginRagdoll(orig_BeginRagdoll body) => HookChain.Fold(BeginRagdoll, body, (h, o) => (s, f) => h(o, s, f));
     }
 }

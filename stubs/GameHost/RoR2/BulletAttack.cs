@@ -11,8 +11,6 @@ namespace RoR2
         {
             public Vector3 direction;
             public Vector3 point;
-            public float distance;
-            public Collider collider;
             public HurtBox hitHurtBox;
             public bool isSniperHit;
         }

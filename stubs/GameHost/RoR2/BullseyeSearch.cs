@@ -18,8 +18,6 @@ namespace RoR2
         public TeamMask teamMaskFilter = TeamMask.all;
         public bool filterByLoS = true;
         public SortMode sortMode = SortMode.Distance;
-        public QueryTriggerInteraction queryTriggerInteraction;
-        public GameObject viewer;
 
         private List<HurtBox> _candidates = new List<HurtBox>();
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (RoR2): the camera parameters a body asks for, their overrides and aim requests (RequestAimType runs its On.* hook chain).
+// Stand-in for the game (RoR2): the camera parameters a body asks for, their overrides and aim requests.
 using System;
 using System.Collections.Generic;
 using HG.BlendableTypes;
@@ -63,7 +63,6 @@ namespace RoR2
         public bool dontRaycastToPivot;
 
         private readonly List<CameraParamsOverride> _overrides = new List<CameraParamsOverride>();
-        private readonly List<AimRequest> _aimRequests = new List<AimRequest>();
 
         public CameraParamsOverrideHandle AddParamsOverride(CameraParamsOverrideRequest request, float transitionDuration = 0.2f)
         {
@@ -76,15 +75,6 @@ namespace RoR2
         {
             _overrides.Remove(handle.target);
             return default;
-        }
-
-        public AimRequest RequestAimType(AimType aimType) => On.RoR2.CameraTargetParams.ChainRequestAimType((s, a) => s.OrigRequestAimType(a))(this, aimType);
-
-        private AimRequest OrigRequestAimType(AimType aimType)
-        {
-            var request = new AimRequest(aimType, r => _aimRequests.Remove(r));
-            _aimRequests.Add(request);
-            return request;
         }
     }
 
@@ -108,7 +98,6 @@ namespace RoR2
         public static event Action<SceneCamera> onSceneCameraPreCull;
         public static event Action<SceneCamera> onSceneCameraPostRender;
 
-        public Camera camera => GetComponent<Camera>();
         public CameraRigController cameraRigController => GetComponentInParent<CameraRigController>();
     }
 }

@@ -42,10 +42,9 @@ namespace RoR2
         public float baseCrit = 1f, levelCrit;
         public float baseArmor, levelArmor;
 
-        public float level { get; private set; } = 1f;
+        public float level { get; } = 1f;
         public float maxHealth { get; private set; }
         public float maxShield { get; private set; }
-        public float regen { get; private set; }
         public float moveSpeed { get; private set; }
         public float acceleration { get; private set; }
         public float jumpPower { get; private set; }
@@ -61,14 +60,13 @@ namespace RoR2
             get => _isSprinting;
             set { if (_isSprinting != value) { _isSprinting = value; RecalculateStats(); } }
         }
-        public bool isBoss { get; set; }
+        public bool isBoss { get; }
         public bool isFlying => !characterMotor || characterMotor.isFlying;
         public GameObject currentVehicle => null;
 
         private readonly Dictionary<BuffIndex, int> _buffs = new Dictionary<BuffIndex, int>();
 
         public event Action onInventoryChanged;
-        public static event Action<CharacterBody> onBodyStartGlobal;
 
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
         public Inventory inventory => master ? master.inventory : null;
@@ -87,7 +85,6 @@ namespace RoR2
         private void Awake() => RecalculateStats();
         private void OnEnable() => Instances.Add(this);
         private void OnDisable() => Instances.Remove(this);
-        private void Start() => onBodyStartGlobal?.Invoke(this);
 
         public void RecalculateStats()
         {
@@ -95,7 +92,6 @@ namespace RoR2
             R2API.RecalculateStatsAPI.StatHookEventArgs args = R2API.RecalculateStatsAPI.Collect(this);
             maxHealth = baseMaxHealth + levelMaxHealth * up;
             maxShield = baseMaxShield + levelMaxShield * up;
-            regen = baseRegen + levelRegen * up;
             moveSpeed = (baseMoveSpeed + levelMoveSpeed * up + args.baseMoveSpeedAdd) * (isSprinting ? sprintingSpeedMultiplier : 1f);
             acceleration = baseAcceleration;
             jumpPower = baseJumpPower + levelJumpPower * up;

@@ -5,8 +5,6 @@ namespace RoR2
 {
     public class CharacterDirection : MonoBehaviour
     {
-        public Vector3 moveVector;
-        public Vector3 forward = Vector3.forward;
     }
 
     public class RigidbodyMotor : MonoBehaviour

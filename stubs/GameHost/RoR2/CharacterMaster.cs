@@ -11,7 +11,6 @@ namespace RoR2
         public GameObject bodyPrefab;
         public GameObject bodyInstanceObject;
         public uint money;
-        public TeamIndex teamIndex;
 
         public Inventory inventory => GetComponent<Inventory>();
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
@@ -21,7 +20,6 @@ namespace RoR2
     {
         private static readonly List<PlayerCharacterMasterController> Instances = new List<PlayerCharacterMasterController>();
         public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = new ReadOnlyCollection<PlayerCharacterMasterController>(Instances);
-
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
 

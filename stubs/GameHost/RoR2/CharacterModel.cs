@@ -64,6 +64,5 @@ namespace RoR2
         public string outroFlavorToken;
         public string mainEndingEscapeFailureFlavorToken;
         public float desiredSortPosition;
-        public bool hidden;
     }
 }

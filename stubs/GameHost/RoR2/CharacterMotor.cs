@@ -25,7 +25,6 @@ namespace RoR2
         public bool isAirControlForced;
         public float gravityScale = 1f;
         private CharacterGravityParameters _gravityParameters;
-        private bool _isFlying;
 
         public KinematicCharacterController.KinematicCharacterMotor Motor => GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
         public CharacterBody body => GetComponent<CharacterBody>();
@@ -36,24 +35,13 @@ namespace RoR2
             set => _gravityParameters = value;
         }
         public bool useGravity => _gravityParameters.CheckShouldUseGravity();
-        public bool isFlying
-        {
-            get => _isFlying;
-            set => _isFlying = value;
-        }
+        public bool isFlying { get; }
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             if (mass <= 0f) return;
             velocity += force / mass;
             if (disableAirControlUntilCollision) this.disableAirControlUntilCollision = true;
-        }
-
-        public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false)
-        {
-            CharacterBody b = body;
-            velocity.y = (b ? b.jumpPower : 0f) * verticalMultiplier;
-            isGrounded = false;
         }
 
         private void FixedUpdate()

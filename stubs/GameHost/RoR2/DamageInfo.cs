@@ -31,11 +31,8 @@ namespace RoR2
             this.damageSource = damageSource;
         }
 
-        public static DamageTypeCombo Generic => new DamageTypeCombo();
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static implicit operator DamageTypeCombo(DamageSource source) => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, source);
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageSource b) { a.damageSource |= b; return a; }
     }
 
     public struct ProcChainMask { }

@@ -9,7 +9,6 @@ namespace RoR2
         public Vector3 start;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
         public GameObject rootObject;
         private GameObject _networkedObject;
 
@@ -52,7 +51,5 @@ namespace RoR2
 
     public class Tracer : MonoBehaviour
     {
-        public float length;
-        public float speed = 1f;
     }
 }

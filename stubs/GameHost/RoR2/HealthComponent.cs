@@ -1,4 +1,4 @@
-// Stand-in for the game (RoR2): HealthComponent keeps health and shield; TakeDamage, Heal and GetHealthBarValues run their On.* hook chains.
+// Stand-in for the game (RoR2): HealthComponent keeps health and shield; TakeDamage and Heal run their On.* hook chains.
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -8,13 +8,7 @@ namespace RoR2
     {
         public struct HealthBarValues
         {
-            public bool isBoss;
-            public float healthFraction;
-            public float shieldFraction;
-            public float barrierFraction;
             public float curseFraction;
-            public int healthDisplayValue;
-            public int maxHealthDisplayValue;
         }
 
         public float health = -1f;
@@ -65,21 +59,6 @@ namespace RoR2
             float before = health;
             health = Mathf.Min(health + amount, fullHealth);
             return health - before;
-        }
-
-        public HealthBarValues GetHealthBarValues() => On.RoR2.HealthComponent.ChainGetHealthBarValues(s => s.OrigGetHealthBarValues())(this);
-
-        private HealthBarValues OrigGetHealthBarValues()
-        {
-            float full = fullCombinedHealth + barrier;
-            return new HealthBarValues
-            {
-                healthFraction = full > 0f ? Mathf.Clamp01(health / full) : 0f,
-                shieldFraction = full > 0f ? Mathf.Clamp01(shield / full) : 0f,
-                barrierFraction = full > 0f ? Mathf.Clamp01(barrier / full) : 0f,
-                healthDisplayValue = Mathf.CeilToInt(combinedHealth),
-                maxHealthDisplayValue = Mathf.CeilToInt(fullHealth)
-            };
         }
 
         public void TakeDamageForce(DamageInfo damageInfo, bool alwaysApply = false, bool disableAirControlUntilCollision = false) =>

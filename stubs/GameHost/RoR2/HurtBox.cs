@@ -16,7 +16,6 @@ namespace RoR2
         public bool isSniperTarget;
         public Collider collider => GetComponent<Collider>();
         public TeamIndex teamIndex => healthComponent ? TeamComponent.GetObjectTeam(healthComponent.gameObject) : TeamIndex.None;
-        public Vector3 center => transform.position;
     }
 
     public class HurtBoxGroup : MonoBehaviour

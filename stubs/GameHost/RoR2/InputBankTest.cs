@@ -13,7 +13,7 @@ namespace RoR2
         }
 
         public ButtonState skill1, skill2, skill3, skill4;
-        public ButtonState interact, jump, sprint, activateEquipment, ping;
+        public ButtonState jump, sprint;
         public Vector3 moveVector;
         public Vector2 rawMoveData;
         public ButtonState rawSprintInput;
@@ -22,7 +22,6 @@ namespace RoR2
         public Vector3 aimDirection
         {
             get => _aimDirection;
-            set => _aimDirection = value.normalized;
         }
         public Vector3 aimOrigin
         {

@@ -15,9 +15,6 @@ namespace RoR2
 
     public class PurchaseInteraction : MonoBehaviour
     {
-        public int cost;
-        public bool available = true;
-
         private void OnEnable() => InstanceTracker.Add(this);
         private void OnDisable() => InstanceTracker.Remove(this);
     }

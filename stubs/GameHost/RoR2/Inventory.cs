@@ -9,21 +9,15 @@ namespace RoR2
     {
         private readonly Dictionary<ItemIndex, int> _items = new Dictionary<ItemIndex, int>();
 
-        public event Action onInventoryChanged;
-
         public int GetItemCountPermanent(ItemIndex itemIndex) => _items.TryGetValue(itemIndex, out int count) ? count : 0;
         public int GetItemCountPermanent(ItemDef itemDef) => itemDef ? GetItemCountPermanent(itemDef.itemIndex) : 0;
-        public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex);
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountPermanent(itemDef);
-
-        public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) GiveItem(itemDef.itemIndex, count); }
         public void GiveItem(ItemIndex itemIndex, int count = 1) => On.RoR2.Inventory.ChainGiveItem((s, i, c) => s.OrigGiveItem(i, c))(this, itemIndex, count);
 
         private void OrigGiveItem(ItemIndex itemIndex, int count)
         {
             if (itemIndex == ItemIndex.None || count <= 0) return;
             _items[itemIndex] = GetItemCountPermanent(itemIndex) + count;
-            onInventoryChanged?.Invoke();
             CharacterBody body = GetComponent<CharacterMaster>() is CharacterMaster master && master ? master.GetBody() : null;
             if (body) body.OnInventoryChanged();
         }

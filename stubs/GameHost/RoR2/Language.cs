@@ -7,7 +7,7 @@ namespace RoR2
     {
         internal static readonly Dictionary<string, string> Registered = new Dictionary<string, string>();
 
-        public static string currentLanguageName { get; set; } = "en";
+        public static string currentLanguageName { get; } = "en";
 
         public static string GetString(string token) =>
             token != null && Registered.TryGetValue(token, out string value) ? value : token;

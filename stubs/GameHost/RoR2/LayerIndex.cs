@@ -14,7 +14,6 @@ namespace RoR2
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex entityPrecise = new LayerIndex(10);
         public static readonly LayerIndex debris = new LayerIndex(13);
-        public static readonly LayerIndex projectile = new LayerIndex(14);
         public static readonly LayerIndex ragdoll = new LayerIndex(20);
 
         public static class CommonMasks

@@ -1,4 +1,4 @@
-// Stand-in for the game (RoR2): pickups of items, their catalog, droplets and pickup permission (its On.* hook chain).
+// Stand-in for the game (RoR2): pickups of items, their catalog and droplets.
 using UnityEngine;
 
 namespace RoR2
@@ -9,7 +9,6 @@ namespace RoR2
         public readonly int value;
 
         public PickupIndex(int value) { this.value = value; }
-        public bool isValid => value >= 0;
 
         public static bool operator ==(PickupIndex a, PickupIndex b) => a.value == b.value;
         public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
@@ -20,8 +19,6 @@ namespace RoR2
     public struct UniquePickup
     {
         public PickupIndex pickupIndex;
-
-        public UniquePickup(PickupIndex pickupIndex) { this.pickupIndex = pickupIndex; }
     }
 
     public class PickupDef
@@ -62,11 +59,5 @@ namespace RoR2
             controller.pickupIndex = pickupIndex;
             controller.velocity = velocity;
         }
-    }
-
-    public class GenericPickupController : MonoBehaviour
-    {
-        public static bool BodyHasPickupPermission(CharacterBody body, UniquePickup pickupState) =>
-            On.RoR2.GenericPickupController.ChainBodyHasPickupPermission((b, p) => b && b.inventory)(body, pickupState);
     }
 }

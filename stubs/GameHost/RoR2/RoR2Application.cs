@@ -5,21 +5,17 @@ using UnityEngine;
 
 namespace RoR2
 {
-    // The game keeps one on its application object; a host that adds it and drives its frames raises these events.
+    // The game keeps one on its application object; a host that adds it and drives its fixed frames raises onFixedUpdate.
     public class RoR2Application : MonoBehaviour
     {
-        public static RoR2Application instance { get; private set; }
         public static event Action onFixedUpdate;
-        public static event Action onUpdate;
 
-        private void Awake() => instance = this;
         private void FixedUpdate() => onFixedUpdate?.Invoke();
-        private void Update() => onUpdate?.Invoke();
     }
 
     public static class PauseManager
     {
-        public static bool isPaused { get; set; }
+        public static bool isPaused { get; }
     }
 
     public static class Chat
@@ -36,7 +32,7 @@ namespace RoR2
             public virtual string GetString() => "";
         }
 
-        public static Console instance { get; private set; }
+        public static Console instance { get; }
 
         public BaseConVar FindConVar(string name) => null;
     }

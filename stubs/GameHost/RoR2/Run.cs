@@ -45,7 +45,6 @@ namespace RoR2
 
         public static Run instance { get; private set; }
         public static event Action<Run> onRunStartGlobal;
-        public static event Action<Run> onRunDestroyGlobal;
 
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
         public float fixedTime;
@@ -63,7 +62,6 @@ namespace RoR2
         private void OnDisable()
         {
             if (instance == this) instance = null;
-            onRunDestroyGlobal?.Invoke(this);
         }
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
@@ -92,7 +90,6 @@ namespace RoR2
     {
         public static TeleporterInteraction instance { get; private set; }
         public static event Action<TeleporterInteraction> onTeleporterChargedGlobal;
-
 
         private void OnEnable() => instance = this;
         private void OnDisable() { if (instance == this) instance = null; }

@@ -10,8 +10,6 @@ namespace RoR2
 
     public class TemporaryVisualEffect : MonoBehaviour
     {
-        public float radius = 1f;
-
         private void Start() => On.RoR2.TemporaryVisualEffect.ChainStart(s => { })(this);
     }
 }

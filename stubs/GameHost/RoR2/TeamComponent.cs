@@ -9,8 +9,6 @@ namespace RoR2
     {
         public TeamIndex teamIndex = TeamIndex.None;
 
-        public CharacterBody body => GetComponent<CharacterBody>();
-
         public static TeamIndex GetObjectTeam(GameObject gameObject)
         {
             if (!gameObject) return TeamIndex.None;
@@ -29,8 +27,6 @@ namespace RoR2
     public struct TeamMask
     {
         public byte a;
-
-        public static readonly TeamMask none = default;
         public static readonly TeamMask all = new TeamMask { a = byte.MaxValue };
         public static readonly TeamMask allButNeutral = new TeamMask { a = (byte)(byte.MaxValue & ~1) };
 

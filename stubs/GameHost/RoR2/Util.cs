@@ -7,7 +7,6 @@ namespace RoR2
     public static class Util
     {
         public static uint PlaySound(string soundString, GameObject gameObject) => 0;
-        public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => 0;
 
         public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null) =>
             percentChance > 0f && Random.Range(0f, 100f) <= percentChance;
@@ -15,8 +14,6 @@ namespace RoR2
 
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) =>
             forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards) =>
-            forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward, upwards);
 
         // One process is server and client, so every object it holds is under its authority.
         public static bool HasEffectiveAuthority(GameObject gameObject) =>

@@ -1,4 +1,4 @@
-// Stand-in for TMPro (TextMeshPro): text components and font assets keeping what is set on them; no text is laid out or drawn.
+// Stand-in for TMPro (TextMeshPro): text components and font assets; what is set on a text is not kept, and no text is laid out or drawn.
 using System;
 using UnityEngine;
 using UnityEngine.TextCore.LowLevel;
@@ -24,15 +24,15 @@ namespace TMPro
 
     public abstract class TMP_Text : MaskableGraphic
     {
-        public virtual string text { get; set; } = "";
-        public TMP_FontAsset font { get; set; }
-        public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
-        public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
-        public VerticalAlignmentOptions verticalAlignment { get; set; } = VerticalAlignmentOptions.Top;
-        public bool enableWordWrapping { get; set; } = true;
-        public bool richText { get; set; } = true;
-        public Vector4 margin { get; set; }
+        public virtual string text { set { } }
+        public TMP_FontAsset font { set { } }
+        public float fontSize { set { } }
+        public FontStyles fontStyle { set { } }
+        public HorizontalAlignmentOptions horizontalAlignment { set { } }
+        public VerticalAlignmentOptions verticalAlignment { set { } }
+        public bool enableWordWrapping { set { } }
+        public bool richText { set { } }
+        public Vector4 margin { set { } }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

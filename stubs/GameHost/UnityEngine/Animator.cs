@@ -5,15 +5,15 @@ namespace UnityEngine
 
     public class AnimatorControllerParameter
     {
-        public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
+        public string name { get; }
+        public AnimatorControllerParameterType type { get; }
         public int nameHash => Animator.StringToHash(name);
     }
 
     public class Animator : Behaviour
     {
         public float speed { get; set; } = 1f;
-        public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
+        public AnimatorControllerParameter[] parameters { get; } = new AnimatorControllerParameter[0];
 
         public static int StringToHash(string name)
         {
@@ -22,13 +22,9 @@ namespace UnityEngine
             return (int)h;
         }
         public void SetFloat(string name, float value) { }
-        public void SetFloat(int id, float value) { }
         public void SetBool(string name, bool value) { }
-        public void SetBool(int id, bool value) { }
         public void SetInteger(string name, int value) { }
-        public void SetInteger(int id, int value) { }
         public void SetTrigger(string name) { }
-        public void SetTrigger(int id) { }
         public void ResetTrigger(string name) { }
         public void ResetTrigger(int id) { }
         public int layerCount => 0;

@@ -19,18 +19,11 @@ namespace UnityEngine
             return null;
         }
         public T LoadAsset<T>(string name) where T : Object => null;
-        public Object LoadAsset(string name) => null;
-        public T[] LoadAllAssets<T>() where T : Object => new T[0];
         public string[] GetAllAssetNames() => new string[0];
-        public bool Contains(string name) => false;
     }
 
     public class TextAsset : Object
     {
-        readonly byte[] data;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text); }
-        public byte[] bytes => (byte[])data.Clone();
-        public string text => Encoding.UTF8.GetString(data);
+        public byte[] bytes { get; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Camera keeping its settings, projecting with real maths; nothing renders.
+// Stand-in for Unity's engine (UnityEngine): Camera with fixed settings, projecting with real maths; nothing renders.
 namespace UnityEngine
 {
     public class Camera : Behaviour
@@ -11,10 +11,10 @@ namespace UnityEngine
                 return null;
             }
         }
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float aspect { get; set; } = 16f / 9f;
-        public Rect pixelRect { get; set; } = new Rect(0f, 0f, Screen.width, Screen.height);
+        public float aspect { get; } = 16f / 9f;
+        public Rect pixelRect { get; } = new Rect(0f, 0f, Screen.width, Screen.height);
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 
@@ -41,7 +41,7 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 }

@@ -30,18 +30,12 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>();
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => go.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component

@@ -6,8 +6,6 @@ namespace UnityEngine
         public int left, right, top, bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public class GUIStyleState
@@ -34,20 +32,20 @@ namespace UnityEngine
         public RectOffset border { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
-        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
+        public GUIStyleState normal { get; } = new GUIStyleState();
+        public GUIStyleState hover { get; } = new GUIStyleState();
+        public GUIStyleState active { get; } = new GUIStyleState();
+        public GUIStyleState focused { get; } = new GUIStyleState();
+        public GUIStyleState onNormal { get; } = new GUIStyleState();
+        public GUIStyleState onHover { get; } = new GUIStyleState();
+        public GUIStyleState onActive { get; } = new GUIStyleState();
+        public GUIStyleState onFocused { get; } = new GUIStyleState();
     }
 
     public sealed class GUISkin : ScriptableObject
     {
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
-        public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
+        public GUIStyle label { get; } = new GUIStyle { name = "label" };
+        public GUIStyle window { get; } = new GUIStyle { name = "window" };
     }
 
     public sealed class GUILayoutOption
@@ -60,24 +58,20 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
 
         static GUISkin skinField;
-        public static GUISkin skin { get => skinField ? skinField : skinField = ScriptableObject.CreateInstance<GUISkin>(); set => skinField = value; }
+        public static GUISkin skin { get => skinField ? skinField : skinField = ScriptableObject.CreateInstance<GUISkin>(); }
         public static Color color { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
+        public static bool enabled { set { } }
 
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static bool Button(Rect position, string text) => false;
         public static void DrawTexture(Rect position, Texture image) { }
     }
 
-
     public static class GUILayout
     {
         static readonly GUILayoutOption option = new GUILayoutOption();
-
-        public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
         public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }

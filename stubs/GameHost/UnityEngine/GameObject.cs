@@ -13,8 +13,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
-
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -26,10 +24,8 @@ namespace UnityEngine
         GameObject(bool register) { if (register) live.Add(this); }
 
         public Transform transform => components.Count > 0 ? (Transform)components[0] : null;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public Scene scene => SceneManager.GetActiveScene();
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -87,27 +83,13 @@ namespace UnityEngine
             foreach (var c in components) if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (var c in components) if (c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => Collect<T>(false, true, false).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Collect<T>(false, true, false)); }
-        public Component[] GetComponents(Type type) => Array.ConvertAll(Collect<object>(false, true, false).FindAll(type.IsInstanceOfType).ToArray(), o => (Component)o);
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var l = Collect<T>(true, includeInactive, false); return l.Count > 0 ? l[0] : default; }
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => (Component)Collect<object>(true, includeInactive, false).Find(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => Collect<T>(true, false, false).ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Collect<T>(true, includeInactive, false).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Collect<T>(true, includeInactive, false)); }
         public T GetComponentInParent<T>() { var l = Collect<T>(false, false, true); return l.Count > 0 ? l[0] : default; }
-        public T GetComponentInParent<T>(bool includeInactive) { var l = Collect<T>(false, includeInactive, true); return l.Count > 0 ? l[0] : default; }
-        public Component GetComponentInParent(Type type) => (Component)Collect<object>(false, false, true).Find(type.IsInstanceOfType);
-        public T[] GetComponentsInParent<T>() => Collect<T>(false, false, true).ToArray();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Collect<T>(false, includeInactive, true).ToArray();
 
         List<T> Collect<T>(bool children, bool includeInactive, bool parents)
         {
@@ -127,19 +109,6 @@ namespace UnityEngine
             return found;
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (var go in live.ToArray())
-            {
-                if (!go.activeInHierarchy || go.transform.parent != null) continue;
-                if (go.name == name) return go;
-                var slash = name.IndexOf('/');
-                if (slash > 0 && go.name == name.Substring(0, slash)) { var t = go.transform.Find(name.Substring(slash + 1)); if (t != null && t.gameObject.activeInHierarchy) return t.gameObject; }
-            }
-            foreach (var go in live.ToArray()) if (go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -157,7 +126,6 @@ namespace UnityEngine
         // "Update" the components' coroutines and Invoke calls are stepped and due Destroy(obj, t) calls run.
         public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (!activeInHierarchy) return;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Gradient keeping its keys.
+// Stand-in for Unity's engine (UnityEngine): Gradient and its keys (a gradient keeps none).
 namespace UnityEngine
 {
     public struct GradientColorKey
@@ -15,8 +15,6 @@ namespace UnityEngine
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 }

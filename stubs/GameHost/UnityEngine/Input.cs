@@ -130,7 +130,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+        public static SystemLanguage systemLanguage { get; } = SystemLanguage.English;
         public static event Action quitting;
         public static void Quit() => quitting?.Invoke();
         public static void OpenURL(string url) { }

@@ -1,23 +1,22 @@
-// Stand-in for Unity's engine (UnityEngine): joints keeping their settings; no physics runs.
+// Stand-in for Unity's engine (UnityEngine): joints; no physics runs, and their settings are not kept.
 namespace UnityEngine
 {
     public struct SoftJointLimit
     {
-        public float limit { get; set; }
+        public float limit { set { } }
     }
 
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
-        public Vector3 anchor { get; set; }
+        public Rigidbody connectedBody { set { } }
     }
 
     public class CharacterJoint : Joint
     {
-        public bool enableProjection { get; set; }
-        public SoftJointLimit lowTwistLimit { get; set; }
-        public SoftJointLimit highTwistLimit { get; set; }
-        public SoftJointLimit swing1Limit { get; set; }
-        public SoftJointLimit swing2Limit { get; set; }
+        public bool enableProjection { set { } }
+        public SoftJointLimit lowTwistLimit { set { } }
+        public SoftJointLimit highTwistLimit { set { } }
+        public SoftJointLimit swing1Limit { set { } }
+        public SoftJointLimit swing2Limit { set { } }
     }
 }

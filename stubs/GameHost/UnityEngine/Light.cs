@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Light keeping its settings; nothing is lit.
+// Stand-in for Unity's engine (UnityEngine): Light keeping its intensity and range; nothing is lit.
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
@@ -6,10 +6,10 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
+        public LightType type { set { } }
+        public Color color { set { } }
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public LightShadows shadows { get; set; }
+        public LightShadows shadows { set { } }
     }
 }

@@ -38,15 +38,11 @@ namespace UnityEngine
         public bool HasProperty(string name) => props.Has(Shader.PropertyToID(name));
         public bool HasProperty(int id) => props.Has(id);
         public void SetColor(string name, Color value) => props.values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int id, Color value) => props.values[id] = value;
         public Color GetColor(string name) => props.Get<Color>(Shader.PropertyToID(name));
         public Color GetColor(int id) => props.Get<Color>(id);
         public void SetFloat(string name, float value) => props.values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => props.values[id] = value;
         public void SetTexture(string name, Texture value) => props.values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int id, Texture value) => props.values[id] = value;
         public Texture GetTexture(string name) => props.Get<Texture>(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => props.Get<Texture>(id);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
@@ -55,14 +51,9 @@ namespace UnityEngine
         internal PropertyValues props = new PropertyValues();
         public bool isEmpty => props.values.Count == 0;
         public void Clear() => props.values.Clear();
-        public void SetColor(string name, Color value) => props.values[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => props.values[id] = value;
-        public Color GetColor(string name) => props.Get<Color>(Shader.PropertyToID(name));
         public Color GetColor(int id) => props.Get<Color>(id);
-        public void SetFloat(string name, float value) => props.values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int id, float value) => props.values[id] = value;
-        public void SetTexture(string name, Texture value) => props.values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => props.values[id] = value;
-        public bool HasProperty(int id) => props.Has(id);
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
             else if (Alive(obj)) delayed.Add((obj, Time.time + t));
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         // Runs the Destroy(obj, t) calls that are due; the host calls it once a frame (see GameObject.SendMessage).
         internal static void RunDelayedDestroys()
@@ -69,15 +68,10 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, null, null, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation, true);
-        public static Object Instantiate(Object original) => Clone(original, null, null, null, true);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, null, null, false);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation, true);
 
         static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool worldPositionStays)
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): ParticleSystem keeping its main-module settings; no particles are simulated.
+// Stand-in for Unity's engine (UnityEngine): ParticleSystem keeping the main-module settings read back; no particles are simulated.
 namespace UnityEngine
 {
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public float constantMin, constantMax;
         public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
-        public float constant { get => constantMax; set => constantMin = constantMax = value; }
         public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
     }
 
@@ -16,7 +15,6 @@ namespace UnityEngine
     {
         public Color colorMin, colorMax;
         public MinMaxGradient(Color color) { colorMin = colorMax = color; }
-        public Color color { get => colorMax; set => colorMin = colorMax = value; }
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
     }
 
@@ -25,10 +23,7 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         internal float duration = 5f;
-        internal bool loop = true;
         internal MinMaxCurve startLifetime = 5f;
-        internal MinMaxGradient startColor = Color.white;
-        internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
 
         public MainModule main => new MainModule(this);
         public void Play(bool withChildren = true) { }
@@ -39,11 +34,11 @@ namespace UnityEngine
         {
             readonly ParticleSystem ps;
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
-            public float duration { get => ps.duration; set => ps.duration = value; }
-            public bool loop { get => ps.loop; set => ps.loop = value; }
-            public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
-            public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
-            public ParticleSystemScalingMode scalingMode { get => ps.scalingMode; set => ps.scalingMode = value; }
+            public float duration { get => ps.duration; }
+            public bool loop { set { } }
+            public MinMaxCurve startLifetime { get => ps.startLifetime; }
+            public MinMaxGradient startColor { set { } }
+            public ParticleSystemScalingMode scalingMode { set { } }
         }
     }
 }

@@ -9,7 +9,7 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 anchoredPosition { get; set; }
+        public Vector2 anchoredPosition { set { } }
 
         Vector2 ParentSize() => parent is RectTransform p ? p.rect.size : Vector2.zero;
         public Rect rect
@@ -24,7 +24,6 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             if (cam == null) return rect.rect.Contains((Vector2)rect.InverseTransformPoint(screenPoint));
@@ -39,13 +38,12 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
+        public RenderMode renderMode { set { } }
     }
 
     public sealed class CanvasRenderer : Component
     {
         Color color = Color.white;
         public void SetColor(Color c) => color = c;
-        public Color GetColor() => color;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): meshes and renderers keeping their settings; nothing is drawn.
+// Stand-in for Unity's engine (UnityEngine): meshes and renderers keeping the settings read back; nothing is drawn.
 using System;
 using UnityEngine.Rendering;
 
@@ -8,13 +8,13 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; }
     }
 
     public class MeshFilter : Component
     {
-        public Mesh mesh { get; set; }
-        public Mesh sharedMesh { get => mesh; set => mesh = value; }
+        public Mesh mesh { get; }
+        public Mesh sharedMesh { get => mesh; }
     }
 
     public class Renderer : Component
@@ -26,8 +26,8 @@ namespace UnityEngine
 
         public bool enabled { get => enabledField; set => enabledField = value; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { set { } }
+        public bool receiveShadows { set { } }
 
         public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { shared = new[] { value }; instanced = false; } }
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = (Material[])(value ?? new Material[0]).Clone(); instanced = false; } }
@@ -40,7 +40,6 @@ namespace UnityEngine
                 if (!instanced) { shared = Array.ConvertAll(shared, m => m ? new Material(m) : m); instanced = true; }
                 return (Material[])shared.Clone();
             }
-            set => sharedMaterials = value;
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties)
@@ -62,45 +61,38 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public bool updateWhenOffscreen { get; set; }
+        public bool updateWhenOffscreen { set { } }
     }
 
     public sealed class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
     }
 
     public sealed class LineRenderer : Renderer
     {
-        Vector3[] positions = new Vector3[2];
-
-        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
-        public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
+        public int positionCount { set { } }
+        public void SetPosition(int index, Vector3 position) { }
         public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-        public LineAlignment alignment { get; set; }
-        public int numCapVertices { get; set; }
+        public Color startColor { set { } }
+        public Color endColor { set { } }
+        public bool useWorldSpace { set { } }
+        public bool loop { set { } }
+        public LineAlignment alignment { set { } }
+        public int numCapVertices { set { } }
     }
 
     public sealed class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
+        public float startWidth { set { } }
+        public float endWidth { set { } }
         public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public int numCapVertices { get; set; }
+        public Color startColor { set { } }
+        public Color endColor { set { } }
+        public Gradient colorGradient { set { } }
+        public float minVertexDistance { set { } }
+        public bool emitting { set { } }
         public void Clear() { }
     }
 }

@@ -25,13 +25,10 @@ namespace UnityEngine
             children.Clear();
         }
 
-        public Transform parent { get => parentField; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parentField != null) t = t.parentField; return t; } }
+        public Transform parent { get => parentField; }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             var pos = position; var rot = rotation; var scale = lossyScale;
@@ -64,10 +61,9 @@ namespace UnityEngine
             set => localRotation = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
         }
         public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward { get => rotation * Vector3.forward; }
+        public Vector3 up { get => rotation * Vector3.up; }
+        public Vector3 right { get => rotation * Vector3.right; }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 

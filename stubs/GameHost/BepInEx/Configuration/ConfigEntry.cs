@@ -9,14 +9,10 @@ namespace BepInEx.Configuration
         protected ConfigEntryBase(ConfigFile configFile, string section, string key, ConfigDescription description)
         {
             ConfigFile = configFile;
-            Section = section;
-            Key = key;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
         public ConfigDescription Description { get; }
 
         public abstract string GetSerializedValue();
@@ -30,11 +26,8 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, ConfigDescription description)
             : base(configFile, section, key, description)
         {
-            DefaultValue = defaultValue;
             _value = Clamp(defaultValue);
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {

@@ -19,7 +19,7 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null) =>
             Bind(section, key, defaultValue, new ConfigDescription(description ?? ""));

@@ -7,23 +7,17 @@ namespace HG.BlendableTypes
     {
         public float value;
         public float alpha;
-
-        public static implicit operator BlendableFloat(float value) => new BlendableFloat { value = value, alpha = 1f };
     }
 
     public struct BlendableVector3
     {
         public Vector3 value;
         public float alpha;
-
-        public static implicit operator BlendableVector3(Vector3 value) => new BlendableVector3 { value = value, alpha = 1f };
     }
 
     public struct BlendableBool
     {
         public bool value;
         public float alpha;
-
-        public static implicit operator BlendableBool(bool value) => new BlendableBool { value = value, alpha = 1f };
     }
 }

@@ -7,7 +7,6 @@ namespace RoR2.CameraModes
     {
         public struct TargetInfo
         {
-            public GameObject target;
             public CharacterBody body;
         }
 
@@ -24,7 +23,5 @@ namespace RoR2.CameraModes
 
     public class CameraModePlayerBasic : CameraModeBase
     {
-
-        protected void CollectLookInputInternal(object rawInstanceData, in CameraModeContext context, out CollectLookInputResult output) => output = default;
     }
 }

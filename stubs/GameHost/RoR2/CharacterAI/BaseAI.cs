@@ -1,4 +1,4 @@
-// Stand-in for the game (RoR2.CharacterAI): the monster AI driving a master; it thinks nothing here.
+// Stand-in for the game (RoR2.CharacterAI): the monster AI, here only so that the namespace the plug-in imports exists.
 using UnityEngine;
 
 namespace RoR2.CharacterAI

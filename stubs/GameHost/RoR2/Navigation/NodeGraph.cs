@@ -12,8 +12,6 @@ namespace RoR2.Navigation
     {
         public struct NodeIndex
         {
-            public int nodeIndex;
-            public static readonly NodeIndex invalid = new NodeIndex { nodeIndex = -1 };
         }
 
         public NodeIndex[] FindNodesInRangeWithFlagConditions(Vector3 position, float minRange, float maxRange, HullMask hullMask,

@@ -9,7 +9,6 @@ namespace RoR2.Projectile
     {
         public GameObject ghostPrefab;
         public AssetReferenceT<GameObject> ghostPrefabAddress = new AssetReferenceT<GameObject>(string.Empty);
-        public float procCoefficient = 1f;
         public Collider[] myColliders = new Collider[0];
         public GameObject owner { get; private set; }
         public TeamFilter teamFilter => GetComponent<TeamFilter>();
@@ -45,7 +44,6 @@ namespace RoR2.Projectile
 
     public class ProjectileExplosion : MonoBehaviour
     {
-        public float blastRadius;
     }
 
     public class ProjectileImpactExplosion : ProjectileExplosion
@@ -63,7 +61,6 @@ namespace RoR2.Projectile
 
     public class ProjectileOverlapAttack : MonoBehaviour
     {
-        public float damageCoefficient = 1f;
         public ProjectileController projectileController => GetComponent<ProjectileController>();
         public ProjectileDamage projectileDamage => GetComponent<ProjectileDamage>();
 

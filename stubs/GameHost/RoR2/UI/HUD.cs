@@ -41,14 +41,13 @@ namespace RoR2.UI
         public Image deadImage;
         public Transform sharedSufferingRoot;
         public SpriteAsNumberManager spriteAsNumberManager;
-        public HealthComponent source;
     }
 
     public class SpriteAsNumberManager : MonoBehaviour { }
 
     public class HGTextMeshProUGUI : TextMeshProUGUI
     {
-        public static TMP_FontAsset defaultLanguageFont { get; set; }
+        public static TMP_FontAsset defaultLanguageFont { get; }
     }
 
     public class ActiveReloadBarController : MonoBehaviour

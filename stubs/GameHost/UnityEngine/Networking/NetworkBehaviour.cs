@@ -4,7 +4,5 @@ namespace UnityEngine.Networking
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkInstanceId netId { get { var ni = GetComponent<NetworkIdentity>(); return ni ? ni.netId : NetworkInstanceId.Zero; } }
-        public bool isServer => NetworkServer.active;
-        public bool hasAuthority => true;
     }
 }

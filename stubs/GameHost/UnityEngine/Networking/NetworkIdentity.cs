@@ -9,9 +9,8 @@ namespace UnityEngine.Networking
         static readonly Dictionary<NetworkInstanceId, NetworkIdentity> spawned = new Dictionary<NetworkInstanceId, NetworkIdentity>();
 
         public NetworkInstanceId netId { get; private set; }
-        public bool isServer => NetworkServer.active;
         public bool hasAuthority => true;
-        public bool localPlayerAuthority { get; set; }
+        public bool localPlayerAuthority { get; }
 
         void Awake()
         {

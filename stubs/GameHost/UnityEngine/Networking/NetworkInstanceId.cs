@@ -9,7 +9,6 @@ namespace UnityEngine.Networking
         readonly uint m_Value;
         public NetworkInstanceId(uint value) { m_Value = value; }
         public uint Value => m_Value;
-        public bool IsEmpty() => m_Value == 0;
 
         public static NetworkInstanceId Invalid = new NetworkInstanceId(uint.MaxValue);
         internal static NetworkInstanceId Zero = new NetworkInstanceId(0);

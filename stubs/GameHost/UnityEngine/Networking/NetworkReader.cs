@@ -14,11 +14,6 @@ namespace UnityEngine.Networking
         public bool ReadBoolean() => r.ReadBoolean();
         public int ReadInt32() => r.ReadInt32();
         public float ReadSingle() => r.ReadSingle();
-        public string ReadString()
-        {
-            int n = r.ReadUInt16();
-            return n == 0 ? "" : Encoding.UTF8.GetString(r.ReadBytes(n));
-        }
         public uint ReadPackedUInt32()
         {
             uint value = 0; int shift = 0; byte b;
@@ -26,8 +21,6 @@ namespace UnityEngine.Networking
             return value;
         }
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public GameObject ReadGameObject() { var id = ReadNetworkId(); return id.IsEmpty() ? null : NetworkIdentity.Find(id); }
     }
 }

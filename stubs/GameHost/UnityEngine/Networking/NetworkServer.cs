@@ -3,15 +3,13 @@ namespace UnityEngine.Networking
 {
     public static class NetworkServer
     {
-        public static bool active { get; set; } = true;
+        public static bool active { get; } = true;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkIdentity.Find(netId);
-        public static void Spawn(GameObject obj) { }
-        public static void Destroy(GameObject obj) => Object.Destroy(obj);
     }
 
     public class NetworkClient
     {
-        public static bool active { get; set; } = true;
+        public static bool active { get; } = true;
     }
 
     public static class ClientScene

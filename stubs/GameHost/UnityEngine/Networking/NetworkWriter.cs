@@ -17,25 +17,12 @@ namespace UnityEngine.Networking
         public void Write(bool value) => w.Write(value);
         public void Write(int value) => w.Write(value);
         public void Write(float value) => w.Write(value);
-        public void Write(string value)
-        {
-            if (value == null) { w.Write((ushort)0); return; }
-            var bytes = Encoding.UTF8.GetBytes(value);
-            w.Write((ushort)bytes.Length);
-            w.Write(bytes);
-        }
         public void WritePackedUInt32(uint value)
         {
             while (value >= 0x80) { w.Write((byte)(value | 0x80)); value >>= 7; }
             w.Write((byte)value);
         }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
         public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
-        public void Write(GameObject value)
-        {
-            var ni = value ? value.GetComponent<NetworkIdentity>() : null;
-            WritePackedUInt32(ni ? ni.netId.Value : 0u);
-        }
     }
 }

@@ -1,12 +1,11 @@
-// Stand-in for Unity's engine (UnityEngine.UI): Graphic, Image, RawImage, Text keeping what is set on them; nothing is drawn.
+// Stand-in for Unity's engine (UnityEngine.UI): Graphic, Image, RawImage, Text keeping what is read back from them; nothing is drawn.
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : MonoBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
-        public virtual Material material { get; set; }
-        public bool raycastTarget { get; set; } = true;
+        public bool raycastTarget { set { } }
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
     }
 
@@ -18,20 +17,19 @@ namespace UnityEngine.UI
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
-        float fill = 1f;
-        public bool fillCenter { get; set; } = true;
-        public bool preserveAspect { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public float fillAmount { set { } }
+        public bool fillCenter { set { } }
+        public bool preserveAspect { set { } }
+        public float pixelsPerUnitMultiplier { set { } }
     }
 
     public class RawImage : MaskableGraphic
     {
-        public Texture texture { get; set; }
+        public Texture texture { set { } }
     }
 
     public class Text : MaskableGraphic
     {
-        public string text { get; set; } = "";
+        public string text { set { } }
     }
 }

@@ -1,19 +1,18 @@
-// Stand-in for Unity's engine (UnityEngine.UI): Slider keeping its value in range; CanvasScaler and LayoutElement keeping their settings.
+// Stand-in for Unity's engine (UnityEngine.UI): Slider, CanvasScaler and LayoutElement; a value set on them is not kept.
 namespace UnityEngine.UI
 {
     public class Slider : MonoBehaviour
     {
-        float current;
-        public RectTransform fillRect { get; set; }
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
-        public float value { get => current; set => current = Mathf.Clamp(value, minValue, maxValue); }
+        public RectTransform fillRect { get; }
+        public float minValue { get; }
+        public float maxValue { get; } = 1f;
+        public float value { set { } }
     }
 
     public class CanvasScaler : MonoBehaviour { }
 
     public class LayoutElement : MonoBehaviour
     {
-        public bool ignoreLayout { get; set; }
+        public bool ignoreLayout { set { } }
     }
 }
