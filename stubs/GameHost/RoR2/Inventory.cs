@@ -1,5 +1,4 @@
 // Stand-in for the game (RoR2): Inventory counts items; GiveItem(ItemIndex, int) runs its On.* hook chain and tells the master's body.
-using System;
 using System.Collections.Generic;
 using UnityEngine.Networking;
 

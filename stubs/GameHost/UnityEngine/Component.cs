@@ -1,5 +1,4 @@
 // Stand-in for Unity's engine (UnityEngine): Component and Behaviour, living on a real GameObject.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,5 +1,4 @@
 // Stand-in for Unity's engine (UnityEngine): textures and sprites; the settings and pixels set on them are not kept.
-using System;
 
 namespace UnityEngine
 {
