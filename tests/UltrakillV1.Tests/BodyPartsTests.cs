@@ -1,9 +1,12 @@
 using System.Linq;
 using R2API;
 using RoR2;
+using RoR2.UI;
 using UltrakillV1.Components;
 using UltrakillV1.Modules;
 using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.UI;
 using Xunit;
 using WeaponType = UltrakillV1.Components.V1WeaponManager.WeaponType;
 
@@ -94,6 +97,75 @@ namespace UltrakillV1.Tests
             Assert.Equal(WeaponType.RocketCannonball, weapon);
         }
 
+        // A player's V1, the body of the given master (a new one when none is given).
+        private static GameObject SpawnPlayerV1(GameObject masterObject = null)
+        {
+            if (!masterObject)
+            {
+                masterObject = new GameObject("V1Master", typeof(NetworkIdentity), typeof(CharacterMaster), typeof(Inventory));
+            }
+            GameObject v1 = SpawnV1(Vector3.zero);
+            CharacterBody body = v1.GetComponent<CharacterBody>();
+            body.masterObject = masterObject;
+            body.isPlayerControlled = true;
+            masterObject.GetComponent<CharacterMaster>().bodyInstanceObject = v1;
+            Frame(v1, 0f);
+            return v1;
+        }
+
+        [Fact]
+        public void APickedUpWeaponIsSwitchedToOnlyWhenTheLoadoutCarriesIt()
+        {
+            V1WeaponManager first = SpawnPlayerV1().GetComponent<V1WeaponManager>();
+            GameObject masterObject = first.Body.masterObject;
+            Inventory inventory = masterObject.GetComponent<Inventory>();
+            V1WeaponManager Spawn() => SpawnPlayerV1(masterObject).GetComponent<V1WeaponManager>();
+
+            // The player takes the shotgun off the loadout; the next body gets its item later.
+            first.UnlockWeapon(WeaponType.Shotgun);
+            Assert.True(V1TerminalCatalog.TryFind(WeaponType.Shotgun, out var variant, out _));
+            Assert.True(V1Loadout.Cycle(first, variant, 1));
+            V1WeaponManager weapons = Spawn();
+            WeaponType held = weapons.CurrentWeapon;
+
+            inventory.GiveItem(ModItems.ItemFor(WeaponType.Shotgun).itemIndex);
+            Assert.True(weapons.IsWeaponUnlocked(WeaponType.Shotgun));
+            Assert.Equal(held, weapons.CurrentWeapon);
+            inventory.GiveItem(ModItems.ItemFor(WeaponType.Nailgun).itemIndex);
+            Assert.Equal(WeaponType.Nailgun, weapons.CurrentWeapon);
+        }
+
+        [Fact]
+        public void HudBarsCopyTheHealthBarArtWithoutItsOverlays()
+        {
+            GameObject v1 = SpawnPlayerV1();
+            RectTransform Part(string name, Transform parent)
+            {
+                var part = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+                part.SetParent(parent, false);
+                return part;
+            }
+            RectTransform root = Part("HUD", null);
+            RectTransform health = Part("HealthBar", root);
+            HealthBar bar = health.gameObject.AddComponent<HealthBar>();
+            bar.style = ScriptableObject.CreateInstance<HealthBarStyle>();
+            bar.style.barPrefab = new GameObject("Bar", typeof(RectTransform), typeof(Image));
+            // Stripped pieces before and after the art that stays.
+            bar.eliteBackdropRectTransform = Part("Backdrop", health);
+            bar.barContainer = Part("Container", health);
+            bar.criticallyHurtImage = Part("Hurt", health).gameObject.AddComponent<Image>();
+            Part("Frame", health);
+            bar.deadImage = Part("Dead", health).gameObject.AddComponent<Image>();
+            HUD hud = root.gameObject.AddComponent<HUD>();
+            hud.targetMaster = v1.GetComponent<CharacterBody>().master;
+            hud.healthBar = bar;
+
+            v1.SendMessage("LateUpdate");
+            Transform copy = root.Find("V1StaminaBar");
+            Assert.Equal(new[] { "Container", "Frame" }, Enumerable.Range(0, copy.childCount).Select(i => copy.GetChild(i).name));
+            Object.Destroy(root.gameObject);
+        }
+
         [Fact]
         public void BodyPrefabHasTheStateMachinesItsSkillsRunOn()
         {
@@ -156,6 +228,35 @@ namespace UltrakillV1.Tests
 
             ball.Detonate(v1, V1Explosive.Hit.Revolver);
             Assert.DoesNotContain(ball, V1Cannonball.Owned);
+        }
+
+        [Fact]
+        public void ASwingPunchesASawAndACoinThatComeIntoReachDuringIt()
+        {
+            GameObject v1 = SpawnV1(Vector3.zero);
+            ParryZone zone = v1.AddComponent<ParryZone>();
+            zone.Owner = v1;
+            zone.IsActive = true;
+            Ray aim = new Ray(Vector3.zero, Vector3.forward);
+            Vector3 far = new Vector3(0f, 0f, 50f);
+
+            // A saw in a magnet's field turns punchable.
+            V1Magnet.Throw(v1, far, Vector3.forward);
+            V1Sawblade saw = V1Sawblade.Spawn(v1, null, far, Vector3.forward, false, 1f);
+            Time.fixedDeltaTime = 0.01f;
+            saw.gameObject.SendMessage("FixedUpdate");
+            Assert.True(saw.Punchable);
+            Assert.False(zone.CheckAndPerformParry(aim, true, true));
+            saw.transform.position = aim.GetPoint(zone.ParryReach);
+            Assert.True(zone.CheckAndPerformParry(aim, true, true));
+
+            CoinController coin = Object.Instantiate(ModAssets.CoinPrefab, far, Quaternion.identity).GetComponent<CoinController>();
+            coin.Toss(v1, far, Vector3.forward, Vector3.zero);
+            Frame(coin.gameObject, CoinController.HittableAfter);
+            Assert.False(zone.CheckAndPerformParry(aim, true, true));
+            coin.transform.position = aim.GetPoint(zone.ParryReach);
+            Assert.True(zone.CheckAndPerformParry(aim, true, true));
+            Assert.False(coin);
         }
     }
 }

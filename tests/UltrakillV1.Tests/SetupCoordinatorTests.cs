@@ -88,7 +88,7 @@ namespace UltrakillV1.Tests
             }
             using (running) coordinator.RunSync(game);
 
-            Assert.Equal(SetupPhase.Failed, coordinator.Phase);
+            Assert.Equal(fault == "cancelled" ? SetupPhase.Cancelled : SetupPhase.Failed, coordinator.Phase);
             Assert.Equal(key, coordinator.ErrorKey);
             Assert.False(File.Exists(Path.Combine(_setup.AssetFolder, Output)));
             Assert.Equal(fault == "second run", File.Exists(leftover));

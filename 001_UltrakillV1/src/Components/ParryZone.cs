@@ -97,11 +97,11 @@ namespace UltrakillV1.Components
                 var blades = V1Sawblade.Active.ToArray();
                 foreach (V1Sawblade blade in blades)
                 {
-                    // The _handled check comes before the range check, so a blade that is
-                    // punchable but out of reach is still marked as seen for this swing.
-                    if (!blade || !blade.Punchable || blade.Owner != Owner || !_handled.Add(blade))
+                    if (!blade || !blade.Punchable || blade.Owner != Owner)
                         continue;
-                    if ((blade.transform.position - hookPos).sqrMagnitude > ParryRadius * ParryRadius)
+                    // Reach is tested before _handled.Add, so a blade out of reach stays eligible
+                    // for a later check in the same swing.
+                    if ((blade.transform.position - hookPos).sqrMagnitude > ParryRadius * ParryRadius || !_handled.Add(blade))
                         continue;
                     blade.Punch(aimRay.direction);
                     hitAnything = true;
@@ -122,11 +122,14 @@ namespace UltrakillV1.Components
                     hadCoins = true;
                 }
 
-                foreach (CoinController coin in CoinController.ActiveCoins)
+                // A copy as well: a punched coin spawns its replacement into ActiveCoins.
+                foreach (CoinController coin in CoinController.ActiveCoins.ToArray())
                 {
-                    if (!coin || !coin.CanBeHit || !_handled.Add(coin))
+                    if (!coin || !coin.CanBeHit)
                         continue;
-                    if ((coin.transform.position - hookPos).sqrMagnitude > ParryRadius * ParryRadius)
+                    // Reach is tested first here too, so a coin entering reach later in the swing
+                    // is still punched.
+                    if ((coin.transform.position - hookPos).sqrMagnitude > ParryRadius * ParryRadius || !_handled.Add(coin))
                         continue;
                     // A charged coin counts as a boosted hit.
                     if (coin.Charged)

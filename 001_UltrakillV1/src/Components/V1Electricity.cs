@@ -138,8 +138,7 @@ namespace UltrakillV1.Components
             if (stuck <= 0 && onEnemy.Count == 0)
                 return;
 
-            // The coroutine needs a MonoBehaviour that lives past this frame, so the attacker's
-            // weapon manager hosts it. Without one, nothing happens.
+            // Only an attacker with a weapon manager conducts. Without one, nothing happens.
             MonoBehaviour runner = attacker.GetComponent<V1WeaponManager>();
             if (!runner)
                 return;
@@ -151,7 +150,9 @@ namespace UltrakillV1.Components
             foreach (V1Magnet magnet in onEnemy)
                 magnet.DamageMagnet(1f);
             ModSounds.Play(ModSounds.NailZap, attacker, 1f, 1f);
-            runner.StartCoroutine(Aftershock(attacker, target));
+            // The plug-in hosts the aftershock: it lives past this frame and past the attacker's
+            // body, so the mark above is always cleared.
+            UltrakillV1Plugin.Instance.StartCoroutine(Aftershock(attacker, target));
         }
 
         private static IEnumerator Aftershock(GameObject attacker, HealthComponent target)

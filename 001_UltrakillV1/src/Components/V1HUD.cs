@@ -47,6 +47,13 @@ namespace UltrakillV1.Components
             _flashTex = MakeTex(1, 1, Color.white);
         }
 
+        // The two textures are made per instance, so they go with it.
+        private void OnDestroy()
+        {
+            Destroy(_whiteTex);
+            Destroy(_flashTex);
+        }
+
         public void Flash()
         {
             // Unscaled time keeps the flash the same length when the time scale is slowed or

@@ -147,21 +147,22 @@ namespace UltrakillV1.Components
                 for (int i = copiedContainer.childCount - 1; i >= 0; i--)
                     UnityEngine.Object.DestroyImmediate(copiedContainer.GetChild(i).gameObject);
                 // Strip the pieces outside the container: backdrop, status images,
-                // number sprites and the texts.
-                Strip(copy.transform, copiedContainer,
-                    Counterpart(healthRect, _template.eliteBackdropRectTransform, copy.transform));
-                Strip(copy.transform, copiedContainer,
+                // number sprites and the texts. All are looked up before any is stripped, since
+                // a strip shifts the sibling indexes that Counterpart follows.
+                Transform[] pieces =
+                {
+                    Counterpart(healthRect, _template.eliteBackdropRectTransform, copy.transform),
                     Counterpart(healthRect, _template.criticallyHurtImage
-                        ? _template.criticallyHurtImage.transform : null, copy.transform));
-                // No death face / skull — the railcannon bar is a charge meter, not a HP bar.
-                Strip(copy.transform, copiedContainer,
+                        ? _template.criticallyHurtImage.transform : null, copy.transform),
+                    // No death face / skull — the railcannon bar is a charge meter, not a HP bar.
                     Counterpart(healthRect, _template.deadImage
-                        ? _template.deadImage.transform : null, copy.transform));
-                Strip(copy.transform, copiedContainer,
-                    Counterpart(healthRect, _template.sharedSufferingRoot, copy.transform));
-                Strip(copy.transform, copiedContainer,
+                        ? _template.deadImage.transform : null, copy.transform),
+                    Counterpart(healthRect, _template.sharedSufferingRoot, copy.transform),
                     Counterpart(healthRect, _template.spriteAsNumberManager
-                        ? _template.spriteAsNumberManager.transform : null, copy.transform));
+                        ? _template.spriteAsNumberManager.transform : null, copy.transform),
+                };
+                foreach (Transform piece in pieces)
+                    Strip(copy.transform, copiedContainer, piece);
                 foreach (TMP_Text text in copy.GetComponentsInChildren<TMP_Text>(true))
                 {
                     if (text)

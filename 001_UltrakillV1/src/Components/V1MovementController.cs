@@ -1128,7 +1128,7 @@ namespace UltrakillV1.Components
             // Cleared so one release can never feed a second super jump.
             _slideReleaseTime = -10f; // one release, one super jump
             // Frames count from 1; a press in the first 8 ms counts as frame 1.
-            int frame = Mathf.Max(1, (int)(elapsed / SsjFrame));
+            int frame = (int)(elapsed / SsjFrame) + 1;
             float bonus = falloff(frame) * speedMultiplier * UkWalk * 3f;
             var target = direction.normalized * (_velocityAfterSlide.magnitude + bonus);
             // Horizontal speed is capped at 100 units/s unless the vertical speed is larger.

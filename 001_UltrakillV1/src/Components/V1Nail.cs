@@ -48,9 +48,10 @@ namespace UltrakillV1.Components
         public static V1Nail Spawn(GameObject owner, Vector3 position, Vector3 velocity, bool crit, float damageCoefficient = DamageCoefficient, bool heated = false)
         {
             // Active is in spawn order, so Active[0] is the oldest live nail; a null entry at the
-            // front is skipped and no nail is freed that call.
+            // front is skipped and no nail is freed that call. It is destroyed at once, so it
+            // leaves Active before the next nail of a burst checks the cap.
             if (Active.Count >= MaxNails && Active[0])
-                GameObject.Destroy(Active[0].gameObject);
+                GameObject.DestroyImmediate(Active[0].gameObject);
 
             // Falls back to the plain template when the heated one isn't loaded; with no template
             // at all the nail is a bare GameObject with no visuals.

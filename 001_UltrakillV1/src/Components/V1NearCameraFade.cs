@@ -156,7 +156,9 @@ namespace UltrakillV1.Components
             }
             else if (material.HasProperty(ColorId))
             {
-                Color color = material.GetColor(ColorId);
+                // The renderer's own colour is faded, as with the tint above.
+                Color color = prior.isEmpty ? material.GetColor(ColorId) : prior.GetColor(ColorId);
+                if (color == default(Color)) color = material.GetColor(ColorId);
                 color.a *= fade;
                 block.SetColor(ColorId, color);
             }

@@ -116,9 +116,9 @@ namespace UltrakillV1.Components
             rev._hip = hip;
             rev._hipPosition = hip.localPosition;
             rev._hipRotation = hip.localRotation;
-            // No ADS pose -> ADS keeps the hip position.
+            // No ADS pose -> ADS keeps the hip position and rotation.
             rev._adsPosition = adsPose ? adsPose.localPosition : hip.localPosition;
-            rev._adsRotation = adsPose ? adsPose.localRotation : Quaternion.identity;
+            rev._adsRotation = adsPose ? adsPose.localRotation : hip.localRotation;
             rev._renderers = part.GetComponentsInChildren<Renderer>(true);
             // Starts inactive; OnEnable then restarts the draw settle each time it is shown.
             part.SetActive(false);

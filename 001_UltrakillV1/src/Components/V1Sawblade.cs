@@ -199,7 +199,7 @@ namespace UltrakillV1.Components
                 }
 
                 // A touch can stop the saw for grinding; the rest of the tick is skipped then.
-                if (_stopped || !this)
+                if (_stopped || !enabled)
                 {
                     return;
                 }
@@ -238,7 +238,7 @@ namespace UltrakillV1.Components
                         // Contacts already overlapping at the start of the sweep report distance 0
                         // and no usable point, so the saw's own position is used.
                         TouchEnemy(hurtBox, hit.distance > 0f ? hit.point : _position);
-                        if (_stopped || !this)
+                        if (_stopped || !enabled)
                         {
                             return;
                         }
@@ -251,7 +251,7 @@ namespace UltrakillV1.Components
                     // A bounce replaces this tick's move; Bounce sets the new position and the
                     // rest of the distance isn't flown.
                     Bounce(hit.point, hit.normal, costHit: true);
-                    if (!this)
+                    if (!enabled)
                     {
                         return;
                     }
@@ -273,7 +273,7 @@ namespace UltrakillV1.Components
                         }
 
                         Bounce(ukHit.point, ukHit.normal, costHit: false);
-                        if (!this)
+                        if (!enabled)
                         {
                             return;
                         }
@@ -593,6 +593,9 @@ namespace UltrakillV1.Components
                 }
             }
 
+            // Destroy waits for the end of the frame; disabled now, the broken saw takes no
+            // further tick, touch or punch before that.
+            enabled = false;
             Destroy(gameObject);
         }
     }

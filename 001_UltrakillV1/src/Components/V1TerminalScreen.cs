@@ -697,9 +697,10 @@ namespace UltrakillV1.Components
             var variant = panel.Variant;
             if (!weapons || !variant.Weapon.HasValue) return;
             // The weapon to buy is the primary if it is locked, otherwise the alternate if that is
-            // locked. If neither is locked it falls back to the primary, which the unlocked check
-            // below then rejects with the error sound.
-            var oneWeaponype = !weapons.IsWeaponUnlocked(variant.Weapon.Value)
+            // locked. A primary with a base price of 0 counts as owned, as in RefreshPanel. If
+            // neither is for sale it falls back to the primary, which the checks below then
+            // reject with the error sound.
+            var oneWeaponype = variant.BasePrice != V1TerminalCatalog.Starting && !weapons.IsWeaponUnlocked(variant.Weapon.Value)
                 ? variant.Weapon.Value
                 : variant.Alternate.HasValue && !weapons.IsWeaponUnlocked(variant.Alternate.Value)
                     ? variant.Alternate.Value

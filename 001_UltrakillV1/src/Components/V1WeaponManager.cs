@@ -370,9 +370,9 @@ namespace UltrakillV1.Components
                 _unlockedWeapons.Add(weapon);
                 if (announce)
                 {
-                    // Only the authoritative player body auto-equips and announces. Other copies
-                    // just record the unlock.
-                    if (Body && Body.hasEffectiveAuthority && Body.isPlayerControlled)
+                    // Only the authoritative player body auto-equips and announces, and it equips
+                    // only a weapon its loadout carries. Other copies just record the unlock.
+                    if (Body && Body.hasEffectiveAuthority && Body.isPlayerControlled && IsWeaponSelectable(weapon))
                         SelectWeapon(weapon);
                     if (Body && Body.hasEffectiveAuthority && Body.isPlayerControlled)
                         Chat.AddMessage($"<color=#E5C962>V1 ARSENAL ACQUIRED:</color> <color=#00C0FF>{DisplayName(weapon)}</color>!");

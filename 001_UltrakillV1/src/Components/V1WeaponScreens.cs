@@ -112,6 +112,11 @@ namespace UltrakillV1.Components
                 case V1WeaponManager.WeaponType.Shotgun:
                 case V1WeaponManager.WeaponType.ShotgunPump:
                     return _meters.ContainsKey((int)weapon);
+                case V1WeaponManager.WeaponType.RailcannonElectric:
+                    return _railcannonScreen != null;
+                case V1WeaponManager.WeaponType.RocketFreeze:
+                case V1WeaponManager.WeaponType.RocketCannonball:
+                    return _rocketScreens.ContainsKey((int)weapon);
                 default:
                     return false;
             }

@@ -187,7 +187,8 @@ namespace UltrakillV1.Setup.Pipeline
         private void Fail(string key, string detail)
         {
             ErrorKey = key; ErrorDetail = detail; Log("FAILED [" + key + "] " + detail);
-            Phase = SetupPhase.Failed;
+            // A cancel ends as Cancelled, whether the builder or the coordinator saw it.
+            Phase = key == "setup.error.cancelled" ? SetupPhase.Cancelled : SetupPhase.Failed;
         }
 
         private void OpenLog()
