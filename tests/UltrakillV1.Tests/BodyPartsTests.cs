@@ -100,10 +100,7 @@ namespace UltrakillV1.Tests
         // A player's V1, the body of the given master (a new one when none is given).
         private static GameObject SpawnPlayerV1(GameObject masterObject = null)
         {
-            if (!masterObject)
-            {
-                masterObject = new GameObject("V1Master", typeof(NetworkIdentity), typeof(CharacterMaster), typeof(Inventory));
-            }
+            if (!masterObject) masterObject = new GameObject("V1Master", typeof(NetworkIdentity), typeof(CharacterMaster), typeof(Inventory));
             GameObject v1 = SpawnV1(Vector3.zero);
             CharacterBody body = v1.GetComponent<CharacterBody>();
             body.masterObject = masterObject;
@@ -119,13 +116,12 @@ namespace UltrakillV1.Tests
             V1WeaponManager first = SpawnPlayerV1().GetComponent<V1WeaponManager>();
             GameObject masterObject = first.Body.masterObject;
             Inventory inventory = masterObject.GetComponent<Inventory>();
-            V1WeaponManager Spawn() => SpawnPlayerV1(masterObject).GetComponent<V1WeaponManager>();
 
             // The player takes the shotgun off the loadout; the next body gets its item later.
             first.UnlockWeapon(WeaponType.Shotgun);
             Assert.True(V1TerminalCatalog.TryFind(WeaponType.Shotgun, out var variant, out _));
             Assert.True(V1Loadout.Cycle(first, variant, 1));
-            V1WeaponManager weapons = Spawn();
+            V1WeaponManager weapons = SpawnPlayerV1(masterObject).GetComponent<V1WeaponManager>();
             WeaponType held = weapons.CurrentWeapon;
 
             inventory.GiveItem(ModItems.ItemFor(WeaponType.Shotgun).itemIndex);
