@@ -58,7 +58,7 @@ namespace UltrakillV1.Setup.Imaging
         /// The box of the non-zero values, as (left, first row, right, last row + 1); null when
         /// the mask is empty.
         /// </summary>
-        public static (int Left, int Bottom, int Right, int Top)? BoundingBox(Mask m)
+        public static (int Left, int Top, int Right, int Bottom)? BoundingBox(Mask m)
         {
             int left = m.Width, top = m.Height, right = -1, bottom = -1;
             for (int y = 0; y < m.Height; y++)

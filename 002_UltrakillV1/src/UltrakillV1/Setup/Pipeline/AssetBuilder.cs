@@ -355,11 +355,11 @@ namespace UltrakillV1.Setup.Pipeline
             for (int i = 0; i < bomb.Pixels.Length; i += 4)
             {
                 int r = Imaging.RgbaImage.ToByte(bomb.Pixels[i]), g = Imaging.RgbaImage.ToByte(bomb.Pixels[i + 1]);
-                int bb = Imaging.RgbaImage.ToByte(bomb.Pixels[i + 2]);
+                int b = Imaging.RgbaImage.ToByte(bomb.Pixels[i + 2]);
                 // A pixel counts as glowing when it is bright red-orange: red above 180, green
                 // above 120, blue below 110 and red exceeding blue by over 110. For example (220,
                 // 150, 60) passes; (220, 150, 120) fails on blue.
-                bool glow = r > 180 && g > 120 && bb < 110 && r - bb > 110;
+                bool glow = r > 180 && g > 120 && b < 110 && r - b > 110;
                 mask.Pixels[i] = glow ? bomb.Pixels[i] : 0;
                 mask.Pixels[i + 1] = glow ? bomb.Pixels[i + 1] : 0;
                 mask.Pixels[i + 2] = glow ? bomb.Pixels[i + 2] : 0;
@@ -398,9 +398,9 @@ namespace UltrakillV1.Setup.Pipeline
         private static Imaging.Mask Fit(Imaging.Mask alpha, double angle, double box)
         {
             Imaging.Mask rotated = Imaging.ImageOps.Rotate(alpha, angle);
-            (int Left, int Bottom, int Right, int Top)? bounds = Imaging.ImageOps.BoundingBox(rotated);
+            (int Left, int Top, int Right, int Bottom)? bounds = Imaging.ImageOps.BoundingBox(rotated);
             if (bounds != null)
-                rotated = Imaging.ImageOps.Crop(rotated, bounds.Value.Left, bounds.Value.Bottom, bounds.Value.Right, bounds.Value.Top);
+                rotated = Imaging.ImageOps.Crop(rotated, bounds.Value.Left, bounds.Value.Top, bounds.Value.Right, bounds.Value.Bottom);
             // Scales so the longer side equals box; each side is kept at least one pixel so a very
             // thin shape still yields a mask.
             double scale = box / Math.Max(rotated.Width, rotated.Height);
@@ -426,11 +426,11 @@ namespace UltrakillV1.Setup.Pipeline
                 Imaging.ImageOps.AlphaComposite(canvas, Imaging.ImageOps.Tinted(Imaging.ImageOps.GaussianBlur(glowPlaced, 3), color[0] / 255f, color[1] / 255f, color[2] / 255f, 255),
                     (size - glowPlaced.Width) / 2, (size - glowPlaced.Height) / 2);
             }
-            int left = (size - placed.Width) / 2, bottom = (size - placed.Height) / 2;
+            int left = (size - placed.Width) / 2, top = (size - placed.Height) / 2;
             // A dilated black copy at alpha 200 is drawn under the white stamp to give it an
             // outline seven pixels wide.
-            Imaging.ImageOps.AlphaComposite(canvas, Imaging.ImageOps.Tinted(Imaging.ImageOps.MaxFilter(placed, 7), 0, 0, 0, 200), left, bottom);
-            Imaging.ImageOps.AlphaComposite(canvas, Imaging.ImageOps.Tinted(placed, 1, 1, 1, 255), left, bottom);
+            Imaging.ImageOps.AlphaComposite(canvas, Imaging.ImageOps.Tinted(Imaging.ImageOps.MaxFilter(placed, 7), 0, 0, 0, 200), left, top);
+            Imaging.ImageOps.AlphaComposite(canvas, Imaging.ImageOps.Tinted(placed, 1, 1, 1, 255), left, top);
             Imaging.RgbaImage over = Layer(step.Str("over"));
             if (over != null) Imaging.ImageOps.AlphaComposite(canvas, over, 0, 0);
             Unity.TextureCodec.Write(Target(step.Target), canvas, true);
@@ -484,7 +484,7 @@ namespace UltrakillV1.Setup.Pipeline
             to.Data = new byte[to.RequiredSize];
             // Channel 13 holds bone indices and channel 12 their weights; a mesh with neither uses
             // bone 0 with weight one.
-            int influences = from.Dimension(13), weights = from.Dimension(12);
+            int influences = from.Dimension(MeshVertexData.BlendIndices), weights = from.Dimension(MeshVertexData.BlendWeight);
             double minX = Double.MaxValue, minY = Double.MaxValue, minZ = Double.MaxValue;
             double maxX = Double.MinValue, maxY = Double.MinValue, maxZ = Double.MinValue;
             (double X, double Y, double Z)[] posed = new (double, double, double)[from.VertexCount];
@@ -494,8 +494,8 @@ namespace UltrakillV1.Setup.Pipeline
                 double applied = 0;
                 for (int j = 0; j < Math.Max(influences, 1); j++)
                 {
-                    int bone = influences > 0 ? (int)from.Get(13, i, j) : 0;
-                    double weight = weights > j ? from.Get(12, i, j) : (j == 0 && weights == 0) ? 1 : 0;
+                    int bone = influences > 0 ? (int)from.Get(MeshVertexData.BlendIndices, i, j) : 0;
+                    double weight = weights > j ? from.Get(MeshVertexData.BlendWeight, i, j) : (j == 0 && weights == 0) ? 1 : 0;
                     // With three indices but two stored weights of 0.5 and 0.3, the third
                     // influence gets 0.2.
                     if (j == influences - 1 && weights > 0 && weights < influences) weight = 1 - applied;
@@ -510,15 +510,15 @@ namespace UltrakillV1.Setup.Pipeline
                 {
                     if (!to.Has(ch) || !from.Has(ch)) continue;
                     int n = Math.Min(to.Dimension(ch), from.Dimension(ch));
-                    if (ch == 0)
+                    if (ch == MeshVertexData.Position)
                     {
-                        (double X, double Y, double Z) p = skin.Point(from.Get(0, i, 0), from.Get(0, i, 1), from.Get(0, i, 2));
+                        (double X, double Y, double Z) p = skin.Point(from.Get(MeshVertexData.Position, i, 0), from.Get(MeshVertexData.Position, i, 1), from.Get(MeshVertexData.Position, i, 2));
                         posed[i] = p;
-                        to.Set(0, i, 0, (float)p.X); to.Set(0, i, 1, (float)p.Y); to.Set(0, i, 2, (float)p.Z);
+                        to.Set(MeshVertexData.Position, i, 0, (float)p.X); to.Set(MeshVertexData.Position, i, 1, (float)p.Y); to.Set(MeshVertexData.Position, i, 2, (float)p.Z);
                         minX = Math.Min(minX, p.X); minY = Math.Min(minY, p.Y); minZ = Math.Min(minZ, p.Z);
                         maxX = Math.Max(maxX, p.X); maxY = Math.Max(maxY, p.Y); maxZ = Math.Max(maxZ, p.Z);
                     }
-                    else if (ch == 1 || ch == 2)
+                    else if (ch == MeshVertexData.Normal || ch == MeshVertexData.Tangent)
                     {
                         (double X, double Y, double Z) n0 = skin.Vector(from.Get(ch, i, 0), from.Get(ch, i, 1), from.Get(ch, i, 2));
                         double length = Math.Sqrt(n0.X * n0.X + n0.Y * n0.Y + n0.Z * n0.Z);

@@ -50,17 +50,17 @@ namespace UltrakillV1.Setup.Render
                 var dx = x - center;
                 var dy = y - center;
                 var normalized = (float)Math.Sqrt(dx * dx + dy * dy) / center;
-                var icondisc = (float)Math.Max(0, Math.Min(1, 1 - normalized)) * 0.55f;
+                var disc = Math.Max(0, Math.Min(1, 1 - normalized)) * 0.55f;
                 // Reads and writes the same flipped row, so the result keeps the model's
                 // orientation and only the traversal order changes. 255 is Size - 1.
                 var sy = 255 - y;
                 var index = gun.Index(x, sy);
-                var c = gun.Pixels[index + 3];
-                var @out = icon.Index(x, sy);
-                icon.Pixels[@out] = r + (gun.Pixels[index] - r) * c;
-                icon.Pixels[@out + 1] = g + (gun.Pixels[index + 1] - g) * c;
-                icon.Pixels[@out + 2] = b + (gun.Pixels[index + 2] - b) * c;
-                icon.Pixels[@out + 3] = Math.Max(c, icondisc);
+                var alpha = gun.Pixels[index + 3];
+                var outIndex = icon.Index(x, sy);
+                icon.Pixels[outIndex] = r + (gun.Pixels[index] - r) * alpha;
+                icon.Pixels[outIndex + 1] = g + (gun.Pixels[index + 1] - g) * alpha;
+                icon.Pixels[outIndex + 2] = b + (gun.Pixels[index + 2] - b) * alpha;
+                icon.Pixels[outIndex + 3] = Math.Max(alpha, disc);
             }
 
             return icon;
@@ -107,7 +107,7 @@ namespace UltrakillV1.Setup.Render
                 var count = vertexData.VertexCount;
                 // Meshes without positions (channel 0), or with truncated vertex data, are skipped
                 // whole.
-                if (!vertexData.Has(0) || vertexData.Data.Length < vertexData.RequiredSize) continue;
+                if (!vertexData.Has(MeshVertexData.Position) || vertexData.Data.Length < vertexData.RequiredSize) continue;
 
                 var sx = new double[count];
                 var sy = new double[count];
@@ -123,27 +123,27 @@ namespace UltrakillV1.Setup.Render
                 var flipWinding = drawable.World.Determinant3() < 0;
                 for (var i = 0; i < count; i++)
                 {
-                    var world = drawable.World.Point(vertexData.Get(0, i, 0), vertexData.Get(0, i, 1), vertexData.Get(0, i, 2));
+                    var world = drawable.World.Point(vertexData.Get(MeshVertexData.Position, i, 0), vertexData.Get(MeshVertexData.Position, i, 1), vertexData.Get(MeshVertexData.Position, i, 2));
                     var dx = world.x - eye.x;
                     var dy = world.y - eye.y;
                     var dz = world.z - eye.z;
-                    var xx = Dot((dx, dy, dz), right);
-                    var yy = Dot((dx, dy, dz), up);
-                    var zz = Dot((dx, dy, dz), forward);
-                    sz[i] = zz;
+                    var viewX = Dot((dx, dy, dz), right);
+                    var viewY = Dot((dx, dy, dz), up);
+                    var viewZ = Dot((dx, dy, dz), forward);
+                    sz[i] = viewZ;
                     // Perspective divide by view depth. focal * 0.5 * Size maps tan(fov/2) to the
                     // image edge, and screen y grows downward.
-                    sx[i] = xx / zz * focal * 0.5 * Size + Size * 0.5;
-                    sy[i] = Size * 0.5 - yy / zz * focal * 0.5 * Size;
+                    sx[i] = viewX / viewZ * focal * 0.5 * Size + Size * 0.5;
+                    sy[i] = Size * 0.5 - viewY / viewZ * focal * 0.5 * Size;
                     // If a channel is missing, the arrays stay zero. Zero normals then normalize
                     // to (0,0,0) and get only ambient light, and UVs sample texel (0,0).
-                    if (vertexData.Has(1))
+                    if (vertexData.Has(MeshVertexData.Normal))
                     {
-                        var worldNormal = drawable.World.Vector(vertexData.Get(1, i, 0), vertexData.Get(1, i, 1), vertexData.Get(1, i, 2));
+                        var worldNormal = drawable.World.Vector(vertexData.Get(MeshVertexData.Normal, i, 0), vertexData.Get(MeshVertexData.Normal, i, 1), vertexData.Get(MeshVertexData.Normal, i, 2));
                         var normal = Normalize(worldNormal.x, worldNormal.y, worldNormal.z);
                         nx[i] = normal.x; ny[i] = normal.y; nz[i] = normal.z;
                     }
-                    if (vertexData.Has(4)) { u[i] = vertexData.Get(4, i, 0); v[i] = vertexData.Get(4, i, 1); }
+                    if (vertexData.Has(MeshVertexData.UV0)) { u[i] = vertexData.Get(MeshVertexData.UV0, i, 0); v[i] = vertexData.Get(MeshVertexData.UV0, i, 1); }
                 }
 
                 var indices = FieldCopier.ReadBytes(drawable.Mesh["m_IndexBuffer"]);

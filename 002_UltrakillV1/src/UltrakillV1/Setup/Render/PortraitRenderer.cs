@@ -23,12 +23,12 @@ namespace UltrakillV1.Setup.Render
 
         public RgbaImage Render(SceneReader scene, long rootGameObject, RgbaImage plate, RgbaImage border)
         {
-            var model = new PickupIconRenderer(scene);
-            model.Ambient = 0.35;
-            model.AmbientBlue = 0.38;
-            model.Light = 0.95;
-            model.Specular = 0.3;
-            model.SkipMaterials = SkipMaterials;
+            var renderer = new PickupIconRenderer(scene);
+            renderer.Ambient = 0.35;
+            renderer.AmbientBlue = 0.38;
+            renderer.Light = 0.95;
+            renderer.Specular = 0.3;
+            renderer.SkipMaterials = SkipMaterials;
             var yaw = Yaw * Math.PI / 180;
             var pitch = Pitch * Math.PI / 180;
             var target = (0.0, TargetY, 0.0);
@@ -37,7 +37,7 @@ namespace UltrakillV1.Setup.Render
             var eye = (Math.Sin(yaw) * Math.Cos(pitch) * Distance, TargetY + Math.Sin(pitch) * Distance, Math.Cos(yaw) * Math.Cos(pitch) * Distance);
             // The portrait includes skinned meshes, but draws them in the bind pose vertex data,
             // without bones.
-            var body = model.RenderDrawables(scene.Drawables(rootGameObject, true), eye, target, Fov, Light);
+            var body = renderer.RenderDrawables(scene.Drawables(rootGameObject, true), eye, target, Fov, Light);
             return Compose(plate, body, border);
         }
 

@@ -116,12 +116,12 @@ namespace UltrakillV1.Setup.Render
             var skinned = _includeSkinned ? Component(gameObject, 137) : 0;
             if (skinned != 0)
             {
-                var renderer2 = Get(skinned);
-                var mesh = Get(PathOf(renderer2["m_Mesh"]));
-                if (renderer2["m_Enabled"].AsBool && mesh != null)
+                var skinnedRenderer = Get(skinned);
+                var mesh = Get(PathOf(skinnedRenderer["m_Mesh"]));
+                if (skinnedRenderer["m_Enabled"].AsBool && mesh != null)
                 {
                     var materials = new List<AssetTypeValueField>();
-                    foreach (var material in renderer2["m_Materials"]["Array"].Children) materials.Add(Get(PathOf(material)));
+                    foreach (var material in skinnedRenderer["m_Materials"]["Array"].Children) materials.Add(Get(PathOf(material)));
                     result.Add(new Drawable { World = world, Mesh = mesh, Materials = materials });
                 }
             }

@@ -26,7 +26,7 @@ public static class CopyRules
             channel["dimension"].AsByte &= 0x0F;
     }
 
-    /// <remarks>Texel data lives outside the asset behind a StreamingInfo. Copied as it stands, it names a .resS file that the target does not have, and nothing shown.</remarks>
+    /// <remarks>Texel data lives outside the asset behind a StreamingInfo. Copied as it stands, it names a .resS file that the target does not have, and nothing is shown.</remarks>
     public static void InlineStreamData(AssetClassID type, AssetTypeValueField target,
         AssetTypeValueField source, Func<string, long, long, byte[]> readResource)
     {
