@@ -137,7 +137,7 @@ namespace UltrakillV1.Components
                 if (Lightning && i > 0 && i < count - 1)
                 {
                     // Each inner point is jittered up to Width * 1.5 on both side axes.
-                    point += (side * Random.Range(-1f, 1f) + up * Random.Range(-1f, 1f)) * Width * LightningSegmentLength;
+                    point += (side * Random.Range(-1f, 1f) + up * Random.Range(-1f, 1f)) * Width * 1.5f;
                 }
                 _glow.SetPosition(i, point);
                 _core.SetPosition(i, point);
@@ -158,9 +158,9 @@ namespace UltrakillV1.Components
 
             // Width falls off quadratically while alpha falls linearly: at half Duration the width
             // is 75% and alpha 50%.
-            float brightness = 1f - k * k;
-            _glow.widthMultiplier = Width * brightness;
-            _core.widthMultiplier = Width * 0.35f * brightness;
+            float widthFactor = 1f - k * k;
+            _glow.widthMultiplier = Width * widthFactor;
+            _core.widthMultiplier = Width * 0.35f * widthFactor;
             _glow.startColor = _glow.endColor = new Color(Color.r, Color.g, Color.b, 1f - k);
             _core.startColor = _core.endColor = new Color(1f, 1f, 1f, 1f - k);
 

@@ -238,7 +238,7 @@ namespace UltrakillV1.Components
             float speed = Body ? Mathf.Max(0.1f, Body.attackSpeed) : 1f;
             // The plain nailgun's base interval is 0.04 s. At attack speed 1 that is 25 nails/s,
             // or 40 ms.
-            float baseInterval = overheat ? nailgun.OverheatInterval : 0.04f;
+            float baseInterval = overheat ? nailgun.OverheatInterval : V1Nailgun.FireInterval;
             float actualInterval = baseInterval / speed;
             float heat = overheat
                 ? nailgun.OverheatHeat

@@ -113,7 +113,7 @@ namespace UltrakillV1.Components
                 _rail = CloneBar("V1RailcannonBar", RailHeight);
                 // Without a movement controller the stamina meter defaults to three segments, the
                 // same as in UpdateStamina.
-                int bars = _movement ? _movement.StaminaBars : 3;
+                int bars = _movement ? _movement.StaminaBars : V1MovementController.BaseStaminaBars;
                 BuildSegments(bars);
                 return true;
             }
@@ -345,17 +345,17 @@ namespace UltrakillV1.Components
 
         private void UpdateStamina()
         {
-            int bars = _movement ? _movement.StaminaBars : 3;
+            int bars = _movement ? _movement.StaminaBars : V1MovementController.BaseStaminaBars;
             if (bars != _segmentFills.Length)
                 BuildSegments(bars);
             // Without a movement controller every segment shows full.
-            float stamina = _movement ? _movement.Stamina : bars * 100f;
+            float stamina = _movement ? _movement.Stamina : bars * V1MovementController.StaminaPerBar;
             float width = (1f - SegmentGap * (bars - 1)) / bars;
             for (int i = 0; i < bars; i++)
             {
                 // Each segment holds 100 stamina. For example, 150 stamina fills segment 0 fully,
                 // segment 1 half, and leaves segment 2 empty.
-                float level = Mathf.Clamp01((stamina - i * 100f) / 100f);
+                float level = Mathf.Clamp01((stamina - i * V1MovementController.StaminaPerBar) / V1MovementController.StaminaPerBar);
                 Image fill = _segmentFills[i];
                 // An empty segment's fill is hidden so only the dark backer shows.
                 fill.enabled = level > 0f;

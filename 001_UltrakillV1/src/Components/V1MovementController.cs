@@ -56,7 +56,7 @@ namespace UltrakillV1.Components
         // Rocket-jump explosions launch at most once per 0.5 s.
         float _safeExplosionLaunchCooldown;
 
-        // V1's stamina meter: 3 bars of 100, more with Fuel Cells.
+        // V1's stamina meter: 3 bars of 100, more with Hardlight Afterburners.
         public const float StaminaPerBar = 100f;
         public const int BaseStaminaBars = 3;
         public const float DashCost = 100f;
@@ -64,10 +64,10 @@ namespace UltrakillV1.Components
         {
             get
             {
-                var continuity = Body && Body.inventory ? Body.inventory.GetItemCountEffective(RoR2.RoR2Content.Items.UtilitySkillMagazine) : 0;
-                // Any Fuel Cell stack adds two bars on top of the per-stack count: 0 stacks gives
+                var afterburners = Body && Body.inventory ? Body.inventory.GetItemCountEffective(RoR2.RoR2Content.Items.UtilitySkillMagazine) : 0;
+                // Any Hardlight Afterburner stack adds two bars on top of the per-stack count: 0 stacks gives
                 // 3 bars, 1 stack gives 6, 2 stacks give 7.
-                return BaseStaminaBars + (continuity > 0 ? continuity + 2 : 0);
+                return BaseStaminaBars + (afterburners > 0 ? afterburners + 2 : 0);
             }
         }
         /// <summary>
@@ -106,7 +106,7 @@ namespace UltrakillV1.Components
         float _superJumpChance;
         float _extraJumpChance;
         public const int MaxWallJumps = 3;
-        public int WallJumpsRemaining = 3;
+        public int WallJumpsRemaining = MaxWallJumps;
         public const float WallCheckDistance = 1.6f;
         float _jumpCooldown;
         float _jumpingTimer;
@@ -147,7 +147,7 @@ namespace UltrakillV1.Components
         const float MinScaleSpeed = 0.5f;
 
         // World metres per V1 unit for the horizontal speeds.
-        float HScale => Mathf.Max(WalkSpeed, 0.5f) / UkWalk;
+        float HScale => Mathf.Max(WalkSpeed, MinScaleSpeed) / UkWalk;
 
         // A zero movement speed roots V1: no walking, dashing, sliding or jumping; the fall
         // is left alone.
@@ -599,9 +599,9 @@ namespace UltrakillV1.Components
         {
             // Sparks only fill in when no slide effect asset was spawned.
             if (!IsSliding || _slideFx || !Motor || !Motor.isGrounded || Time.time < _nextSlideSpark) return;
-            _nextSlideSpark = Time.time + 0.06f;
+            _nextSlideSpark = Time.time + SlideSparkInterval;
             var offset = -SlideDirection * 0.3f + new Vector3(UnityEngine.Random.Range(-0.2f, 0.2f),
-                SlideEyeHeightAboveCentre, UnityEngine.Random.Range(-0.2f, 0.2f));
+                0.05f, UnityEngine.Random.Range(-0.2f, 0.2f));
             Modules.V1Vfx.SpawnFlash(Body.footPosition + offset, SlideSparkColor, 0.15f, 0.12f);
         }
 
@@ -897,12 +897,12 @@ namespace UltrakillV1.Components
             }
             // Within 0.06 s of leaving the ground or of a ground jump still counts as grounded for
             // starting a slide.
-            bool justAirborne = !launchedAirborne && (_airTime < 0.06f || Time.time - _groundJumpTime < 0.06f);
+            bool justAirborne = !launchedAirborne && (_airTime < SlideCoyoteTime || Time.time - _groundJumpTime < SlideCoyoteTime);
             bool nearGround = GroundWithin(SlideMaxGroundDistance);
-            bool slamEligible = pressed && !IsRooted && (Motor.isGrounded || justAirborne || nearGround);
-            if (pressed && !slamEligible && !IsSliding && !IsSlamming)
+            bool slideEligible = pressed && !IsRooted && (Motor.isGrounded || justAirborne || nearGround);
+            if (pressed && !slideEligible && !IsSliding && !IsSlamming)
                 LogSlam($"press did nothing (launched={launchedAirborne} justAirborne={justAirborne} nearGround={nearGround} rooted={IsRooted})", force: true);
-            if (!IsSliding && _slideHeld && slamEligible)
+            if (!IsSliding && _slideHeld && slideEligible)
             {
                 if (!Motor.isGrounded) LogAirSlide("slide started off the ground");
                 StartSlide();
@@ -954,8 +954,8 @@ namespace UltrakillV1.Components
             // Vertical velocity is not touched, so the slide follows slopes and falls under
             // gravity.
             var velocityUk = SlideDirection * (UkSlide * speedMultiplier * SprintSpeedFactor) + sideways * (steer * UkSlideSteer);
-            var upk = FromUk(velocityUk);
-            Motor.velocity = new Vector3(upk.x, Motor.velocity.y, upk.z);
+            var velocity = FromUk(velocityUk);
+            Motor.velocity = new Vector3(velocity.x, Motor.velocity.y, velocity.z);
         }
 
         // Logs slide decisions off the ground (rate-limited).
@@ -1002,8 +1002,8 @@ namespace UltrakillV1.Components
             // A new slide or dash since the stop cancels the snap.
             if (_slideEndSnapTimer > 0f || IsSliding || IsDashing)
                 return;
-            var upk = FromUk(SlideDirection * UkWalk);
-            Motor.velocity = new Vector3(upk.x, Motor.velocity.y, upk.z);
+            var walk = FromUk(SlideDirection * UkWalk);
+            Motor.velocity = new Vector3(walk.x, Motor.velocity.y, walk.z);
         }
 
         // ------------------------------------------------------------------
@@ -1036,7 +1036,7 @@ namespace UltrakillV1.Components
             }
             // Coyote jump: within 0.2 s of leaving the ground, but only if V1 has not already
             // jumped.
-            if (!(bounced || Motor.isGrounded || (_airTime < 0.2f && !_jumpedSinceGrounded)))
+            if (!(bounced || Motor.isGrounded || (_airTime < CoyoteTime && !_jumpedSinceGrounded)))
                 return false;
             // Returns true so the caller sees the press handled and does not try a wall jump with
             // it.
@@ -1114,7 +1114,7 @@ namespace UltrakillV1.Components
             int stacks = Body.inventory ? Body.inventory.GetItemCountEffective(RoR2.RoR2Content.Items.JumpBoost) : 0;
             if (stacks <= 0) return Vector3.zero;
             // Grows with the square root of the stacks: 4 stacks give twice the boost of 1.
-            float speed = UnityEngine.Mathf.Sqrt(UkSlideSafetySpeed * stacks * Body.acceleration * 0.25f);
+            float speed = UnityEngine.Mathf.Sqrt(10f * stacks * Body.acceleration * 0.25f);
             return SlideDirection.normalized * (speed / HScale);
         }
 
@@ -1154,18 +1154,18 @@ namespace UltrakillV1.Components
 
             Vector3 velocityUk;
             Vector3 dir;
-            var upk = Flat(wallNormal);
-            dir = upk.normalized;
+            var flat = Flat(wallNormal);
+            dir = flat.normalized;
             if (IsSliding || Time.time - _slideReleaseTime < SsjFrame * SsjMaxFrames)
             {
                 // While sliding, the slide mirrors off the wall (blended with the wall normal)
                 // and keeps its speed, and the slide super jump is re-triggered.
                 var currentUk = VelocityUk();
                 var mirrored = Vector3.Reflect(SlideDirection, dir);
-                upk = Flat(mirrored);
+                flat = Flat(mirrored);
                 // Leaning 0.35 of the wall normal into the mirror keeps V1 moving away from the
                 // wall.
-                dir = (upk.normalized + dir * 0.35f).normalized;
+                dir = (flat.normalized + dir * 0.35f).normalized;
                 SlideDirection = dir;
                 var horizontalAfter = dir * currentUk.magnitude;
                 // Pretends a press now so TrySsj measures from the last slide release.
@@ -1328,7 +1328,7 @@ namespace UltrakillV1.Components
             // Radius and damage grow with the slam force above its starting value.
             float forceAboveBase = Mathf.Max(0f, SlamForce - 1f) / 5f;
             // Radius 10 m, plus 8 m per step, up to 22 m. Example: force 3.5 gives 0.5 → 14 m.
-            float radius = Mathf.Clamp(UkSlideSafetySpeed + forceAboveBase * 8f, UkSlideSafetySpeed, 22f);
+            float radius = Mathf.Clamp(10f + forceAboveBase * 8f, 10f, 22f);
             // Damage 2× to 6× the body's damage; the same force 3.5 gives 3×.
             float scale = Mathf.Clamp(2f + forceAboveBase * 2f, 2f, 6f);
             new BlastAttack
@@ -1401,7 +1401,7 @@ namespace UltrakillV1.Components
             velocity.y = Mathf.Max(VelocityUk().y, 0.5f * forceUk);
             LaunchUk(velocity);
             _jumpingTimer = LaunchJumpingTime;
-            _jumpCooldown = 0.2f;
+            _jumpCooldown = JumpCooldown;
         }
 
         void LaunchUk(Vector3 velocityUk)

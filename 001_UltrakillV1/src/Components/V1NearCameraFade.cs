@@ -77,21 +77,21 @@ namespace UltrakillV1.Components
             Vector3 eye = sceneCamera.transform.position;
 
             Dead.Clear();
-            foreach (var projectile in Tracked)
+            foreach (var effect in Tracked)
             {
                 // Destroyed objects are collected first, since removing from a HashSet while
                 // iterating it throws.
-                if (!projectile)
-                    Dead.Add(projectile);
-                else if (projectile.activeInHierarchy)
+                if (!effect)
+                    Dead.Add(effect);
+                else if (effect.activeInHierarchy)
                 {
-                    projectile.GetComponentsInChildren(false, Buffer);
+                    effect.GetComponentsInChildren(false, Buffer);
                     foreach (var renderer in Buffer)
                         Fade(renderer, eye, false);
                 }
             }
-            foreach (var projectile in Dead)
-                Tracked.Remove(projectile);
+            foreach (var effect in Dead)
+                Tracked.Remove(effect);
 
             CharacterBody characterBody = body.GetComponent<CharacterBody>();
             Transform modelTransform = characterBody && characterBody.modelLocator ? characterBody.modelLocator.modelTransform : null;

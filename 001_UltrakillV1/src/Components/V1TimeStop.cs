@@ -5,7 +5,7 @@ namespace UltrakillV1.Components
 {
     /// <summary>
     /// The slam's freeze. Time.timeScale is static, so one component owns it: asking for a stop while one is
-    /// running only extends it, the game is returned exactly the scale it began at, and nothing is left
+    /// running only extends it, the game gets back exactly the scale it began at, and nothing is left
     /// frozen if the component goes first.
     ///
     /// A game that is already paused or at scale 0 is left alone. <c>Available</c> puts the switch in one

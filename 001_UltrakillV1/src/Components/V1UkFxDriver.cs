@@ -154,10 +154,10 @@ namespace UltrakillV1.Components
             float fade = 1f - progress;
             // Growth eases out: at half the duration the effect is already three quarters of the
             // way to its end scale.
-            float width = Mathf.Lerp(StartScale, _endScale, 1f - fade * fade);
+            float scale = Mathf.Lerp(StartScale, _endScale, 1f - fade * fade);
             transform.localScale = HorizontalOnly
-                ? new Vector3(_baseScale.x * width, _baseScale.y, _baseScale.z * width)
-                : _baseScale * width;
+                ? new Vector3(_baseScale.x * scale, _baseScale.y, _baseScale.z * scale)
+                : _baseScale * scale;
 
             // Sprites are turned to face the view transform when billboarding is on.
             Transform viewer = BillboardSprites ? V1Vfx.ViewTransform() : null;
@@ -192,19 +192,19 @@ namespace UltrakillV1.Components
                 }
             }
 
-            foreach ((Renderer body, Color tint) in _tinted)
+            foreach ((Renderer mesh, Color tint) in _tinted)
             {
-                if (!body)
+                if (!mesh)
                 {
                     continue;
                 }
 
-                body.GetPropertyBlock(_block);
+                mesh.GetPropertyBlock(_block);
                 // With MeshOpacity 0.5 a tinted mesh starts at half its colour and still fades to
                 // zero.
-                float over = fade * MeshOpacity;
-                _block.SetColor(TintColorId, new Color(tint.r * over, tint.g * over, tint.b * over, tint.a * over));
-                body.SetPropertyBlock(_block);
+                float opacity = fade * MeshOpacity;
+                _block.SetColor(TintColorId, new Color(tint.r * opacity, tint.g * opacity, tint.b * opacity, tint.a * opacity));
+                mesh.SetPropertyBlock(_block);
             }
         }
     }

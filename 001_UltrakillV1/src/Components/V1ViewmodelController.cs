@@ -300,7 +300,7 @@ namespace UltrakillV1.Components
         public const float LandingKick = 0.03f;
         public const float LandingSpring = 150f;
 
-        private Vector3 _bobTarget = new Vector3(0.08f, -0.025f, 0f);
+        private Vector3 _bobTarget = new Vector3(BobSide, -BobDown, 0f);
 
         /// <summary>
         /// Resting local position captured from the spawned prefab.
@@ -350,39 +350,37 @@ namespace UltrakillV1.Components
                 return;
             }
 
-            const float normalSpeed = 0.52f;
-
             bool grounded = motor.isGrounded;
             bool walking = _body.inputBank && _body.inputBank.moveVector.sqrMagnitude > Mathf.Epsilon
                            && grounded && !_movement.IsSliding;
-            Vector3 hook = new Vector3(0.08f, -0.025f, 0f);
-            Vector3 anti = new Vector3(-0.08f, -0.025f, 0f);
+            Vector3 rightSide = new Vector3(BobSide, -BobDown, 0f);
+            Vector3 leftSide = new Vector3(-BobSide, -BobDown, 0f);
             if (walking)
             {
                 // Step rate per second: up to 2 near rest, falling to about 1.76 at the 0.08-side
-                // peak (2 - 0.083*3), scaled by speed relative to normalSpeed and capped at
+                // peak (2 - 0.083*3), scaled by the speed in V1 units and capped at
                 // BobFullSpeed; e.g. velocity 3.9 gives 3.9/0.52 = 7.5, so half rate.
                 float speed = dt * (2f - _bob.magnitude * 3f)
-                    * (Mathf.Min(motor.velocity.magnitude / normalSpeed, BobFullSpeed) / BobFullSpeed);
+                    * (Mathf.Min(motor.velocity.magnitude / V1MovementController.UkUnit, BobFullSpeed) / BobFullSpeed);
                 // Alternates rest, one side, rest, the other side: _bobBackToStart sends it home
                 // after each side before the next side becomes the target.
-                _bob = Vector3.MoveTowards(_bob, _bobBackToStart ? Vector3.zero : _bobTarget, speed * ShopViewScale);
+                _bob = Vector3.MoveTowards(_bob, _bobBackToStart ? Vector3.zero : _bobTarget, speed * 0.25f);
 
                 // Exact equality works because MoveTowards lands exactly on its target once within
-                // one step, so each leg ends on zero, hook or anti.
+                // one step, so each leg ends on zero, rightSide or leftSide.
                 if (_bob == Vector3.zero)
                 {
                     _bobBackToStart = false;
                 }
-                else if (_bob == hook)
+                else if (_bob == rightSide)
                 {
                     _bobBackToStart = true;
-                    _bobTarget = anti;
+                    _bobTarget = leftSide;
                 }
-                else if (_bob == anti)
+                else if (_bob == leftSide)
                 {
                     _bobBackToStart = true;
-                    _bobTarget = hook;
+                    _bobTarget = rightSide;
                 }
             }
             else
@@ -392,7 +390,7 @@ namespace UltrakillV1.Components
                 _bob = Vector3.MoveTowards(_bob, Vector3.zero, dt);
             }
             // Airborne rise/sink: up falling (negative y), down rising, smoothed.
-            float verticalSpeed = motor.velocity.y / normalSpeed;
+            float verticalSpeed = motor.velocity.y / V1MovementController.UkUnit;
             // The sign flip makes a fall (negative y) raise the viewmodel; e.g. falling at 26
             // scaled units gives +0.052, clamped to 0.05.
             float targetAirSway = grounded
@@ -400,14 +398,14 @@ namespace UltrakillV1.Components
                 : Mathf.Clamp(-verticalSpeed * AirSwayPerSpeed, -MaxAirSway, MaxAirSway);
             // Frame-rate independent smoothing: about 63% of the gap closes in each 0.1 s whatever
             // dt is.
-            _airSway = Mathf.Lerp(_airSway, targetAirSway, 1f - Mathf.Exp(-10f * dt));
+            _airSway = Mathf.Lerp(_airSway, targetAirSway, 1f - Mathf.Exp(-AirSwaySharpness * dt));
 
             if (grounded && !_wasGrounded && _lastVerticalSpeed < 0f)
             {
                 // The kick uses the speed from the last airborne frame, since this frame's
                 // grounded velocity has already lost the fall; e.g. a fall of -20 units/s becomes
                 // -38.5 scaled, giving a downward kick of 1.15 to the dip velocity.
-                _landDipVelocity -= -_lastVerticalSpeed * 0.03f;
+                _landDipVelocity -= -_lastVerticalSpeed * LandingKick;
             }
             _wasGrounded = grounded;
             _lastVerticalSpeed = verticalSpeed;
@@ -712,7 +710,7 @@ namespace UltrakillV1.Components
             GameObject flash = Instantiate(template, viewmodel.Muzzle.position, viewmodel.Muzzle.rotation);
             // With burnOut the light fade rate is 200 * 0.375 = 75, so it lasts longer than at
             // 200.
-            flash.AddComponent<V1NailgunFlash>().LightFade = 200f * (burnOut ? 0.375f : 1f);
+            flash.AddComponent<V1NailgunFlash>().LightFade = V1NailgunFlash.LightFadeSpeed * (burnOut ? 0.375f : 1f);
         }
 
         // ---- Revolver charge -------------------------------------------
@@ -841,7 +839,7 @@ namespace UltrakillV1.Components
             if (_cylinder && dt > 0f)
             {
                 // Spins freely when fast enough, otherwise settles on the nearest chamber.
-                float speed = level * AirSwaySharpness;
+                float speed = level * 10f;
                 // At the multiplier of 10 the cylinder spins freely only above level 24 (charge
                 // 0.24); below that it eases to the nearest 120-degree chamber at 240 degrees per
                 // second.
@@ -936,12 +934,12 @@ namespace UltrakillV1.Components
                         // nears its goal, so the blend starts fast and still finishes in bounded
                         // time.
                         current = Mathf.MoveTowards(current, 1f,
-                            dt / AirSwaySharpness + 5f * dt * (1f - current));
+                            dt / 10f + 5f * dt * (1f - current));
                     }
                     else if (!ShopMode && current > 0f)
                     {
                         current = Mathf.MoveTowards(current, 0f,
-                            dt / AirSwaySharpness + 5f * dt * current);
+                            dt / 10f + 5f * dt * current);
                     }
                     animator.SetLayerWeight(layer, current);
                     weight = Mathf.Max(weight, current);

@@ -420,7 +420,7 @@ namespace UltrakillV1.Components
 
             // Arm rotation Lerp(360, 0, meter).
             float meter;
-            float chargesAt = 1f;
+            float alphaScale = 1f;
             Color target;
             Vector3 shake = Vector3.zero;
             if (weapon == V1WeaponManager.WeaponType.RocketFreeze)
@@ -445,7 +445,7 @@ namespace UltrakillV1.Components
                     shake = new Vector3(Random.Range(-amount, amount), Random.Range(-amount, amount), Random.Range(-amount, amount));
                 }
                 else if (_launcher.CannonballCharge < 1f)
-                    chargesAt = 0.5f; // half alpha until charged
+                    alphaScale = 0.5f; // half alpha until charged
             }
             // A meter of 0 puts the arm at 360 degrees and a meter of 1 at 0, so the arm sweeps
             // back around as the meter fills.
@@ -453,7 +453,7 @@ namespace UltrakillV1.Components
             if (screen.Meter) screen.Meter.fillAmount = meter;
             // The whole face takes the tint; each piece keeps its authored alpha.
             foreach (var (image, a) in screen.Colorables)
-                if (image) image.color = new Color(target.r, target.g, target.b, a * chargesAt);
+                if (image) image.color = new Color(target.r, target.g, target.b, a * alphaScale);
             // The base position is re-added every frame so the shake never builds up.
             if (screen.Root) screen.Root.localPosition = screen.RootPosition + shake;
         }
@@ -525,23 +525,23 @@ namespace UltrakillV1.Components
                 return;
 
             // Charging fills toward red; spent cores show grey; otherwise full.
-            float slider = meter.Slider.maxValue;
+            float sliderMax = meter.Slider.maxValue;
             Color target;
             // CoreCharge is taken as 0..1 and scaled to the slider's max. The spent-cores branch
             // runs only while nothing is charging.
             if (_weapons.CoreCharge > 0f)
             {
-                meter.Slider.value = _weapons.CoreCharge * slider;
+                meter.Slider.value = _weapons.CoreCharge * sliderMax;
                 target = Color.Lerp(meter.BaseColor, DangerColor, _weapons.CoreCharge);
             }
             else if (_weapons.CoreCharges < 1f)
             {
-                meter.Slider.value = _weapons.CoreCharges * slider;
+                meter.Slider.value = _weapons.CoreCharges * sliderMax;
                 target = Color.gray;
             }
             else
             {
-                meter.Slider.value = slider;
+                meter.Slider.value = sliderMax;
                 target = meter.BaseColor;
             }
             if (meter.Fill) meter.Fill.color = target;
@@ -579,7 +579,7 @@ namespace UltrakillV1.Components
                         ? OverchargeColor(overcharge) : Color.black;
                 return;
             }
-            // The timer is reset so a fresh overcharge starts on the black half of its cycle.
+            // The timer is reset so a fresh overcharge starts on the lit half of its cycle.
             _beepTimer = 0f;
             int display = Mathf.Min(pumps, 3);
             // The slider's max is assumed to be 60, with two pumps reading 40 and at the full
