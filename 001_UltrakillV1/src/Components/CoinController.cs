@@ -85,7 +85,7 @@ namespace UltrakillV1.Components
             // The red glint marks the start of the split window that HitTimes uses.
             if (!_flashed && _age >= SplitFlashStart) { _flashed = true; Glint(FlashColor, 0.117f); }
             // The charged glint lasts 4 seconds.
-            if (!_charged && _age >= ChargedAfter) { _charged = true; Glint(ChargedColor, 2f * 2f); }
+            if (!_charged && _age >= ChargedAfter) { _charged = true; Glint(ChargedColor, 4f); }
             if (_age >= HittableAfter && _rigidbody && !_rigidbody.isKinematic && _rigidbody.velocity.magnitude < 1f)
             {
                 // The timer drains at 10 per second from 1. A coin moving under 1 m/s for about
@@ -191,7 +191,7 @@ namespace UltrakillV1.Components
             // The explosive search is centred on the coin and also uses the attacker's position,
             // within 52 units.
             Vector3 search = attacker ? attacker.transform.position : transform.position;
-            return V1Explosive.FindNear(transform.position, search, 52f);
+            return V1Explosive.FindNear(transform.position, search, CoreRange);
         }
         private HurtBox FindTarget(GameObject attacker, CoinShot shot)
         {
@@ -201,7 +201,7 @@ namespace UltrakillV1.Components
                 searchDirection = Vector3.up,
                 maxAngleFilter = 180f,
                 minDistanceFilter = 0f,
-                maxDistanceFilter = 520f,
+                maxDistanceFilter = RicochetRange,
                 teamMaskFilter = TeamMask.GetEnemyTeams(TeamComponent.GetObjectTeam(attacker)),
                 filterByLoS = true,
                 sortMode = BullseyeSearch.SortMode.Distance
@@ -369,7 +369,7 @@ namespace UltrakillV1.Components
                 aimVector = direction.normalized,
                 minSpread = 0f, maxSpread = 0f, bulletCount = 1, damage = (body ? body.damage : 12f) * coefficient,
                 damageType = source, isCrit = true, force = 600f, procCoefficient = 1f, radius = 0.3f,
-                smartCollision = true, maxDistance = 520f,
+                smartCollision = true, maxDistance = RicochetRange,
                 tracerEffectPrefab = ModAssets.CoinRicochetTracer,
                 hitEffectPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/HitsparkBandit2Pistol")
             }.Fire();
@@ -379,7 +379,7 @@ namespace UltrakillV1.Components
             CharacterBody body = attacker ? attacker.GetComponent<CharacterBody>() : null;
             // Flat bonus added on top of the shot's own damage. With body damage 12 and Power 2 it
             // is 12 * 2.5 * 2 * 0.125 = 7.5.
-            float extra = (body ? body.damage : 12f) * UkDamageCoefficient * Power * 0.125f;
+            float extra = (body ? body.damage : 12f) * UkDamageCoefficient * Power * PiercingPowerBonus;
             BulletAttack beam = new BulletAttack
             {
                 owner = attacker, weapon = attacker, origin = origin, aimVector = direction.normalized,
@@ -488,8 +488,8 @@ namespace UltrakillV1.Components
         public void Chargeback(GameObject shooter, float damage)
         {
             if (!CanBeHit) return;
-            // Same scaling as TryChargeback, written with the literal values 5 and 2.
-            HitByShot(new CoinShot { Attacker = Owner, Kind = ShotKind.Deflected, BeamDamage = damage * 5f * Power / 2f, PreferredTarget = shooter });
+            // Same scaling as TryChargeback.
+            HitByShot(new CoinShot { Attacker = Owner, Kind = ShotKind.Deflected, BeamDamage = damage * ChargebackMultiplier * Power / BasePower, PreferredTarget = shooter });
             FlashOwner(Owner, 0.25f);
             Chat.AddMessage("<color=#FF4040>+ CHARGEBACK</color>");
         }

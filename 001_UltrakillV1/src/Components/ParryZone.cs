@@ -71,8 +71,8 @@ namespace UltrakillV1.Components
                 {
                     // With V1TimeStop available, no hit stop is passed here. Otherwise an enemy
                     // parry gets 0.25 s and a friendly boost gets BoostHitstop.
-                    float boostHitstop = V1TimeStop.Available ? 0f : (isEnemy ? 0.25f : BoostHitstop);
-                    V1ParriedProjectile.Parry(projectile, Owner, aimRay.direction, boostHitstop, isEnemy);
+                    float hitstop = V1TimeStop.Available ? 0f : (isEnemy ? 0.25f : BoostHitstop);
+                    V1ParriedProjectile.Parry(projectile, Owner, aimRay.direction, hitstop, isEnemy);
                 }
             }
 
@@ -85,8 +85,8 @@ namespace UltrakillV1.Components
             // never sees projectile results here.
             bool timedHit = isServer && isAuthority && (parriedSomething || hookedSomething);
             bool hitAnything = false;
-            bool hadCoins = false;
-            bool bouncedCoinCharged = timedHit;
+            bool hitCannonball = false;
+            bool playHook = timedHit;
 
             // Sawblades that bounced off a wall, or are orbiting a magnet, can be
             // punched back out.
@@ -105,7 +105,7 @@ namespace UltrakillV1.Components
                         continue;
                     blade.Punch(aimRay.direction);
                     hitAnything = true;
-                    bouncedCoinCharged = true;
+                    playHook = true;
                 }
 
                 // Iterates over a copy for the same reason as the sawblades.
@@ -119,7 +119,7 @@ namespace UltrakillV1.Components
                     if (!cannonball.InPunchReach(hookPos, ParryRadius) || !_handled.Add(cannonball))
                         continue;
                     cannonball.Punch(aimRay);
-                    hadCoins = true;
+                    hitCannonball = true;
                 }
 
                 // A copy as well: a punched coin spawns its replacement into ActiveCoins.
@@ -133,13 +133,13 @@ namespace UltrakillV1.Components
                         continue;
                     // A charged coin counts as a boosted hit.
                     if (coin.Charged)
-                        bouncedCoinCharged = true;
+                        playHook = true;
                     coin.Punch(Owner, aimRay);
                     hitAnything = true;
                 }
             }
 
-            if (hadCoins)
+            if (hitCannonball)
             {
                 V1ViewmodelController.TryPlay(Owner, "Hook", 0.065f);
                 V1Hitstop vfxHitstop = Owner.GetComponent<V1Hitstop>();
@@ -150,7 +150,7 @@ namespace UltrakillV1.Components
 
             // Returns false only when nothing at all was touched, so the caller can tell a whiff
             // from a hit.
-            if (!parriedSomething && !hookedSomething && !hitAnything && !hadCoins)
+            if (!parriedSomething && !hookedSomething && !hitAnything && !hitCannonball)
                 return false;
 
             // A parry fully heals the owner on the server.
@@ -169,7 +169,7 @@ namespace UltrakillV1.Components
 
             // A cannonball-only punch skips this feedback; its flash was already played above.
             if (isAuthority && (timedHit || hitAnything))
-                PlayOwnerFeedback(Owner, parriedSomething && timedHit, bouncedCoinCharged);
+                PlayOwnerFeedback(Owner, parriedSomething && timedHit, playHook);
 
             return true;
         }

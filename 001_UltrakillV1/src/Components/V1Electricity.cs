@@ -54,7 +54,7 @@ namespace UltrakillV1.Components
 
             // Gathers each health component the bullet hit, so each one is electrified once after
             // the shot, even if several hurtboxes were hit.
-            var ignore = new HashSet<HealthComponent>();
+            var hitTargets = new HashSet<HealthComponent>();
             new BulletAttack
             {
                 owner = attacker,
@@ -79,14 +79,14 @@ namespace UltrakillV1.Components
                 hitCallback = delegate (BulletAttack bullet, ref BulletAttack.BulletHit info)
                 {
                     if (info.hitHurtBox && info.hitHurtBox.healthComponent)
-                        ignore.Add(info.hitHurtBox.healthComponent);
+                        hitTargets.Add(info.hitHurtBox.healthComponent);
                     return BulletAttack.defaultHitCallback(bullet, ref info);
                 },
             }.Fire();
 
             // Runs only after Fire returns, so the electrify pass sees the beam's damage already
             // applied.
-            foreach (HealthComponent target in ignore)
+            foreach (HealthComponent target in hitTargets)
                 Electrify(attacker, target);
 
             if (coin)
@@ -123,7 +123,7 @@ namespace UltrakillV1.Components
                 return;
             V1Hitstop hitstop = attacker.GetComponent<V1Hitstop>();
             if (hitstop)
-                hitstop.ParryFlash(MagnetZapDelay);
+                hitstop.ParryFlash(V1Hitstop.ParryDuration);
         }
 
         public static void Electrify(GameObject attacker, HealthComponent target)
@@ -139,8 +139,8 @@ namespace UltrakillV1.Components
                 return;
 
             // Only an attacker with a weapon manager conducts. Without one, nothing happens.
-            MonoBehaviour runner = attacker.GetComponent<V1WeaponManager>();
-            if (!runner)
+            MonoBehaviour weaponManager = attacker.GetComponent<V1WeaponManager>();
+            if (!weaponManager)
                 return;
 
             // Marks the target until its aftershock ends, so a second beam inside the 0.5 s delay

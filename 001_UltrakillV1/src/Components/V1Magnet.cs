@@ -234,7 +234,7 @@ namespace UltrakillV1.Components
                 // before CharacterMotor.ApplyForce consumes it as velocity, matching vanilla
                 // force-carrying code, so dividing keeps the pull in meters per second.
                 float mass = body.characterMotor ? body.characterMotor.mass
-                    : (body.rigidbody ? body.rigidbody.mass : UkThrowSpeed);
+                    : (body.rigidbody ? body.rigidbody.mass : 100f);
                 body.healthComponent.TakeDamageForce(velocityChange * mass, alwaysApply: true, disableAirControlUntilCollision: true);
             }
             public void Serialize(NetworkWriter writer) { writer.Write(Target); writer.Write(VelocityChange); }
@@ -463,7 +463,7 @@ namespace UltrakillV1.Components
 
             if (released.Count > 0)
                 ModSounds.Play(ModSounds.Explosion, gameObject, 1.4f, 0.4f);
-            V1Vfx.SpawnFlash(origin, Color.red, 1f, NailWeight);
+            V1Vfx.SpawnFlash(origin, Color.red, 1f, 0.2f);
             UnityEngine.Object.Destroy(gameObject);
         }
     }

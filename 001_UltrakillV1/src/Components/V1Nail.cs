@@ -138,14 +138,14 @@ namespace UltrakillV1.Components
             UpdateMagnets();
 
             // Nails drop under a constant downward acceleration.
-            Vector3 accelerationDown = Vector3.down * 20.8f;
+            Vector3 acceleration = Vector3.down * 20.8f;
             Vector3 origin = _position;
 
             // The nail is pulled toward every magnet holding it.
             foreach (var mag in Magnets)
-                if (mag) accelerationDown += mag.PullOn(origin, Velocity);
+                if (mag) acceleration += mag.PullOn(origin, Velocity);
 
-            Velocity += accelerationDown * dt;
+            Velocity += acceleration * dt;
 
             Vector3 step = Velocity * dt;
             float stepDist = step.magnitude;

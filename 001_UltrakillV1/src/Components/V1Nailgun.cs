@@ -191,9 +191,9 @@ namespace UltrakillV1.Components
                 ModSounds.StopLoop(ModSounds.NailgunSpin, gameObject);
 
             // Magnets recharge up to the capacity minus the magnets still placed.
-            float magnetsInUse = MagnetCapacity - V1Magnet.CountOwnedBy(gameObject);
-            if (MagnetCharge < magnetsInUse)
-                MagnetCharge = Mathf.MoveTowards(MagnetCharge, magnetsInUse, MagnetRechargePerSecond * dt);
+            float magnetLimit = MagnetCapacity - V1Magnet.CountOwnedBy(gameObject);
+            if (MagnetCharge < magnetLimit)
+                MagnetCharge = Mathf.MoveTowards(MagnetCharge, magnetLimit, MagnetRechargePerSecond * dt);
         }
 
         private void UpdateHeat(float dt)

@@ -21,7 +21,7 @@ namespace UltrakillV1.Components
         /// <summary>
         /// The charge starts full, so the first shot is ready at once.
         /// </summary>
-        public float Charge = 5f;
+        public float Charge = FullCharge;
         public bool IsReady => Charge >= FullCharge;
         /// <summary>
         /// Fill reaches 1 at SnapCharge, the same moment Charge snaps to FullCharge.

@@ -299,13 +299,13 @@ namespace UltrakillV1.Components {
 			_attempted = false;
 			_reloadAge = 0f;
 			_primaryWasDown = _body.inputBank && _body.inputBank.skill1.down;
-			float a = Mathf.Max(0.1f, _body.attackSpeed);
-			float L = ModConfig.RailgunReloadTime.Value;
-			float s = L / ReloadDuration;
-			float hold = (BoostWindowDelay + BoostWindowDuration) * s;
-			_reloadDuration = hold + (L - hold) / a;
-			_windowStart = Mathf.Min(BoostWindowDelay * s / L * _reloadDuration, BoostWindowDelay * s);
-			_windowEnd = Mathf.Max(hold / L * _reloadDuration, hold);
+			float attackSpeed = Mathf.Max(0.1f, _body.attackSpeed);
+			float reloadTime = ModConfig.RailgunReloadTime.Value;
+			float windowScale = reloadTime / ReloadDuration;
+			float hold = (BoostWindowDelay + BoostWindowDuration) * windowScale;
+			_reloadDuration = hold + (reloadTime - hold) / attackSpeed;
+			_windowStart = Mathf.Min(BoostWindowDelay * windowScale / reloadTime * _reloadDuration, BoostWindowDelay * windowScale);
+			_windowEnd = Mathf.Max(hold / reloadTime * _reloadDuration, hold);
 		}
 
 		private bool InBoostWindow() {

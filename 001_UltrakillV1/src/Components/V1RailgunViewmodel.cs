@@ -45,7 +45,7 @@ namespace UltrakillV1.Components
         // The gun is hidden once the ADS weight reaches this.
         public const float HiddenAtWeight = 0.985f;
 
-        // Cached part parts (build path).
+        // Cached parts (build path).
         private Transform _pose;
         private Transform _gunRoot;
         private Renderer _renderer;
@@ -110,16 +110,16 @@ namespace UltrakillV1.Components
                 smr.updateWhenOffscreen = true;
                 if (!RailgunAssets.GunMesh) smr.enabled = false; // no mesh: keep it hidden
             }
-            V1RailgunViewmodel rev = part.AddComponent<V1RailgunViewmodel>();
-            rev._railgun = body ? body.GetComponent<V1Railgun>() : null;
-            rev._animator = rig.GetComponent<Animator>();
-            rev._hip = hip;
-            rev._hipPosition = hip.localPosition;
-            rev._hipRotation = hip.localRotation;
+            V1RailgunViewmodel gunViewmodel = part.AddComponent<V1RailgunViewmodel>();
+            gunViewmodel._railgun = body ? body.GetComponent<V1Railgun>() : null;
+            gunViewmodel._animator = rig.GetComponent<Animator>();
+            gunViewmodel._hip = hip;
+            gunViewmodel._hipPosition = hip.localPosition;
+            gunViewmodel._hipRotation = hip.localRotation;
             // No ADS pose -> ADS keeps the hip position and rotation.
-            rev._adsPosition = adsPose ? adsPose.localPosition : hip.localPosition;
-            rev._adsRotation = adsPose ? adsPose.localRotation : hip.localRotation;
-            rev._renderers = part.GetComponentsInChildren<Renderer>(true);
+            gunViewmodel._adsPosition = adsPose ? adsPose.localPosition : hip.localPosition;
+            gunViewmodel._adsRotation = adsPose ? adsPose.localRotation : hip.localRotation;
+            gunViewmodel._renderers = part.GetComponentsInChildren<Renderer>(true);
             // Starts inactive; OnEnable then restarts the draw settle each time it is shown.
             part.SetActive(false);
         }
@@ -146,16 +146,16 @@ namespace UltrakillV1.Components
             if (align) align.localScale = Vector3.one * GunScale;
             model.SetActive(true);
 
-            var viewmodel3 = wrapGo.AddComponent<V1RailgunViewmodel>();
-            viewmodel3._railgun = body ? body.GetComponent<V1Railgun>() : null;
-            viewmodel3._pose = pose;
-            viewmodel3._gunRoot = RailgunAssets.FindDeep(model.transform, "GunRoot");
-            viewmodel3._renderer = model.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            viewmodel3._topRail = RailgunAssets.FindDeep(model.transform, "TopRailSlider");
-            viewmodel3._bottomRail = RailgunAssets.FindDeep(model.transform, "BottomRailSlider");
-            if (viewmodel3._topRail) viewmodel3._topRailRest = viewmodel3._topRail.localPosition;
-            if (viewmodel3._bottomRail) viewmodel3._bottomRailRest = viewmodel3._bottomRail.localPosition;
-            viewmodel3.ApplyPose();
+            var gunViewmodel = wrapGo.AddComponent<V1RailgunViewmodel>();
+            gunViewmodel._railgun = body ? body.GetComponent<V1Railgun>() : null;
+            gunViewmodel._pose = pose;
+            gunViewmodel._gunRoot = RailgunAssets.FindDeep(model.transform, "GunRoot");
+            gunViewmodel._renderer = model.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            gunViewmodel._topRail = RailgunAssets.FindDeep(model.transform, "TopRailSlider");
+            gunViewmodel._bottomRail = RailgunAssets.FindDeep(model.transform, "BottomRailSlider");
+            if (gunViewmodel._topRail) gunViewmodel._topRailRest = gunViewmodel._topRail.localPosition;
+            if (gunViewmodel._bottomRail) gunViewmodel._bottomRailRest = gunViewmodel._bottomRail.localPosition;
+            gunViewmodel.ApplyPose();
             // The pose is applied once before hiding so the first shown frame is not at the
             // template's origin.
             wrapGo.SetActive(false);
@@ -232,10 +232,10 @@ namespace UltrakillV1.Components
             Vector3 p = Vector3.Lerp(HipPosition, AdsPosition, aw);
             Quaternion q = Quaternion.Slerp(Quaternion.Euler(HipEuler), Quaternion.Euler(AdsEuler), aw);
             // The draw settle fades over 0.4379 s.
-            float speed = Mathf.Clamp01((Time.time - _drawnAt) / 0.4379f);
-            // Cubic ease-out of the draw: half way through the settle (speed 0.5) the offset is
+            float drawProgress = Mathf.Clamp01((Time.time - _drawnAt) / 0.4379f);
+            // Cubic ease-out of the draw: half way through the settle (drawProgress 0.5) the offset is
             // still 0.125 of full, and it is exactly zero from 0.4379 s on.
-            float f = Mathf.Pow(1f - speed, 3f); // fades to zero once drawn
+            float f = Mathf.Pow(1f - drawProgress, 3f); // fades to zero once drawn
             p += EquipOffset * f;
             // The equip pitch is applied before the hold rotation, so it tilts in the parent's
             // frame rather than about the tilted gun.

@@ -67,7 +67,7 @@ namespace UltrakillV1.Components
         /// Speed in the scale where 0.52 world units equal one unit; the flying speed of 52 u/s
         /// gives 100, matching UkSpeed.
         /// </summary>
-        public float SpeedUk => _velocity.magnitude / 0.52f;
+        public float SpeedUk => _velocity.magnitude / V1MovementController.UkUnit;
         public static int CountOwnedBy(GameObject owner)
         {
             int count = 0;
@@ -178,7 +178,7 @@ namespace UltrakillV1.Components
             float dt = Time.fixedDeltaTime;
             _age += dt;
             // A rocket that outlives Lifetime is removed without a blast, but the mirror is still
-            // told that it exploded.
+            // told to remove it.
             if (_age > Lifetime)
             {
                 V1Network.MirrorEventFor(Owner, MirrorId, V1Network.MirrorEventType.Remove, _position, default);
@@ -290,14 +290,14 @@ namespace UltrakillV1.Components
         // in line of sight: at 180 deg/s while flying, instantly while frozen.
         private void FollowMagnets()
         {
-            V1Magnet visible = null, hostile = null;
+            V1Magnet first = null, hostile = null;
             foreach (var magnet in V1Magnet.Active)
             {
                 if (!magnet || magnet.Owner != Owner || !magnet.Contains(_position)) continue;
-                if (!visible) visible = magnet;
+                if (!first) first = magnet;
                 if (magnet.OnEnemy && !Physics.Linecast(_position, magnet.Center, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) hostile = magnet;
             }
-            var target = hostile ? hostile : visible;
+            var target = hostile ? hostile : first;
             if (!target) return;
             var want = target.Center - _position;
             // When the rocket sits on the magnet centre there is no direction to look toward, so
@@ -359,8 +359,8 @@ namespace UltrakillV1.Components
             var body = health ? health.body : null;
             var motor = body ? body.characterMotor : null;
             // Targets in the air that are neither grounded nor flying count as empowering the hit.
-            bool steamed = motor && !motor.isGrounded && !motor.isFlying;
-            bool empowered = LevelledUp || Riding || steamed;
+            bool airborne = motor && !motor.isGrounded && !motor.isFlying;
+            bool empowered = LevelledUp || Riding || airborne;
 
             foreach (var magnet in V1Magnet.Active)
             {
@@ -412,19 +412,19 @@ namespace UltrakillV1.Components
             var motor = movement.Motor;
             if (!motor) return;
 
-            float v1 = 0.52f;
-            float distance = Vector3.Distance(body.footPosition, _position + transform.forward * v1);
+            float unit = V1MovementController.UkUnit;
+            float distance = Vector3.Distance(body.footPosition, _position + transform.forward * unit);
             bool falling = motor.velocity.y < 0f;
 
             // The ride range is measured from the owner's feet to a point one step ahead of the
             // rocket's position along its heading; 2.25 times 0.52 gives about 1.17 units.
-            if (distance < UkRideRange * v1 && falling && !motor.isGrounded && _rideable && !movement.RidingRocket)
+            if (distance < UkRideRange * unit && falling && !motor.isGrounded && _rideable && !movement.RidingRocket)
             {
                 // A ride starts only when the player re-enters range after leaving it; the flag
                 // starts true, so a rocket never catches its owner during the first approach.
                 if (!_playerInRidingRange) StartRide(movement);
             }
-            else if (_playerInRidingRange && (distance > UkRideLeaveRange * v1 || motor.isGrounded || !falling))
+            else if (_playerInRidingRange && (distance > UkRideLeaveRange * unit || motor.isGrounded || !falling))
             {
                 _playerInRidingRange = false;
             }
@@ -462,17 +462,17 @@ namespace UltrakillV1.Components
         // ahead of the tip when something is overhead.
         public Vector3 RiderFeetPosition()
         {
-            float v1 = 0.52f;
-            Vector3 probe = _position + transform.forward * v1;
+            float unit = V1MovementController.UkUnit;
+            Vector3 probe = _position + transform.forward * unit;
             // When a ceiling lies within four steps above the rocket, the feet are placed at the
             // tip instead, moved down when something is directly above the tip.
-            if (Physics.Raycast(probe, transform.up, 4f * v1, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(probe, transform.up, 4f * unit, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
-                if (!Physics.Raycast(probe, Vector3.up, out var floor, 2f * v1, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(probe, Vector3.up, out var floor, 2f * unit, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     return probe;
                 return probe + Vector3.down * floor.distance;
             }
-            return _position + transform.up * (2f * v1) + transform.forward * v1;
+            return _position + transform.up * (2f * unit) + transform.forward * unit;
         }
 
         // Checks a capsule at the rider's next feet position for world geometry.

@@ -82,7 +82,7 @@ namespace UltrakillV1.Components
             var dt = Time.deltaTime;
             // A secondary cooldown scale of 0.5 doubles recharge speed. The scale is floored at
             // 0.05, so recharge is at most 20 times faster.
-            var rd = dt / RechargeScale();
+            var rechargeDt = dt / RechargeScale();
             if (Cooldown > 0f)
             {
                 // Attack speed is floored at 0.1 so the cooldown always drains. At attack speed 2,
@@ -99,7 +99,7 @@ namespace UltrakillV1.Components
                 CannonballCharge = Mathf.MoveTowards(
                     CannonballCharge,
                     CannonballCapacity,
-                    rd * CannonballRechargePerSecond);
+                    rechargeDt * CannonballRechargePerSecond);
             }
 
             // While frozen the pool drains one second per second. Otherwise it refills at half the
@@ -107,7 +107,7 @@ namespace UltrakillV1.Components
             FreezeTime = Mathf.MoveTowards(
                 FreezeTime,
                 Frozen ? 0f : FreezeCapacity,
-                Frozen ? dt : rd / 2f);
+                Frozen ? dt : rechargeDt / 2f);
             if (Frozen)
             {
                 // Pitch falls from 1 toward 0.75 as the pool empties.

@@ -264,7 +264,7 @@ namespace UltrakillV1.Components
                         if (!Physics.Raycast(
                                 _position,
                                 Velocity.normalized,
-                                out var ukHit,
+                                out var followUpHit,
                                 ExtraBounceDistance,
                                 LayerIndex.world.mask,
                                 QueryTriggerInteraction.Ignore))
@@ -272,7 +272,7 @@ namespace UltrakillV1.Components
                             break;
                         }
 
-                        Bounce(ukHit.point, ukHit.normal, costHit: false);
+                        Bounce(followUpHit.point, followUpHit.normal, costHit: false);
                         if (!enabled)
                         {
                             return;
@@ -344,10 +344,9 @@ namespace UltrakillV1.Components
 
             var speed = Velocity.magnitude;
             var toMagnet = (orbiting.transform.position - _position).normalized;
-            var count = _magnetDirection;
             // The heading toward the magnet is turned 85 degrees about world up to the orbit side.
             // The saw thus runs nearly tangent and circles.
-            var target = Quaternion.Euler(0f, 85f * count, 0f) * (toMagnet * speed);
+            var target = Quaternion.Euler(0f, 85f * _magnetDirection, 0f) * (toMagnet * speed);
             // An unlimited angle snaps straight to the target heading. The target has the same
             // length, so speed is kept.
             Velocity = Vector3.RotateTowards(Velocity, target, float.PositiveInfinity, speed);
@@ -392,13 +391,13 @@ namespace UltrakillV1.Components
             // Inside a magnet field a wall bounce reverses the orbit and costs less.
             if (costHit)
             {
-                var altered = InMagnetField();
-                if (altered)
+                var inField = InMagnetField();
+                if (inField)
                 {
                     _magnetDirection = -_magnetDirection;
                 }
 
-                HitAmount -= altered ? 0.10f : 0.25f;
+                HitAmount -= inField ? 0.10f : 0.25f;
             }
             else
             {

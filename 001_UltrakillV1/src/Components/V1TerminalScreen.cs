@@ -610,7 +610,7 @@ namespace UltrakillV1.Components
         {
             var variant = panel.Variant;
             // An implemented variant with a base price of 0 counts as owned without an unlock.
-            bool primaryOwned = variant.BasePrice == 0 && variant.Implemented ||
+            bool primaryOwned = variant.BasePrice == V1TerminalCatalog.Starting && variant.Implemented ||
                                 variant.Weapon.HasValue && weapons && weapons.IsWeaponUnlocked(variant.Weapon.Value);
             bool altOwned = variant.Alternate.HasValue && weapons && weapons.IsWeaponUnlocked(variant.Alternate.Value);
             // Once the primary is owned, the alternate is the next thing for sale.
@@ -664,8 +664,8 @@ namespace UltrakillV1.Components
                 panel.Equipment.gameObject.SetActive(showEquipment);
             if (showEquipment)
             {
-                var status2 = V1Loadout.GetStatus(weapons, variant);
-                switch (status2)
+                var equipStatus = V1Loadout.GetStatus(weapons, variant);
+                switch (equipStatus)
                 {
                     case V1Loadout.Status.Unequipped:
                         panel.EquipText.text = "Unequipped";
@@ -686,7 +686,7 @@ namespace UltrakillV1.Components
                 }
                 // The icon shows the alternate's sprite only while the status is exactly
                 // Alternate. A missing sprite leaves the current one in place.
-                var sprite = V1TerminalUI.GetSprite(status2 == V1Loadout.Status.Alternate ? variant.AlternateSprite : variant.Sprite);
+                var sprite = V1TerminalUI.GetSprite(equipStatus == V1Loadout.Status.Alternate ? variant.AlternateSprite : variant.Sprite);
                 if (sprite && panel.Icon.sprite != sprite) panel.Icon.sprite = sprite;
             }
         }
@@ -700,19 +700,19 @@ namespace UltrakillV1.Components
             // locked. A primary with a base price of 0 counts as owned, as in RefreshPanel. If
             // neither is for sale it falls back to the primary, which the checks below then
             // reject with the error sound.
-            var oneWeaponype = variant.BasePrice != V1TerminalCatalog.Starting && !weapons.IsWeaponUnlocked(variant.Weapon.Value)
+            var toBuy = variant.BasePrice != V1TerminalCatalog.Starting && !weapons.IsWeaponUnlocked(variant.Weapon.Value)
                 ? variant.Weapon.Value
                 : variant.Alternate.HasValue && !weapons.IsWeaponUnlocked(variant.Alternate.Value)
                     ? variant.Alternate.Value
                     : variant.Weapon.Value;
             // This check is run again here at click time, because ownership and sale state may
             // have changed since the last 0.25 s refresh.
-            if (!V1TerminalCatalog.IsForSale(oneWeaponype) || weapons.IsWeaponUnlocked(oneWeaponype))
+            if (!V1TerminalCatalog.IsForSale(toBuy) || weapons.IsWeaponUnlocked(toBuy))
             {
                 _terminal.PlaySound(ModSounds.TerminalError);
                 return;
             }
-            _terminal.RequestPurchase(oneWeaponype);
+            _terminal.RequestPurchase(toBuy);
         }
 
         void ChangeEquipment(VariantPanel panel, int direction)

@@ -202,12 +202,12 @@ namespace UltrakillV1.Components
             if (fromTeleporter.sqrMagnitude < 32f) return false;
 
             // Face the teleporter.
-            Vector3 awayFromTeleporter = teleporter - ground;
-            awayFromTeleporter.y = 0f;
+            Vector3 toTeleporter = teleporter - ground;
+            toTeleporter.y = 0f;
             // When the spot is directly above or below the teleporter the direction is near zero,
             // so LookRotation gets a fixed axis instead.
-            if (awayFromTeleporter.sqrMagnitude < 0.01f) awayFromTeleporter = Vector3.forward;
-            Quaternion rotation = Quaternion.LookRotation(awayFromTeleporter.normalized, Vector3.up);
+            if (toTeleporter.sqrMagnitude < 0.01f) toTeleporter = Vector3.forward;
+            Quaternion rotation = Quaternion.LookRotation(toTeleporter.normalized, Vector3.up);
             yaw = rotation.eulerAngles.y;
 
             // Body box with a small allowance on each horizontal side.
