@@ -405,14 +405,14 @@ namespace UltrakillV1.Modules
             {
                 // Reference radius from the ring mesh's horizontal extent.
                 float refRadius = 1f;
-                MeshFilter mesh0 = shockwave.GetComponentInChildren<MeshFilter>(true);
-                if (mesh0 && mesh0.sharedMesh)
+                MeshFilter ringMesh = shockwave.GetComponentInChildren<MeshFilter>(true);
+                if (ringMesh && ringMesh.sharedMesh)
                 {
-                    Vector3 s0 = Vector3.Scale(mesh0.sharedMesh.bounds.size, mesh0.transform.lossyScale);
+                    Vector3 ringSize = Vector3.Scale(ringMesh.sharedMesh.bounds.size, ringMesh.transform.lossyScale);
                     // The radius is half the wider horizontal extent, so the vertical thickness of
                     // the ring is ignored. For example, a 4 x 0.2 x 4 mesh gives 2. The 0.01 floor
                     // keeps a flat or degenerate mesh from producing a zero radius.
-                    refRadius = Mathf.Max(0.01f, Mathf.Max(s0.x, s0.z) * 0.5f);
+                    refRadius = Mathf.Max(0.01f, Mathf.Max(ringSize.x, ringSize.z) * 0.5f);
                 }
                 V1UkFxDriver drv = shockwave.AddComponent<V1UkFxDriver>();
                 drv.Duration = 0.5f;

@@ -275,9 +275,9 @@ namespace UltrakillV1.Modules
                         continue;
 
                     var offset = (magnet.transform.position + magnet.transform.forward
-                        * 0.702f) - transform.position;
+                        * UltrakillV1.Components.V1Magnet.FieldOffset) - transform.position;
                     var distance = offset.magnitude;
-                    if (distance >= 13f)
+                    if (distance >= UltrakillV1.Components.V1Magnet.Radius)
                         continue;
 
                     magnetInfluenced = true;
@@ -286,9 +286,9 @@ namespace UltrakillV1.Modules
                         nearestDistance = distance;
                         nearestMagnet = magnet;
                     }
-                    if (IsNail && Mathf.Abs(Vector3.Dot(_velocity, offset)) < 270.4f)
-                        magnetPull += offset * (600f
-                            * Mathf.Clamp01((13f - distance) / 13f));
+                    if (IsNail && Mathf.Abs(Vector3.Dot(_velocity, offset)) < UltrakillV1.Components.V1Magnet.MaxDotForPull)
+                        magnetPull += offset * (UltrakillV1.Components.V1Magnet.SpringStrength
+                            * Mathf.Clamp01((UltrakillV1.Components.V1Magnet.Radius - distance) / UltrakillV1.Components.V1Magnet.Radius));
                 }
 
                 if (IsNail)
@@ -297,7 +297,7 @@ namespace UltrakillV1.Modules
                 {
                     var speed = _velocity.magnitude;
                     var toMagnet = (nearestMagnet.transform.position + nearestMagnet.transform.forward
-                        * 0.702f) - transform.position;
+                        * UltrakillV1.Components.V1Magnet.FieldOffset) - transform.position;
                     _velocity = Vector3.RotateTowards(_velocity,
                         Quaternion.Euler(0, 85f * _orbitDirection, 0)
                         * toMagnet.normalized * speed, float.PositiveInfinity, speed);
@@ -330,10 +330,10 @@ namespace UltrakillV1.Modules
                         if (magnetInfluenced) _orbitDirection = -_orbitDirection;
                         return;
                     }
-                    if (IsNail && magnetInfluenced && _magnetBounces < 30)
+                    if (IsNail && magnetInfluenced && _magnetBounces < UltrakillV1.Components.V1Nail.MaxBounces)
                     {
                         _magnetBounces++;
-                        _velocity = Vector3.Reflect(_velocity, hit.normal) * 0.75f;
+                        _velocity = Vector3.Reflect(_velocity, hit.normal) * UltrakillV1.Components.V1Nail.BounceDamping;
                         transform.position = hit.point + hit.normal * 0.05f;
                         return;
                     }

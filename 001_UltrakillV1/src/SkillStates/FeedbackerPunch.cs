@@ -86,7 +86,7 @@ namespace UltrakillV1.SkillStates
 
             pellet.Boost(dir, damageStat * 6f, RollCrit());
             V1Hitstop hs = GetComponent<V1Hitstop>();
-            if (hs) hs.ParryFlash(FistCooldown);
+            if (hs) hs.ParryFlash(V1Hitstop.ParryDuration);
             ModSounds.Play(ModSounds.PunchHit, gameObject, 1f, 1f);
             V1ViewmodelController.TryPlay(gameObject, "Hook", 0.065f);
         }

@@ -68,18 +68,17 @@ namespace UltrakillV1.SkillStates
 
             Ray aimRay = GetAimRay();
             // Random spread of up to a third of UkSpread degrees on both axes.
-            float rifleAngle = UkSpread / 3f;
+            float maxAngle = UkSpread / 3f;
             Quaternion spread = Quaternion.Euler(
-                UnityEngine.Random.Range(-rifleAngle, rifleAngle),
-                UnityEngine.Random.Range(-rifleAngle, rifleAngle),
+                UnityEngine.Random.Range(-maxAngle, maxAngle),
+                UnityEngine.Random.Range(-maxAngle, maxAngle),
                 0);
             Vector3 dir = (Util.QuaternionSafeLookRotation(aimRay.direction) * spread) * Vector3.forward;
 
             Vector3 spawnPos = aimRay.origin + aimRay.direction * SpawnDistance;
-            Ray toSpawn = aimRay;
             // If a wall lies within the muzzle offset, the nail spawns at the aim origin so it
             // can't start inside or past the wall.
-            if (Physics.Raycast(toSpawn, SpawnDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(aimRay, SpawnDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 spawnPos = aimRay.origin;
 
             V1Nail.Spawn(gameObject, spawnPos, dir * 104f, RollCrit(), 0.2625f, false);

@@ -35,10 +35,9 @@ namespace UltrakillV1.SkillStates
             StartAimMode(aimRay, 2f, false);
 
             Vector3 spawnPos = aimRay.origin + aimRay.direction * 0.52f;
-            Ray toSpawn = aimRay;
             // Same wall check as the nailgun: a wall within 0.52 units moves the spawn back to the
             // aim origin.
-            if (Physics.Raycast(toSpawn, 0.52f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(aimRay, 0.52f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 spawnPos = aimRay.origin;
 
             V1Magnet.Throw(gameObject, spawnPos, aimRay.direction);

@@ -68,16 +68,15 @@ namespace UltrakillV1.SkillStates
 
             Ray aimRay = GetAimRay();
             // The burning cone is twice the normal one.
-            float conePerRifle = (burning ? 40f : UkSpread) / 3f;
+            float maxAngle = (burning ? 40f : UkSpread) / 3f;
             Quaternion spread = Quaternion.Euler(
-                UnityEngine.Random.Range(-conePerRifle, conePerRifle), 
-                UnityEngine.Random.Range(-conePerRifle, conePerRifle), 
+                UnityEngine.Random.Range(-maxAngle, maxAngle), 
+                UnityEngine.Random.Range(-maxAngle, maxAngle), 
                 0);
             Vector3 dir = (Util.QuaternionSafeLookRotation(aimRay.direction) * spread) * Vector3.forward;
 
-            Vector3 spawnPos = aimRay.origin + aimRay.direction * 0.52f;
-            Ray toSpawn = aimRay;
-            if (Physics.Raycast(toSpawn, 0.52f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            Vector3 spawnPos = aimRay.origin + aimRay.direction * NailgunFire.SpawnDistance;
+            if (Physics.Raycast(aimRay, NailgunFire.SpawnDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 spawnPos = aimRay.origin;
 
             V1Nail.Spawn(gameObject, spawnPos, dir * 104f, RollCrit(), DamageCoefficient, burning);

@@ -59,7 +59,7 @@ namespace UltrakillV1.SkillStates
 
             // The charge boost is added as flat damage on top of the scaled base damage.
             float shotDamage = damageStat * ModConfig.RailgunDamageCoefficient.Value + boost;
-            V1RailgunShot.Fire(gameObject, aimRay.origin, aimRay.direction, 9999f, shotDamage, RollCrit(), true);
+            V1RailgunShot.Fire(gameObject, aimRay.origin, aimRay.direction, V1RailgunShot.MaxDistance, shotDamage, RollCrit(), true);
 
             AddRecoil(-RecoilAmplitudeY, -RecoilAmplitudeY * 1.5f, -RecoilAmplitudeX, RecoilAmplitudeX);
 

@@ -47,8 +47,8 @@ namespace UltrakillV1.SkillStates
 
             Ray aimRay = GetAimRay();
             // Spawn slightly below the aim origin, relative to the aim direction.
-            Vector3 down = Quaternion.LookRotation(aimRay.direction) * Vector3.up;
-            Vector3 spawnPos = aimRay.origin - down * 0.26f;
+            Vector3 up = Quaternion.LookRotation(aimRay.direction) * Vector3.up;
+            Vector3 spawnPos = aimRay.origin - up * 0.26f;
             GameObject obj = Object.Instantiate(ModAssets.CoinPrefab, spawnPos, Quaternion.identity);
             CoinController coin = obj.GetComponent<CoinController>();
             if (coin != null)

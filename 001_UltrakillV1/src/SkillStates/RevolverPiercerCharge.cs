@@ -28,7 +28,7 @@ namespace UltrakillV1.SkillStates
             _viewmodel = GetComponent<V1ViewmodelController>();
 
             ModSounds.StartLoop(ModSounds.PiercerChargeLoop, gameObject);
-            // The loop starts nearly silent-pitched; the floor of 0.05 keeps it from reaching
+            // The loop starts at a very low pitch; the floor of 0.05 keeps it from reaching
             // pitch 0.
             ModSounds.SetLoop(ModSounds.PiercerChargeLoop, gameObject, 0.25f, MinLoopPitch);
         }

@@ -62,8 +62,7 @@ public class RevolverPiercerFire : BaseSkillState
             V1ViewmodelController.TryMuzzleFlash(gameObject, IsCharged ? Modules.ModAssets.PiercerChargedColor : Modules.ModAssets.PiercerColor, IsCharged ? 0.35f : 0.18f);
         }
 
-        var aimRay = GetAimRay();
-        FireRevolver(aimRay);
+        FireRevolver(GetAimRay());
     }
 
     private void FireRevolver(Ray aimRay)
@@ -115,8 +114,8 @@ public class RevolverPiercerFire : BaseSkillState
                 return;
             }
 
-            // The explosive wins ties against nothing but a farther coin; with no coin it always
-            // wins.
+            // The explosive wins only against a farther coin, so a tie goes to the coin; with no
+            // coin it always wins.
             if (explosive && (!coin || explDistance < coinDistance))
             {
                 if (IsCharged)

@@ -142,7 +142,7 @@ public class ShotgunFire : BaseSkillState
             origin         = aimRay.origin,
             aimVector      = aimRay.direction,
             bulletCount    = 1,
-            radius         = PelletDamageCoefficient,
+            radius         = 0.6f,
             damage         = damageStat * PelletDamageCoefficient * PointBlankPellets,
             damageType     = DamageSource.Primary,
             force          = 1500f,
